@@ -1,0 +1,417 @@
+/*
+ * Builds the main launcher window from an embedded XAML resource, looks up its named controls
+ * through Find, and wires every button and window event in the constructor. Pages are created
+ * lazily on first use and shown by toggling which host is visible, so only one of the command
+ * centre, settings, saves, maintenance, news and version hosts shows at a time. Shared flags such
+ * as busy, gameMonitoring and handingOff decide which actions may run and whether the window may
+ * close. Version history is fetched in pages of 30 for the selected channel and merged into a
+ * cached list, and a chosen entry is installed through UpdateTo.
+ */
+using System; using System.Diagnostics;
+using System.IO; using System.Linq; using System.Net.Http; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Web.Script.Serialization; using System.Windows; using System.Windows.Controls; using System.Windows.Markup; using System.Windows.Media; using System.Windows.Media.Imaging; using System.Windows.Input; using System.Windows.Navigation; using System.Windows.Threading;
+
+namespace TimeSplitters.Launcher {
+ public sealed partial class LauncherWindow {
+  public readonly Window Window;
+  [DllImport("shell32.dll", CharSet=CharSet.Unicode)]
+  static extern int SHFileOperationW(ref FileOperation operation);
+  /// <summary>
+  /// Sends a single file to the Recycle Bin through the shell, throwing IOException when the call
+  /// fails or the operation reports it was aborted.
+  /// </summary>
+  static void RecycleFile(string path) {
+   // The shell call takes a list of names ended by an extra null, so two terminators are appended.
+   // The path is made absolute so it does not depend on the process's current directory.
+   var operation=new FileOperation{Function=3,From=Path.GetFullPath(path)+"\0\0",Flags=1108};
+   int result=SHFileOperationW(ref operation);
+   if(result!=0 || operation.Aborted) throw new IOException("Windows could not move "+Path.GetFileName(path)+" to the Recycle Bin (error "+result+").");
+  }
+
+  readonly string root;
+  readonly bool previewMode;
+  readonly CancellationTokenSource lifetime=new CancellationTokenSource();
+  readonly GameChannelPickerPage channelPicker=new GameChannelPickerPage();
+  /// <summary>
+  /// Number of the next history page to request; it is reset to 1 on a full refresh and advanced
+  /// after each page is merged.
+  /// </summary>
+  int nextVersionsPage=1;
+  string newsContext="";
+  string installed="";
+  // Internal so the appearance page can read the actual catalogue.
+  internal Release[] AppearanceCatalog=new Release[0];
+  internal string AppearancePrimary="PlayButton";
+  internal LauncherAppearance Appearance;
+  internal bool AppearanceOffline;
+  readonly ReleaseClient client;
+  Release available;
+  SettingsPage settings;
+  SavesPage savesPage;
+  MaintenancePage repairPage;
+  MaintenancePage diagnosticsPage;
+  MaintenanceArea maintenanceArea;
+  WhatsNewPage newsPage;
+  GameVersionsPage versionsPage;
+  CancellationTokenSource versionsStop;
+  CancellationTokenSource newsStop;
+  CancellationTokenSource issuesStop;
+  DateTime issuesNextCheckUtc;
+  DispatcherTimer issuesTimer;
+  bool newsReady;
+  VerificationResult gameVerification;
+  VerificationResult launcherVerification;
+  bool diagnosticsReady;
+  bool pendingCrash;
+  bool gameMonitoring;
+  DispatcherTimer sessionTimer;
+  DispatcherTimer releaseTimer;
+  readonly ReleaseCheckSchedule releaseChecks;
+  CancellationTokenSource maintenanceStop;
+  CancellationTokenSource updateStop;
+  Func<Task> retryOperation;
+  bool closeAfterTransfer;
+  bool busy, checking, handingOff;
+  bool validData;
+  bool gameInstalled;
+  bool? displayedDataVerified;
+  UpdatePresentationState? updatePresentation;
+  ConsolePage consolePage;
+  TextureUpdateCheck textureUpdatesState;
+  bool closed;
+  /// <summary>
+  /// Returns null when the name is missing from the loaded XAML or names a control of another type,
+  /// so the wrappers below fail on first use in that case.
+  /// </summary>
+  T Find<T>(string name) where T:class { return Window.FindName(name) as T; }
+  Button Button(string name) { return Find<Button>(name); }
+  void Text(string name,string value) { Find<TextBlock>(name).Text=value; }
+  ProgressBar Bar { get { return Find<ProgressBar>("OperationProgress"); } }
+  string SelectedGameChannel { get { return channelPicker.Selected; } }
+  /// <summary>
+  /// Any channel other than "stable" counts as a preview channel.
+  /// </summary>
+  bool PreviewChannel { get { return SelectedGameChannel != "stable"; } }
+  void SetChannels(Release[] releases,string selected) {
+   // The same list also feeds the appearance page, which is refreshed so it shows the new
+   // catalogue.
+   AppearanceCatalog=releases;
+   channelPicker.SetReleases(releases,selected,null);
+   if(Appearance!=null) Appearance.RefreshState();
+  }
+  string NewsGameVersion {
+   // Uses the installed tag when known, "Unversioned" when the game is present without a tag, and
+   // otherwise an empty string.
+   get { return installed.Length>0 ? installed : gameInstalled ? "Unversioned" : ""; }
+  }
+  void TextureCheckChanged() {
+   // Changes can still be posted after the window has closed; the closed flag makes them do
+   // nothing.
+   if(closed) return;
+   var status=Find<TextBlock>("TextureUpdateStatus");
+   status.Text=textureUpdatesState.Status;
+   status.ToolTip=textureUpdatesState.Details;
+   // An empty status hides the line instead of leaving a blank gap.
+   status.Visibility=status.Text.Length>0 ? Visibility.Visible : Visibility.Collapsed;
+   if(settings!=null) settings.RefreshTextureCheck();
+  }
+  public void SetStatus(string value) { Text("StatusText",LocalReleaseSource.Decorate(value)); if(Appearance!=null) Appearance.RefreshState(); }
+  public LauncherWindow(string path,bool preview):this(path,preview,new ReleaseClient()) {}
+  internal LauncherWindow(string path,bool preview,ReleaseClient releases,ReleaseCheckSchedule checks=null) {
+   AppearanceOffline=OfflineSession.Enabled;
+   // A fresh schedule is used unless one is injected.
+   root=path; previewMode=preview; client=releases; releaseChecks=checks ?? new ReleaseCheckSchedule();
+   using(var reader=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Launcher.xaml"))
+    Window=(Window)XamlReader.Load(reader);
+   textureUpdatesState=new TextureUpdateCheck(root);
+   // Handled through Ui.Post rather than directly, so the labels are updated by the posted
+   // callback.
+   textureUpdatesState.Changed += delegate { Ui.Post(TextureCheckChanged); };
+   Window.Resources.MergedDictionaries.Add(PageTheme.Resources());
+   Find<ContentControl>("GameChannelPickerHost").Content=channelPicker.View;
+   channelPicker.SetReleases(new Release[0],GameChannels.Read(root),GameChannels.ReadPreviewTrack(root));
+   ShowUpdateState(UpdatePresentationState.Checking);
+   Find<Grid>("CommandCenter").SizeChanged += delegate(object s,SizeChangedEventArgs e){
+    // Keeps the third row between 144 and 228 pixels and gives it what remains after 460. A
+    // 700-pixel grid gives min(228, 240) = 228; a 560-pixel grid gives max(144, 100) = 144.
+    Find<Grid>("CommandCenter").RowDefinitions[2].Height=new GridLength(Math.Max(144,Math.Min(228,e.NewSize.Height-460)));
+   };
+   WindowTheme.Attach(Window);
+   using(var stream=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("launcher.ico"))
+    Window.Icon=BitmapFrame.Create(stream,BitmapCreateOptions.None,BitmapCacheOption.OnLoad);
+   Text("LauncherVersionLabel","TSFP  /  COMMUNITY PC PROJECT  /  LAUNCHER v1.8.4"+(LocalReleaseSource.Active ? "  /  TEST-ONLY LOCAL RELEASE SOURCE" : ""));
+   // Each image resource is optional. When a stream is missing, the matching fallback panels stay
+   // visible.
+   using(var stream=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("launcher-logo.png")) if(stream!=null) {
+    var logo=BitmapFrame.Create(stream,BitmapCreateOptions.None,BitmapCacheOption.OnLoad);
+    logo.Freeze();
+    Find<Image>("SidebarLogo").Source=logo;
+    Find<Image>("HeroTitle").Source=logo;
+    Find<Image>("HeroTitle").Visibility=Visibility.Visible;
+    Find<StackPanel>("HeroTitleFallback").Visibility=Visibility.Collapsed;
+    var subtitle=new CroppedBitmap(logo,new Int32Rect(263,150,228,22));
+    subtitle.Freeze();
+    Find<Image>("SidebarSubtitle").Source=subtitle;
+    Find<StackPanel>("SidebarBrand").Visibility=Visibility.Visible;
+    Find<StackPanel>("SidebarBrandFallback").Visibility=Visibility.Collapsed;
+   }
+   using(var stream=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("launcher-banner.png")) if(stream!=null) {
+    var banner=BitmapFrame.Create(stream,BitmapCreateOptions.None,BitmapCacheOption.OnLoad);
+    banner.Freeze();
+    var host=Find<Border>("HeroBanner");
+    Find<Image>("HeroPhoto").Source=banner;
+    host.Visibility=Visibility.Visible;
+    Find<Grid>("HeroFallback").Visibility=Visibility.Collapsed;
+   }
+   using(var stream=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("launcher-backdrop.png")) if(stream!=null) {
+    var backdrop=BitmapFrame.Create(stream,BitmapCreateOptions.None,BitmapCacheOption.OnLoad);
+    backdrop.Freeze();
+    Find<Image>("HeroBackdrop").Source=backdrop;
+   }
+   Refresh();
+   Button("SettingsNav").Click += delegate { ShowSettings(); };
+   Button("HomeNav").Click += delegate { ShowHome(); };
+   Button("RepairNav").Click += delegate { ShowMaintenance(false); };
+   Button("NewsNav").Click += delegate { ShowNews(); };
+   Button("ReleaseNotesButton").Content="What's new";
+   Button("ReleaseNotesButton").Click += delegate { ShowNews(); };
+   Button("GameVersionsButton").Click += delegate { ShowGameVersions(); };
+   Button("PauseDownloadButton").Click += delegate { if(updateStop!=null) updateStop.Cancel(); };
+   // The operation is read once at the start, so a later reassignment of retryOperation cannot
+   // change what this click runs. The click is ignored while another operation is busy.
+   Button("RetryButton").Click += async delegate(object s,RoutedEventArgs e) {
+    var operation=retryOperation;
+    if(operation==null || busy) return;
+    SetBusy(true);
+    Find<Grid>("OperationPage").Visibility=Visibility.Collapsed;
+    Find<Button>("RetryButton").Visibility=Visibility.Collapsed;
+    if(consolePage!=null) consolePage.Visibility=Visibility.Collapsed;
+    SetStatus("Retrying…");
+    Bar.Visibility=Visibility.Visible; Bar.IsIndeterminate=true;
+    // Only the success path clears the progress bar and the busy state here; errors go to Fail.
+    try { await operation(); Bar.IsIndeterminate=false; Bar.Visibility=Visibility.Collapsed; SetStatus("Ready."); SetBusy(false); }
+    catch(Exception error) { Bar.IsIndeterminate=false; Fail(error); }
+   };
+   Button("RecoveryRepairButton").Click += delegate { ShowMaintenance(false); };
+   Button("RecoveryLogsButton").Click += delegate { if(!previewMode) OpenFolder(".launcher"); };
+   Button("OpenDataButton").Click += delegate { if(!previewMode) OpenFolder("Data"); };
+   // Stops every timer and the release schedule, cancels the lifetime token and disposes the
+   // client once the window is gone.
+   Window.Closed += delegate { closed=true; releaseChecks.Stop(); if(releaseTimer!=null) releaseTimer.Stop(); textureUpdatesState.Dispose(); if(consolePage!=null) consolePage.Dispose(); if(sessionTimer!=null) sessionTimer.Stop(); if(issuesTimer!=null) issuesTimer.Stop(); lifetime.Cancel(); client.Dispose(); };
+   // Runs on every activation, but not while handing off or in preview mode.
+   Window.Activated += async delegate { if(!previewMode && !handingOff) await ApplyPendingTexturesBeforeLaunch(); };
+   // Preview mode fills the UI with sample data and returns early. The real action handlers, the
+   // saves and support links, the initial release check on Loaded and the closing guard are
+   // therefore never attached.
+   if(previewMode) {
+    SetChannels(new[]{new Release{Tag="v0.4.0-story-coop.1",Channel="story-coop",ChannelName="Story Co-op Preview"}},"story-coop");
+    Text("InstalledLabel","v0.4.0-story-coop.1 (sample)");
+    Text("ChannelBadge","●  PREVIEW CHANNEL");
+    Text("ReadyTitle", "Ready to play");
+    Text("ReadyDescription", "Your game is installed and ready to launch.");
+    Text("DataLabel", "●  Verified US Xbox data");
+    SetGameDataPresentation(true, true);
+    Text("ReleaseTitle", "You're on the latest release.");
+    Text("ReleaseDescription", "The installed game is up to date. New releases appear here when published.");
+    SetStatus("Ready.");
+    Button("PlayButton").IsEnabled=true;
+    ShowUpdateState(UpdatePresentationState.Ready);
+    SetHomePrimaryAction("PlayButton");
+    return;
+   } else {
+    SetChannels(new Release[0],GameChannels.Read(root));
+    // Switching channel resets the endorsement data to a loading state, redraws, and then reloads
+    // it; any failure goes to Fail.
+    channelPicker.Changed += async delegate {
+     endorsements=null; endorsementsState=LoadState.Loading;
+     RenderFonts();
+     SetStatus("Checking released fonts…");
+     try { await LoadEndorsements(); } catch(Exception error) { Fail(error); }
+    };
+    Button("PlayButton").Click += async delegate { try { await PlayAsync(); } catch(Exception error) { Fail(error); } };
+    Button("ImportButton").Click += async delegate { try { await ImportAsync(); } catch(Exception error) { Fail(error); } };
+    Button("FolderButton").Click += async delegate { try { await OpenGameFolderAsync(); } catch(Exception error) { Fail(error); } };
+    Button("CheckButton").Click += async delegate { try { await CheckAsync(false); } catch(Exception error) { Fail(error); } };
+    Button("UpdateButton").Click += async delegate { try { await HandOffToLauncher(); } catch(Exception error) { Fail(error); } };
+    // The rollback hand-off starts only after the user confirms with Yes.
+    Button("RollbackButton").Click += delegate { if(MessageBox.Show(Window,"Restore the previous installed release? Your game data, saves and settings will be kept.","Restore previous release",MessageBoxButton.YesNo,MessageBoxImage.Question)==MessageBoxResult.Yes) try { HandOff(true); } catch(Exception error) { Fail(error); } };
+   }
+   Button("SavesNav").Click += delegate { ShowSaves(); };
+   Button("SupportNav").Click += delegate { Open("https://github.com/example-user/timesplitters-future-perfect-pc/issues"); };
+   Button("DiscordNav").Click += delegate { Open("https://discord.gg/example-invite"); };
+   Button("JoinDiscordButton").Click += delegate { Open("https://discord.gg/example-invite"); };
+   Button("LogsButton").Click += delegate { OpenFolder(".launcher"); };
+   Window.Loaded += async delegate {
+    if(previewMode) return;
+    await CheckAsync(true);
+  };
+   // Closing is refused while an operation runs, unless control is being handed off. If a download
+   // is running, closeAfterTransfer is set and the download is cancelled so the close can follow
+   // once it pauses. Otherwise the user is only told to wait.
+   Window.Closing += delegate(object s,System.ComponentModel.CancelEventArgs e) {
+    if(busy && !handingOff) {
+     e.Cancel=true;
+     if(updateStop!=null) {
+      closeAfterTransfer=true;
+      updateStop.Cancel();
+      SetStatus("Pausing download before closing…");
+     } else SetStatus("Please let the current operation finish before closing the launcher.");
+    }
+   };
+  }
+  public void ShowConsole() {
+   // Busy blocks this page unless the busy state comes from monitoring a running game. Index 2 is
+   // the console tab of the maintenance area.
+   if(busy && !gameMonitoring) return;
+   ShowMaintenance(false);
+   if(maintenanceArea!=null) maintenanceArea.Tabs.SelectedIndex=2;
+  }
+
+  public void ShowSettings(int tab=-1) {
+   // Settings cannot be edited while busy or while the game is running; the game check is skipped
+   // in preview mode.
+   if(busy || (!previewMode && Core.GameRunning())) { SetStatus("Close the game before editing settings."); return; }
+   try {
+    // The page is built once and reused, so edits survive switching between pages. Cancelling
+    // drops it, so the next visit builds a fresh page from saved settings.
+    if(settings==null) {
+     settings=new SettingsPage(Window.Resources,root,previewMode,textureUpdatesState);
+     // The texture work on the settings page sets the window's busy flag directly, which also
+     // blocks the other busy-guarded actions.
+     settings.TextureBusyChanged += delegate(bool value) { busy=value; Refresh(); };
+     settings.Saved += delegate { SetStatus("Settings saved."); Refresh(); };
+     settings.Cancelled += delegate {
+      ShowHome(); Find<ContentControl>("SettingsHost").Content=null; settings=null;
+      SetStatus("Unsaved settings discarded.");
+     };
+     Find<ContentControl>("SettingsHost").Content=settings.View;
+    }
+    if(tab>=0) settings.SelectTab(tab);
+    Find<ContentControl>("SavesHost").Visibility=Visibility.Collapsed;
+    Find<Grid>("CommandCenter").Visibility=Visibility.Collapsed;
+    Find<ContentControl>("SettingsHost").Visibility=Visibility.Visible;
+    Find<ContentControl>("MaintenanceHost").Visibility=Visibility.Collapsed;
+    Find<ContentControl>("NewsHost").Visibility=Visibility.Collapsed;
+    Find<ContentControl>("VersionsHost").Visibility=Visibility.Collapsed;
+    SelectNavigation("SettingsNav");
+   } catch(Exception error) { Fail(error); }
+  }
+
+  void ShowHome() {
+   Find<ContentControl>("SavesHost").Visibility=Visibility.Collapsed;
+   if(settings != null) settings.DismissPrompt();
+   Find<ContentControl>("SettingsHost").Visibility=Visibility.Collapsed;
+   Find<Grid>("CommandCenter").Visibility=Visibility.Visible;
+   Find<ContentControl>("MaintenanceHost").Visibility=Visibility.Collapsed;
+   Find<ContentControl>("NewsHost").Visibility=Visibility.Collapsed;
+   Find<ContentControl>("VersionsHost").Visibility=Visibility.Collapsed;
+   SelectNavigation("HomeNav");
+  }
+
+  public async void ShowGameVersions() {
+   // A busy state not caused by game monitoring returns silently; the monitoring case gets the
+   // message below.
+   if(busy && !gameMonitoring) return;
+   if(busy) {
+    SetStatus("Version history is unavailable while the game is running.");
+    return;
+   }
+   try {
+    if(versionsPage==null) {
+     versionsPage=new GameVersionsPage();
+     versionsPage.InstallRequested += delegate { InstallSelectedVersion(); };
+     versionsPage.LoadRequested += delegate { RefreshGameVersions(false); };
+     versionsPage.RetryRequested += delegate { RefreshGameVersions(true); };
+     Find<ContentControl>("VersionsHost").Content=versionsPage.View;
+    }
+    Find<ContentControl>("SavesHost").Visibility=Visibility.Collapsed;
+    Find<Grid>("CommandCenter").Visibility=Visibility.Collapsed;
+    Find<ContentControl>("SettingsHost").Visibility=Visibility.Collapsed;
+    Find<ContentControl>("MaintenanceHost").Visibility=Visibility.Collapsed;
+    Find<ContentControl>("NewsHost").Visibility=Visibility.Collapsed;
+    Find<ContentControl>("VersionsHost").Visibility=Visibility.Visible;
+    SelectNavigation("GameVersionsButton");
+    // Each visit reloads the history from the first page.
+    await RefreshGameVersions(true);
+   } catch(Exception error) { Fail(error); }
+  }
+
+  async Task RefreshGameVersions(bool reset) {
+   // Cancelling the previous token stops an older load that is still awaiting a page, so only the
+   // latest refresh writes the results.
+   versionsStop?.Cancel(); versionsStop?.Dispose(); versionsStop=new CancellationTokenSource();
+   // A full refresh clears the previous-release lookup and the page counter. Loading more only
+   // marks the newer-history section as loading.
+   if(reset) {
+    previousVersion=null; previousVersionLoadAttempted=false;
+    if(versionsPage!=null) versionsPage.SetState(LoadState.Loading,"",false, SelectedGameChannel);
+    nextVersionsPage=1;
+   } else {
+    newerState=LoadState.Loading;
+    if(versionsPage!=null) versionsPage.SetHistoryState(LoadState.Loading,"",SelectedGameChannel);
+   }
+   bool isInitialLoad=nextVersionsPage==1;
+   try {
+    if(!previewMode && !isInitialLoad) await OfflineSession.Gate.WaitAsync(versionsStop.Token);
+    // When offline, no user-agent scope is opened; a using statement on null simply skips
+    // disposal.
+    using(OfflineSession.Enabled ? null : UserAgent.Begin(channelPicker.Selected)) {
+    // Only the first earlier release on the selected channel is kept.
+    if(reset) previousVersion=(await client.GetPreviousReleasesAsync(SelectedGameChannel)).FirstOrDefault(release=>release.Channel==SelectedGameChannel);
+    else if(!reset && nextVersionsPage>1 && newer!=null) {
+     var loadedTag=newer.Length>0 ? newer[0].Tag : "";
+     var current=(await client.GetGameReleasesPageAsync(1,30,SelectedGameChannel)).ToList();
+     int loadedIndex=-1;
+     for(int i=0;i<current.Count && loadedIndex<0;i++) if(current[i].Tag==loadedTag) loadedIndex=i;
+     if(loadedIndex>0) {
+      var page=newer.ToList(); page.InsertRange(0,current.Take(loadedIndex).Where(release=>GameChannels.ForGameRelease(release.Tag)==SelectedGameChannel));
+      newer=page.ToArray();
+      if(versionsPage!=null) versionsPage.SetHistoryState(LoadState.Loaded,"", SelectedGameChannel);
+      SetStatus("Updated available game versions and newly published releases."); return;
+     }
+    }
+    // Keeps only entries whose channel matches the selection, even though the request already
+    // names the channel.
+    var loaded=(await client.GetGameReleasesPageAsync(nextVersionsPage,30,SelectedGameChannel)).Where(release=>release.Channel==SelectedGameChannel).ToArray();
+    if(!reset) {
+     var current=newer ?? new Release[0];
+     // Cached entries whose tag reappears in the new page are dropped and the new copies are
+     // appended. This keeps tags unique when results shift between pages.
+     newer=current.Where(release=>Array.FindIndex(loaded,candidate=>candidate.Tag==release.Tag)<0).Concat(loaded).ToArray();
+    } else newer=loaded;
+    nextVersionsPage++;
+    if(versionsPage!=null) versionsPage.SetHistoryState(LoadState.Loaded,"",SelectedGameChannel);
+    SetStatus("Loaded available game versions.");
+   }
+   } catch(OperationCanceledException) {
+    SetStatus("Checking latest releases…");
+   } catch(Exception error) { Fail(error); } finally {
+    // Uses the same condition under which the gate was awaited.
+    if(!previewMode && !isInitialLoad) OfflineSession.Gate.Release();
+   }
+  }
+
+  /// <summary>
+  /// A selection from another channel is fetched again by tag to get its full release record, and a
+  /// missing record throws. The picker then switches to that release's channel, and the version
+  /// page stays visible while UpdateTo runs.
+  /// </summary>
+  async Task InstallSelectedVersion() {
+   if(busy || versionsPage==null || versionsPage.Selected==null) return;
+   var selected=versionsPage.Selected;
+   var tag=selected.Tag;
+   try {
+    if(selected.Channel != SelectedGameChannel)
+     selected=(await client.GetReleaseAsync(tag)) ?? throw new InvalidOperationException("This historical release is no longer available from the release service.");
+    channelPicker.Select(selected.Channel);
+    Find<ContentControl>("SavesHost").Visibility=Visibility.Collapsed;
+    Find<Grid>("CommandCenter").Visibility=Visibility.Collapsed;
+    Find<ContentControl>("SettingsHost").Visibility=Visibility.Collapsed;
+    Find<ContentControl>("MaintenanceHost").Visibility=Visibility.Collapsed;
+    Find<ContentControl>("NewsHost").Visibility=Visibility.Collapsed;
+    Find<ContentControl>("VersionsHost").Visibility=Visibility.Visible;
+    SelectNavigation("GameVersionsButton");
+    await UpdateTo(selected);
+   } catch(Exception error) { Fail(error); }
+  }
+ }
+}
