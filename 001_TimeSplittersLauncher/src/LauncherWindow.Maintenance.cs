@@ -36,7 +36,7 @@ namespace TimeSplitters.Launcher
             {
                 if (launcher)
                 {
-                    var release = await client.FindLauncher("1.6.2", token);
+                    var release = await client.FindLauncher("1.8.4", token);
                     bool ready = await SelfUpdate.Prepare(root, release, client, progress, token, allowSameVersion: true);
                     Core.Require(ready, "A newer launcher is installed. Restart it before repairing.");
                     prepared = true;

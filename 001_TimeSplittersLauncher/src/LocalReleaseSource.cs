@@ -133,7 +133,7 @@ namespace TimeSplitters.Launcher {
                 return Reply(request, HttpStatusCode.NotFound, null);
             }
             if (url.Host == "raw.githubusercontent.com" &&
-                path == "/TaldaRa/timesplitters-future-perfect-pc/main/config/texture-pack.json") {
+                path == "/TaldaRa/timesplitters-future-perfect-pc/main/config/texture-download.json") {
                 // A missing config gives a 404, unlike a missing releases.json, which throws.
                 var config = Path.Combine(Folder, "texture-pack.json");
                 return File.Exists(config)

@@ -57,7 +57,7 @@ namespace TimeSplitters.Launcher {
             Core.Require(!Core.GameRunning(), "Close the game before repairing files."); Core.Require(InstallationMaintenance.Version(root, false) == version && version.Length > 0, "The installed game version is unknown or changed. Verify again before repairing."); string pending = Core.PathIn(root, ".launcher/pending"); Core.Require(!Directory.Exists(pending), "An unfinished game update is already staged. Its files were kept; use Support before starting another repair."); Core.Require(!Directory.Exists(Core.PathIn(root, ".launcher/transaction")) && !Directory.Exists(Core.PathIn(root, ".launcher/self-transaction")) && !Directory.Exists(Core.PathIn(root, ".launcher/repair-transaction")), "An update needs recovery. Restart the launcher before repairing.");
             Release release = await client.FindGame(version, token).ConfigureAwait(false); token.ThrowIfCancellationRequested(); Core.CheckSpace(root, release.Size * 4 + 268435456L); Core.Require(!Directory.Exists(pending), "A game update is already staged."); Directory.CreateDirectory(pending);
             try {
-                string archive = Path.Combine(pending, "release.zip"); await client.Download(release, archive, progress, token, Core.PathIn(root, ".launcher/downloads/game")).ConfigureAwait(false); await Task.Run(() => Core.Unpack(archive, Path.Combine(pending, "payload"), version, token), token).ConfigureAwait(false); token.ThrowIfCancellationRequested(); Core.Require(InstallationMaintenance.Version(root, false) == version, "The installed game version changed during download. Verify again."); Core.Write(Path.Combine(pending, "release.json"), Json.Encode(new { version = version, verified = true })); File.Delete(archive); DownloadTransfer.Forget(Core.PathIn(root, ".launcher/downloads/game"));
+                string archive = Path.Combine(pending, "release.zip"); await client.Download(release, archive, progress, token, Core.PathIn(root, ".launcher/downloads/game")).ConfigureAwait(false); await Task.Run(() => Core.Unpack(archive, Path.Combine(pending, "payload"), version, token), token).ConfigureAwait(false); token.ThrowIfCancellationRequested(); Core.Require(InstallationMaintenance.Version(root, false) == version, "The installed game version changed during download. Verify again."); Core.Write(Path.Combine(pending, "release.json"), Json.Encode(new { version = version, repair = true })); File.Delete(archive); DownloadTransfer.Forget(Core.PathIn(root, ".launcher/downloads/game"));
             } catch { try { Core.DiscardGameStaging(root); } catch { } throw; }
         }
         static string Clean(string text) { text = System.Text.RegularExpressions.Regex.Replace(text ?? "", "[\\r\\n\\t\\x00-\\x1f]", " ").Trim(); return text.Substring(0, Math.Min(256, text.Length)); }
@@ -102,7 +102,7 @@ namespace TimeSplitters.Launcher {
             System.Text.StringBuilder report = new System.Text.StringBuilder();
             report.AppendLine("TimeSplitters launcher diagnostics");
             report.AppendLine("Generated (UTC): " + DateTime.UtcNow.ToString("u"));
-            report.AppendLine("Running launcher: 1.6.2");
+            report.AppendLine("Running launcher: 1.8.4");
             report.AppendLine("Installed launcher: " + Empty(Version(root, true)));
             report.AppendLine("Installed game: " + Empty(Version(root, false)));
             report.AppendLine("Host: " + Environment.OSVersion.Version + " / " + (Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit"));

@@ -21,14 +21,14 @@ namespace TimeSplitters.Launcher
         public const string DiscordInvite = "https://discord.gg/example-invite";
         private readonly HttpClient http;
 
-        public ReleaseClient() : this(null) { }
+        public ReleaseClient() : this(LocalReleaseSource.FromEnvironment()) { }
 
         internal ReleaseClient(HttpMessageHandler handler)
         {
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             http = handler == null ? new HttpClient() : new HttpClient(handler);
             http.Timeout = TimeSpan.FromMinutes(20);
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("TimeSplitters-Launcher/1.6.2");
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("TimeSplitters-Launcher/1.8.4");
             http.DefaultRequestHeaders.Accept.ParseAdd("application/vnd.github+json");
             http.DefaultRequestHeaders.Add("X-GitHub-Api-Version", "2022-11-28");
         }
@@ -332,7 +332,7 @@ namespace TimeSplitters.Launcher
         }
         public async Task Download(Release release, string destination, IProgress<double> progress, CancellationToken token, string cachePrefix = null)
         {
-            Core.Require(release.MinimumLauncher.Length == 0 || GameVersion.Parse("1.6.2").CompareTo(GameVersion.Parse(release.MinimumLauncher)) >= 0, "Update the launcher before installing this game release.");
+            Core.Require(release.MinimumLauncher.Length == 0 || GameVersion.Parse("1.8.4").CompareTo(GameVersion.Parse(release.MinimumLauncher)) >= 0, "Update the launcher before installing this game release.");
             ValidateDownloadUrl(release.AssetUrl);
             string expected = release.Digest.StartsWith("sha256:", StringComparison.Ordinal) ? release.Digest.Substring(7) : "";
             if (expected.Length == 0)

@@ -81,8 +81,8 @@ public static class SaveBackups {
  public static SaveBackup Create(string root,string reason,IProgress<string> progress,CancellationToken token,bool installationLockHeld=false){
     Directory.CreateDirectory(Core.PathIn(root,".launcher"));using(LauncherPlatform.AcquireSaveLock(root,installationLockHeld)){Recover(root);return CreateLocked(root,reason,progress,token);}
  }
- static SaveBackup CreateLocked(string root,string reason,IProgress<string> progress,CancellationToken token){
-    Core.Require(!Core.GameRunning(),"Close the game before backing up saves.");Core.Require(new[]{"Manual","Before game update","Before restore"}.Contains(reason),"Invalid backup reason.");
+ internal static SaveBackup CreateLocked(string root,string reason,IProgress<string> progress,CancellationToken token){
+    Core.Require(!Core.GameRunning(),"Close the game before backing up saves.");Core.Require(new[]{"Manual","Before game update","Before restore","Before map import"}.Contains(reason),"Invalid backup reason.");
     var saves=SaveLocations.Resolve(root);
     if(!Directory.Exists(saves))return null;var initial=Tree(saves,saves).Take(MaxFiles+1).ToArray();if(initial.Length==0)return null;
     Core.Require(initial.Length<=MaxFiles,"Too many files in the save folder; no backup was created.");
@@ -105,8 +105,8 @@ public static class SaveBackups {
         }
         ValidateArchive(partial,m.Id,token);token.ThrowIfCancellationRequested();File.Move(partial,archive);return Info(m,new FileInfo(archive).Length);
     }finally{foreach(var stream in streams)stream.Dispose();if(File.Exists(partial))File.Delete(partial);} }
- public static void BeforeGameChange(string root){
-    Recover(root);CreateLocked(root,"Before game update",null,CancellationToken.None);Core.Require(!Core.GameRunning(),"Close the game before changing the installed release.");
+ public static void BeforeGameChange(string root,IProgress<string> progress=null){
+    Recover(root);CreateLocked(root,"Before game update",progress,CancellationToken.None);Core.Require(!Core.GameRunning(),"Close the game before changing the installed release.");
  }
  static string GameVersionLabel(string root){
     try{var path=Core.PathIn(root,LauncherPlatform.ManifestPath(root));if(!File.Exists(path))return "Unversioned game";Core.Require(new FileInfo(path).Length<=8*1024*1024,"Oversized build record.");var record=Core.InstalledVersion(root);return record.Length>0&&record.Length<=128&&!record.Any(char.IsControl)?record:"Unknown game version";}catch(Exception ex){if(!(ex is IOException||ex is InvalidDataException||ex is ArgumentException||ex is InvalidOperationException||ex is UnauthorizedAccessException))throw;return "Unknown game version";}

@@ -21,7 +21,7 @@ namespace TimeSplitters.Launcher
 {
     public static class TextureDownload
     {
-        public const string ManifestUrl = "https://raw.githubusercontent.com/sample-owner/timesplitters-future-perfect-pc/main/config/texture-download.json";
+        public const string ManifestUrl = "https://raw.githubusercontent.com/" + ReleaseClient.Repository + "/main/config/texture-download.json";
         public sealed class Verification
         {
             public int Matched;
@@ -114,7 +114,7 @@ namespace TimeSplitters.Launcher
                     pack.Files.Add(name, files);
                 }
 
-                string url = "https://github.com/sample-owner/timesplitters-future-perfect-pc/releases/download/textures-v" + version + "/" + name;
+                string url = "https://github.com/" + ReleaseClient.Repository + "/releases/download/textures-v" + version + "/" + name;
                 ReleaseClient.ValidateDownloadUrl(url);
                 pack.Parts.Add(new Release { Tag = version, AssetName = name, AssetUrl = url, Size = size, Digest = "sha256:" + digest, ChecksumUrl = "" });
             }
