@@ -17,6 +17,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 
+namespace TimeSplitters.Launcher {
 public sealed class LauncherMotion
 {
     /// <summary>
@@ -206,4 +207,5 @@ public sealed class LauncherMotion
         render("motion-off");
         return "Motion clocks advanced, paused and removed correctly. Three animation-phase snapshots rendered.";
     }
+}
 }
