@@ -58,7 +58,7 @@ public static class SaveBackups {
     var manifestBytes=SmallEntry(zip,"backup.json",4*1024*1024);
     Core.Require(Encoding.ASCII.GetString(SmallEntry(zip,"backup.sha256",64))==Hash(manifestBytes,manifestBytes.Length),"Save backup metadata checksum failed.");
     var m=Json.Serializer().Deserialize<Manifest>(Encoding.UTF8.GetString(manifestBytes));DateTime created;
-    Core.Require(m!=null&&m.Schema==1&&m.Owner=="tsfp-save-backup"&&m.Id==id&&DateTime.TryParseExact(m.Created,"o",CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind,out created)&&new[]{"Manual","Before game update","Before restore"}.Contains(m.Reason)&&m.Game!=null&&m.Game.Length<=128&&!m.Game.Any(char.IsControl)&&m.Files!=null&&m.Files.Count>0&&m.Files.Count<=MaxFiles,"Unsupported save backup.");
+    Core.Require(m!=null&&m.Schema==1&&m.Owner=="tsfp-save-backup"&&m.Id==id&&DateTime.TryParseExact(m.Created,"o",CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind,out created)&&new[]{"Manual","Before game update","Before restore","Before map import"}.Contains(m.Reason)&&m.Game!=null&&m.Game.Length<=128&&!m.Game.Any(char.IsControl)&&m.Files!=null&&m.Files.Count>0&&m.Files.Count<=MaxFiles,"Unsupported save backup.");
     var names=new HashSet<string>(StringComparer.OrdinalIgnoreCase);var entries=new HashSet<string>{"backup.json","backup.sha256"};long logical=0,data=0;int blocks=0;
     foreach(var file in m.Files){
        Core.Require(file!=null&&file.Name!=null&&file.Name.Length<=180,"Invalid saved file.");Core.Name(file.Name);Core.Require(names.Add(file.Name)&&file.Length>=0&&file.Length<=LogicalLimit&&file.Blocks!=null,"Invalid or duplicate saved file.");logical+=file.Length;Core.Require(logical<=LogicalLimit,"Save backup exceeds the logical size limit.");
