@@ -89,15 +89,15 @@ namespace TimeSplitters.Launcher {
             // Retry does three different things: on the diagnostics page it refreshes diagnostics;
             // on the repair page it resumes the update when a release is known, otherwise it
             // clears the recovery panel and checks again.
-            page.Retry.Click+=async(object s,RoutedEventArgs e)=>{ if(diagnostics)await RefreshDiagnostics();else if(available!=null)await MaintenanceOperation(page,UpdateTask);else{ClearRecovery();await Check();} };
-            page.ViewLogs.Click+=(object s,RoutedEventArgs e)=>OpenFolder(".launcher/logs");
-            page.Cancel.Click+=(object s,RoutedEventArgs e)=>CancelUpdate(null);
+            page.Retry.Click+=async(object s,RoutedEventArgs e)=>{ if(diagnostics)await RefreshDiagnostics();else if(available!=null)await RetryDownload();else{ClearRecovery();await Check();} };
+            page.ViewLogs.Click+=(object s,RoutedEventArgs e)=>OpenFolder(".launcher");
+            page.Cancel.Click+=(object s,RoutedEventArgs e)=>{if(maintenanceStop!=null)maintenanceStop.Cancel();};
             if (diagnostics) {
                 diagnosticsPage=page;
-                page.OpenCrash.Click+=(object s,RoutedEventArgs e)=>OpenFolder(".launcher/crashes");
-                // Crash report paths are passed relative to the root, for example a crash file
-                // named a.json becomes .launcher/crashes/a.json.
-                page.ExportCrash.Click+=(object s,RoutedEventArgs e)=>{Export(Directory.GetFiles(Core.PathIn(root,".launcher/crashes"),"*.json").Select(f=>Path.Combine(".launcher/crashes", Path.GetFileName(f))).ToArray(),"Crash Reports");};
+                page.OpenCrash.Click+=(object s,RoutedEventArgs e)=>OpenFolder("Logs/Crashes");
+                // The latest crash report is saved as a ZIP where the player chooses; nothing is
+                // written when the dialog is cancelled.
+                page.ExportCrash.Click+=(object s,RoutedEventArgs e)=>{try{var id=CrashReports.Latest(root);if(id==null){page.Status("No completed crash report found.");return;}var save=new SaveFileDialog{Filter="ZIP archive (*.zip)|*.zip",FileName=id+".zip",Title="Save crash report - may contain personal information"};if(save.ShowDialog(Window)==true){CrashReports.Export(root,id,save.FileName);page.Status("Crash report exported locally. Nothing was uploaded.");}}catch(Exception ex){Fail(ex);}};
                 page.Refresh.Click+=async(object s,RoutedEventArgs e)=>{await RefreshDiagnostics();};
                 page.ReportBug.Click+=(object s,RoutedEventArgs e)=>OpenDiagnosticIssue(false);
                 page.RequestEnhancement.Click+=(object s,RoutedEventArgs e)=>OpenDiagnosticIssue(true);
@@ -109,8 +109,8 @@ namespace TimeSplitters.Launcher {
                 page.OpenFiles.Click+=(object s,RoutedEventArgs e)=>OpenFolder("");
                 page.VerifyGame.Click+=async(object s,RoutedEventArgs e)=>{await VerifyFiles(false);};
                 page.VerifyLauncher.Click+=async(object s,RoutedEventArgs e)=>{await VerifyFiles(true);};
-                page.RepairGame.Click+=async(object s,RoutedEventArgs e)=>{await RepairFiles(false);};
-                page.RepairLauncher.Click+=async(object s,RoutedEventArgs e)=>{await RepairFiles(true);};
+                page.RepairGame.Click+=async(object s,RoutedEventArgs e)=>{await Repair(false);};
+                page.RepairLauncher.Click+=async(object s,RoutedEventArgs e)=>{await Repair(true);};
                 // Verification results already cached before this page existed are shown at once.
                 page.SetVerification(gameVerification,launcherVerification);
             }

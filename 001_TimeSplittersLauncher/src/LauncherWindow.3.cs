@@ -91,14 +91,6 @@ namespace TimeSplitters.Launcher
         internal bool AppearanceGameInstalled { get { return gameInstalled; } }
         internal bool AppearanceDataReady { get { return validData; } }
 
-        internal async Task AppearanceSetup(string action)
-        {
-            if (ReferenceEquals(updateStop,WaitStop)) await Resume();
-            else if(action==ResumeHandler) await Resume();
-            else if(action==ClearCacheHandler) ClearCache();
-            else Action();
-        }
-
         internal bool AppearanceBusy { get { return busy; } }
         internal bool AppearanceChecking { get { return checking; } }
         internal bool AppearanceRunning { get { return gameMonitoring || Core.GameRunning(root); } }
@@ -117,7 +109,7 @@ namespace TimeSplitters.Launcher
         }
         internal async Task AppearancePlayCurrent()
         {
-            if(AppearanceCommand=="PauseDownloadButton") await Pause(); else if(AppearanceOffersUpdate) await Update(); else await Play();
+            if(AppearanceCommand=="PauseDownloadButton") updateStop.Cancel(); else if(AppearanceOffersUpdate) await RetryDownload(); else await Play();
         }
         internal Button AppearanceButton { get { return Button(AppearanceCommand); } }
         internal Release AppearanceInstalled
@@ -152,28 +144,26 @@ namespace TimeSplitters.Launcher
         internal void AppearanceNavigate(string page)
         {
             if(!AppearanceCanNavigate(page)) { SetStatus("Finish the current operation before opening "+page+"."); return; }
-            if(page=="Home"||page=="Installation") ShowHome(); else if(page=="Game settings") ShowSettings(-1); else if(page=="Saves") ShowSaves(); else if(page=="Versions") ShowGameVersions(); else if(page=="What's new") ShowNews(); else if(page=="Console") ShowConsole(); else ShowMaintenance(page=="Diagnostics");
+            if(page=="Home"||page=="Installation") ShowHome(); else if(page=="Game settings") ShowSettings(-1); else if(page=="Saves") ShowSaves(); else if(page=="Versions") ShowVersions(); else if(page=="What's new") ShowNews(); else if(page=="Console") ShowConsole(); else ShowMaintenance(page=="Diagnostics");
         }
         internal async Task AppearanceActivate()
         {
             await Task.Yield();
-            Activate(this,EventArgs.Empty);
+            Window.Activate();
         }
         internal async Task AppearanceSwitch(Release target)
         {
-            SelectGameChannel(target.Channel);
-            Track("channel_changed",target);
-            try { GameChannels.Save(root,SelectedGameChannel); RefreshChannelPicker(); } catch (Exception error) { Program.Log(root,"Channel preference skipped: "+error.GetType().Name); }
+            SetChannels(AppearanceCatalog,target.Channel);
+            try { GameChannels.Save(root,SelectedGameChannel); } catch (Exception error) { Program.Log(root,"Channel preference skipped: "+error.GetType().Name); }
             if (!gameInstalled)
             {
-                available = GameChannels.SelectedRelease(target.Channel);
-                RefreshChannelPicker();
+                available = GameChannels.Select(AppearanceCatalog,target.Channel);
                 await Check();
             }
             else await DownloadGame(target, true);
         }
 
-        internal System.Threading.Tasks.Task AppearanceCheck(bool automatic = false) { return Check(automatic); }
+        internal System.Threading.Tasks.Task AppearanceCheck(bool automatic = false) { return Check(); }
 
         private void CleanupAfterGameStartup() { Core.CleanupGameAfterStartup(root); }
 

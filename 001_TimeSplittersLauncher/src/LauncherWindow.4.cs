@@ -34,19 +34,19 @@ public sealed partial class LauncherWindow {
 		await Check();
 	}
 	async void UpdateClick(object sender,RoutedEventArgs e) {
-		await Update();
+		await RetryDownload();
 	}
 	async void CheckAgainClick(object sender,RoutedEventArgs e) {
-		await Check(true);
+		await Check();
 	}
 	async void OnLoaded(object sender,RoutedEventArgs e) {
 		SelfUpdate.CleanupAfterStartup(root);
-		// busy is set before Refresh so the interface shows the blocked state while PrepareStartup
+		// busy is set before Refresh so the interface shows the blocked state while the game cleanup
 		// runs on a worker thread; the finally clears it even if preparation throws.
 		busy=true;
 		Refresh();
 		try {
-			await Task.Run(()=>PrepareStartup());
+			await Task.Run(()=>CleanupAfterGameStartup());
 		} finally {
 			busy=false;
 		}
@@ -71,8 +71,17 @@ public sealed partial class LauncherWindow {
 		}
 		RecoverGameSession();
 		sessionTimer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};
-		sessionTimer.Tick+=SessionTimerTick;
+		sessionTimer.Tick+=SessionRecoveryCheck;
 		sessionTimer.Start();
+	}
+	/// <summary>
+	/// The release timer wakes every ReleaseCheckSchedule.WakeInterval. A due check runs only while no
+	/// other work runs and the session is online; otherwise the schedule is not asked, so the check
+	/// waits for a later wake.
+	/// </summary>
+	async void ReleaseTimerTick(object sender,EventArgs e) {
+		if(closed||handingOff||busy||checking||OfflineSession.Enabled) return;
+		if(releaseChecks.Due()) await Check();
 	}
 	async void RefreshVersionsClick(object sender,RoutedEventArgs e) {
 		await RefreshGameVersions(true);
@@ -83,19 +92,19 @@ public sealed partial class LauncherWindow {
 	async void InstallVersionClick(object sender,RoutedEventArgs e) {
 		await InstallSelectedVersion();
 	}
-	async void ShowVersions() {
+	public async void ShowVersions() {
 		if(busy) return;
 		try {
 			if(settings!=null) settings.DismissPrompt();
 			// The page and its button handlers are attached only on first view, so no handler is
 			// ever subscribed twice.
 			if(versionsPage==null) {
-				versionsPage=new GameVersionsPage(VersionsPageCallback);
+				versionsPage=new GameVersionsPage(OpenReleaseLink);
 				Find<ContentControl>("VersionsHost").Content=versionsPage.View;
 				versionsPage.Refresh.Click+=RefreshVersionsClick;
 				versionsPage.Older.Click+=OlderVersionsClick;
 				versionsPage.Install.Click+=InstallVersionClick;
-				versionsPage.OnGitHub.Click+=OpenVersionsOnGitHub;
+				versionsPage.OnGitHub.Click+=OpenSelectedVersion;
 			}
 			Find<ContentControl>("SavesHost").Visibility=Visibility.Collapsed;
 			Find<Grid>("CommandCenter").Visibility=Visibility.Collapsed;

@@ -32,7 +32,7 @@ namespace TimeSplitters.Launcher
 {
     public sealed partial class LauncherWindow
     {
-        private async void ShowNews()
+        public async void ShowNews()
         {
             // Ignored while busy, so the visible page cannot change during a running operation.
             if (busy) return;
@@ -41,11 +41,11 @@ namespace TimeSplitters.Launcher
             // later visits do not add duplicate handlers or timers.
             if (newsPage == null)
             {
-                newsPage = new WhatsNewPage(OpenExternal);
+                newsPage = new WhatsNewPage(OpenNewsLink);
                 Find<ContentControl>("NewsHost").Content = newsPage.View;
                 newsPage.Refresh.Click += delegate { RefreshNews(); };
                 newsPage.RefreshIssues.Click += async delegate { await RefreshKnownIssues(true); };
-                newsPage.OnGitHub.Click += delegate { OpenExternal(newsPage.ReleaseUrl, "release"); };
+                newsPage.OnGitHub.Click += delegate { OpenNewsLink(newsPage.ReleaseUrl); };
                 // A tick only asks for a refresh while the list is visible; RefreshKnownIssues
                 // also skips a tick that comes before issuesNextCheckUtc, because ticks are not
                 // forced.
@@ -60,16 +60,16 @@ namespace TimeSplitters.Launcher
             SelectNavigation("NewsNav");
             // The leading empty string makes this string concatenation even when a part is null; a
             // change to any one of the three values gives a different context.
-            var context = "" + NewsGameVersion + "/" + Launcher.Catalog.LauncherVersion + "/" + SelectedGameChannel;
+            var context = "" + NewsGameVersion + "/" + "1.8.4" + "/" + SelectedGameChannel;
             // On a new context, any in-flight notes fetch is cancelled and newsReady is cleared,
             // so the call below fetches again instead of showing notes for the old versions.
             if (newsContext != context) { if (newsStop != null) { newsStop.Cancel(); newsStop = null; } newsReady = false; newsContext = context; newsPage.Reset(); }
-            newsPage.SetVersions(NewsGameVersion, Launcher.Catalog.LauncherVersion, SelectedGameChannel);
+            newsPage.SetVersions(NewsGameVersion, "1.8.4", SelectedGameChannel);
             // Preview fills the page with sample data and returns before any request is made.
             if (previewMode)
             {
-                newsPage.SetVersions("v1.0.0", Launcher.Catalog.LauncherVersion, false);
-                newsPage.SetNews(new ReleaseNews { CheckedUtc = DateTime.UtcNow, Game = new Release { Tag = "v1.1.0", Name = "Game update (interface sample)", Published = "2026-10-17T12:00:00Z", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases", Notes = "## Highlights\n- Updated display settings and resolution selection.\n- Improved update recovery and installation checks.\n\n## Known issues\n- Sample limitation: some effects are still being investigated.\n\n## Installation\nUpdate from Home. Your saves, settings and imported game data are preserved." }, InstalledGame = new Release { Tag = "v1.0.0", Notes = "Initial release notes (interface sample).", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases" }, Launcher = new Release { Tag = Launcher.Catalog.LauncherVersion, Name = "Launcher update (interface sample)", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases", Notes = "## Improvements\n- Resumable downloads with speed and time remaining.\n- Clearer recovery actions." }, InstalledLauncher = new Release { Tag = Launcher.Catalog.LauncherVersion, Notes = "Installed launcher notes (interface sample).", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases" } });
+                newsPage.SetVersions("v1.0.0", "1.8.4", false);
+                newsPage.SetNews(new ReleaseNews { CheckedUtc = DateTime.UtcNow, Game = new Release { Tag = "v1.1.0", Name = "Game update (interface sample)", Published = "2026-10-17T12:00:00Z", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases", Notes = "## Highlights\n- Updated display settings and resolution selection.\n- Improved update recovery and installation checks.\n\n## Known issues\n- Sample limitation: some effects are still being investigated.\n\n## Installation\nUpdate from Home. Your saves, settings and imported game data are preserved." }, InstalledGame = new Release { Tag = "v1.0.0", Notes = "Initial release notes (interface sample).", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases" }, Launcher = new Release { Tag = "1.8.4", Name = "Launcher update (interface sample)", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases", Notes = "## Improvements\n- Resumable downloads with speed and time remaining.\n- Clearer recovery actions." }, InstalledLauncher = new Release { Tag = "1.8.4", Notes = "Installed launcher notes (interface sample).", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases" } });
                 newsPage.SetIssues(new KnownIssues { CheckedUtc = DateTime.UtcNow, Items = new[] { new KnownIssue { Number = 101, Title = "Sample report: an effect needs investigation (preview only)" }, new KnownIssue { Number = 102, Title = "Sample report: a menu layout needs adjustment (preview only)" } } });
                 return;
             }
@@ -124,7 +124,7 @@ namespace TimeSplitters.Launcher
                 var activeContext = newsContext;
                 try
                 {
-                    var data = await client.ReadNews(SelectedGameChannel, NewsGameVersion, Launcher.Catalog.LauncherVersion, cancel.Token).ConfigureAwait(true);
+                    var data = await client.ReadNews(SelectedGameChannel, NewsGameVersion, "1.8.4", cancel.Token).ConfigureAwait(true);
                     // Results are applied only if this request is still the current one: its
                     // source is still newsStop and the context has not changed since it started.
                     if (!lifetime.IsCancellationRequested && !cancel.IsCancellationRequested && object.ReferenceEquals(newsStop, cancel) && activeContext == newsContext) { newsPage.SetNews(data); newsReady = true; }

@@ -42,7 +42,7 @@ namespace TimeSplitters.Launcher
 
         private async void RepairLauncher()
         {
-            await RepairFiles(true);
+            await Repair(true);
         }
 
         private async Task EnsureDiagnostics()
@@ -100,7 +100,7 @@ namespace TimeSplitters.Launcher
             diagnosticsPage.Status("Report excludes raw logs, personal paths, saves and ISO information. Nothing is uploaded automatically.");
         }
 
-        private async void ShowMaintenance(bool diagnostics)
+        public async void ShowMaintenance(bool diagnostics)
         {
             // Maintenance can still open while busy if the busy state comes from game monitoring.
             if (busy && !gameMonitoring) return;
@@ -187,7 +187,7 @@ namespace TimeSplitters.Launcher
             }
             // Otherwise a full collection runs as a maintenance operation, so it can be cancelled
             // and retried.
-            await MaintenanceOperation(diagnosticsPage, CollectDiagnostics);
+            await MaintenanceOperation(diagnosticsPage, ExportDiagnostics);
         }
     }
 }

@@ -1,7 +1,6 @@
 /*
- * Runs the launcher's long operations: installing a release, starting and watching the game, and
- * dispatching named actions. Install downloads a release archive, has UpdateProgress check and
- * stage it, writes the pending release marker and passes control to the updater. Play checks its
+ * Runs the launcher's long operations: starting and watching the game, and dispatching named
+ * actions (a release is installed by DownloadGame in Program.2.cs). Play checks its
  * preconditions and calls LaunchGame, which starts the process with log files and a session
  * record, then awaits MonitorGame until the game exits. The flags busy, updateStop, pendingCrash
  * and diagnosticsReady are shared between these methods and Refresh, so one operation runs at a
@@ -24,100 +23,6 @@ using System.Windows.Interop;
 namespace TimeSplitters.Launcher {
     public sealed partial class LauncherWindow
     {
-        private async Task Install(Release release, bool specific)
-        {
-            // Because && binds tighter than ||, CanUpdate is consulted only when specific is
-            // false, so a specific install skips that check.
-            if(this.busy || this.checking || release == null || !specific && !this.CanUpdate()) return;
-            if(this.previewMode) { this.SetStatus("Preview only. No download was started."); return; }
-            // The prompt appears only for a non-specific install over an installed game whose
-            // channel differs from the release's; No is the default button, and any answer other
-            // than Yes aborts before anything is changed.
-            if(!specific && this.gameInstalled && release.Channel != GameChannels.Installed(this.root) && MessageBox.Show(this.Window, "Switch to " + release.ChannelName + " (" + release.Tag + ")?\n\nThis can install an older game version. Saves and settings are preserved, but compatibility can vary. Back up saves before testing.", "Switch game channel", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return;
-            if(Core.GameRunning()) { this.SetStatus("Close the game before installing a release."); return; }
-            this.ClearRecovery();
-            this.busy = true;
-            // The linked source is cancelled either by the window lifetime or through updateStop,
-            // so a single token stops both the download and the preparation.
-            using (CancellationTokenSource cancel = CancellationTokenSource.CreateLinkedTokenSource(this.lifetime.Token))
-            {
-                this.updateStop = cancel;
-                this.Refresh();
-                this.ShowUpdateState(UpdatePresentationState.Downloading);
-                this.Button("PauseDownloadButton").Visibility = Visibility.Visible;
-                this.Find<StackPanel>("UpdateChannelSection").Visibility = Visibility.Collapsed;
-                this.Find<TextBlock>("TransferDetails").Visibility = Visibility.Visible;
-                this.Text("ReleaseTitle", "Downloading " + release.Tag);
-                this.Text("ReleaseDescription", "Matching saved downloads resume automatically. Installed files stay unchanged until verification completes.");
-                try {
-                    // Asks for four times the release size plus 256 MiB of headroom; a 500 MiB
-                    // release needs 2,000 + 256 = 2,256 MiB.
-                    Core.CheckSpace(this.root, release.Size * 4L + 256L * 1024L * 1024L);
-                    Core.DiscardGameStaging(this.root);
-                    string pending = Core.PathIn(this.root, ".launcher/pending");
-                    Directory.CreateDirectory(pending);
-                    string archive = Path.Combine(pending, "release.zip");
-                    this.SetStatus("Downloading game update…");
-                    // The download can report progress away from the UI thread, so each value goes
-                    // through Dispatcher.Invoke before WPF controls are touched.
-                    TransferProgress progress = new TransferProgress(value => this.Window.Dispatcher.Invoke(() => this.ApplyTransferProgress("Downloading game update", value)));
-                    // The download directory is passed separately from the archive path; after
-                    // success the same directory is cleared with DownloadTransfer.Forget.
-                    await this.client.Download(release, archive, progress, cancel.Token, Core.PathIn(this.root, ".launcher/downloads/game"));
-                    this.Bar.IsIndeterminate = true;
-                    this.Button("PauseDownloadButton").Content = "Cancel preparation";
-                    this.ShowUpdateState(UpdatePresentationState.Verifying);
-                    this.Text("ReleaseTitle", "Preparing " + release.Tag);
-                    this.Text("ReleaseDescription", "Verifying and preparing release files before installation.");
-                    this.SetStatus("Verifying and preparing the release…");
-                    using(UpdateProgress preparation = new UpdateProgress(this.root, new Progress<string>(this.ShowPreparationStatus)))
-                    {
-                        // Plan runs on the thread pool to keep the window responsive. A specific
-                        // install passes the running version and the tag without its leading 'v'
-                        // ("v1.4" becomes "1.4"); otherwise there is no current version and
-                        // release.Version is used.
-                        await Task.Run(() => preparation.Plan(
-                            archive,
-                            pending,
-                            specific ? Program.CurrentVersion : null,
-                            specific ? release.Tag.TrimStart('v') : release.Version,
-                            cancel.Token), cancel.Token);
-                    }
-                    // Plan may finish without noticing a late cancel, so the token is checked
-                    // again before anything persistent is written.
-                    cancel.Token.ThrowIfCancellationRequested();
-                    // From here on the steps commit the install: save the channel, write the
-                    // release.json marker, delete the archive, forget the resume data, then hand
-                    // off.
-                    GameChannels.Save(this.root, release.Channel, null);
-                    Core.Write(Path.Combine(pending, "release.json"), Json.Encode(new { version = release.Tag, game_only = specific }));
-                    File.Delete(archive);
-                    DownloadTransfer.Forget(Core.PathIn(this.root, ".launcher/downloads/game"));
-                    Program.Log(this.root, "Prepared " + release.Tag + "; handing off to updater.");
-                    // On hand-off, handingOff stays set, so the finally block leaves busy set and
-                    // the controls locked while the updater takes over.
-                    this.HandOff(false);
-                } catch(Exception exception) { if(!(exception is OperationCanceledException)) this.Fail(exception); this.ShowRecovery(exception, () => this.Install(release, specific), true); try { Core.DiscardGameStaging(this.root); } catch(Exception cleanup) { Program.Log(this.root, "Update staging retained: " + cleanup.GetType().Name); } }
-                finally
-                {
-                    // Runs on every exit path; once updateStop is cleared, later pause or cancel
-                    // requests no longer reach this token.
-                    this.updateStop = null;
-                    if(!this.handingOff)
-                    {
-                        this.busy = false;
-                        this.Bar.IsIndeterminate = false;
-                        this.Bar.Value = 0;
-                        this.Button("PauseDownloadButton").Visibility = Visibility.Collapsed;
-                        this.Refresh();
-                        // A close requested during the transfer is carried out only here, after
-                        // the UI has been reset.
-                        if(this.closeAfterTransfer) this.Window.Close();
-                    }
-                }
-            }
-        }
-
         private async Task Play()
         {
             if(this.busy) return;
@@ -281,7 +186,7 @@ namespace TimeSplitters.Launcher {
             {
                 // "install" installs only when the update button is enabled; otherwise it runs a
                 // check, and "folder" imports from a folder, unlike "iso".
-                if(this.Button("UpdateButton").IsEnabled) await this.Update();
+                if(this.Button("UpdateButton").IsEnabled) await this.RetryDownload();
                 else await this.Check();
             }
             else if(action == "iso" || action == "folder") await this.Import(action == "folder");

@@ -25,7 +25,7 @@ public sealed partial class LauncherWindow
         // Pausing only cancels updateStop and returns at once.
         if (command == "PauseDownloadButton") { if (updateStop != null) updateStop.Cancel(); return; }
         else if (command == "PlayButton") await Play();
-        else if (command == "UpdateButton") await Update();
+        else if (command == "UpdateButton") await RetryDownload();
         else if (command == "ImportButton") await Import(false);
         else if (command == "RetryButton") { if (retryOperation != null) await retryOperation(); }
         else if (command == "OpenDataButton") OpenFolder("Data");

@@ -8,16 +8,6 @@ namespace TimeSplitters.Launcher
 {
     public sealed partial class LauncherWindow
     {
-        async Task VerifyInstallation(bool launcher, CancellationToken token)
-        {
-            repairPage.Status("Verifying " + (launcher ? "launcher" : "game") + " files…");
-            var progress = new Progress<double>(ProgressValue);
-            var value = await Task.Run(() => InstallationMaintenance.VerifyRoot(root, launcher, token, progress), token);
-            if (launcher) launcherVerification = value; else gameVerification = value;
-            repairPage.SetVerification(gameVerification, launcherVerification);
-            repairPage.Status(value.Summary + ". Repairs use the exact published version; personal files are excluded.");
-        }
-
         async Task PrepareRepair(bool launcher, CancellationToken token)
         {
             Core.Require(!Core.GameRunning(), "Close the game before repairing files.");
@@ -37,7 +27,7 @@ namespace TimeSplitters.Launcher
                 if (launcher)
                 {
                     var release = await client.FindLauncher("1.8.4", token);
-                    bool ready = await SelfUpdate.Prepare(root, release, client, progress, token, allowSameVersion: true);
+                    bool ready = await SelfUpdate.Prepare(root, release, client, progress, token, repair: true);
                     Core.Require(ready, "A newer launcher is installed. Restart it before repairing.");
                     prepared = true;
                     token.ThrowIfCancellationRequested();
@@ -95,11 +85,6 @@ namespace TimeSplitters.Launcher
             await MaintenanceOperation(diagnosticsPage, ExportDiagnostics, false);
         }
 
-        async Task Maintain(bool launcher)
-        {
-            await MaintenanceOperation(repairPage, token => VerifyInstallation(launcher, token), false);
-        }
-
         async Task Repair(bool launcher)
         {
             await MaintenanceOperation(repairPage, token => PrepareRepair(launcher, token), true);
@@ -136,7 +121,7 @@ namespace TimeSplitters.Launcher
                     }
                     else {
                         bool update = CanUpdate();
-                        ShowUpdateState(update ? UpdatePresentationState.Available : UpdatePresentationState.CurrentRelease);
+                        ShowUpdateState(update ? UpdatePresentationState.Available : UpdatePresentationState.Ready);
                         Text("ReleaseTitle", update ? available.Tag + " is ready." : "You're on the latest release.");
                         Text("ReleaseDescription", update
                             ? "Published on GitHub · " + (available.Size / 1048576.0).ToString("0.0") + " MB\n" + (gameInstalled ? "Update available." : "Install the game runtime, then import your game data.")
@@ -149,10 +134,10 @@ namespace TimeSplitters.Launcher
                     if (!lifetime.IsCancellationRequested) {
                         Text("ReleaseTitle", "Release check timed out.");
                         Text("ReleaseDescription", "Your installed game is available offline. Check again when connected.");
-                        ShowRecovery(new TimeoutException("Release check timed out."), Check, restartOnly: false);
+                        ShowRecovery(new TimeoutException("Release check timed out."), Check, download: false);
                     }
                 }
-                catch (Exception error) { Text("ReleaseTitle", "Update check failed."); Text("ReleaseDescription", "Your installed game is available offline. Try checking again later."); Fail(error); ShowRecovery(error, Check, restartOnly: false); }
+                catch (Exception error) { Text("ReleaseTitle", "Update check failed."); Text("ReleaseDescription", "Your installed game is available offline. Try checking again later."); Fail(error); ShowRecovery(error, Check, download: false); }
             }
             checking = false; Refresh();
         }

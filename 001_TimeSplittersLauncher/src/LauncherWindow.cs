@@ -114,6 +114,19 @@ namespace TimeSplitters.Launcher {
    status.Visibility=status.Text.Length>0 ? Visibility.Visible : Visibility.Collapsed;
    if(settings!=null) settings.RefreshTextureCheck();
   }
+  /// <summary>
+  /// Finishes a texture installation that an earlier run left staged in the texture work folder
+  /// (TexturePack.Recover keeps a committed one and rolls back the rest), so the game never starts
+  /// on a half-applied pack. It waits while an operation or the game runs, and the next activation
+  /// tries again.
+  /// </summary>
+  async Task ApplyPendingTexturesBeforeLaunch() {
+   if(busy || checking || !Directory.Exists(Core.PathIn(root,".launcher/texture-install")) || Core.GameRunning(root)) return;
+   busy=true; Refresh();
+   try { if(await Task.Run(()=>TexturePack.Recover(root))) SetStatus("An interrupted texture installation was rolled back. Your previous textures are kept."); }
+   catch(Exception error) { Program.Log(root,"Texture recovery deferred: "+error.GetType().Name); }
+   finally { busy=false; Refresh(); }
+  }
   public void SetStatus(string value) { Text("StatusText",LocalReleaseSource.Decorate(value)); if(Appearance!=null) Appearance.RefreshState(); }
   public LauncherWindow(string path,bool preview):this(path,preview,new ReleaseClient()) {}
   internal LauncherWindow(string path,bool preview,ReleaseClient releases,ReleaseCheckSchedule checks=null) {
@@ -174,21 +187,21 @@ namespace TimeSplitters.Launcher {
    Button("NewsNav").Click += delegate { ShowNews(); };
    Button("ReleaseNotesButton").Content="What's new";
    Button("ReleaseNotesButton").Click += delegate { ShowNews(); };
-   Button("GameVersionsButton").Click += delegate { ShowGameVersions(); };
+   Button("GameVersionsButton").Click += delegate { ShowVersions(); };
    Button("PauseDownloadButton").Click += delegate { if(updateStop!=null) updateStop.Cancel(); };
    // The operation is read once at the start, so a later reassignment of retryOperation cannot
    // change what this click runs. The click is ignored while another operation is busy.
    Button("RetryButton").Click += async delegate(object s,RoutedEventArgs e) {
     var operation=retryOperation;
     if(operation==null || busy) return;
-    SetBusy(true);
     Find<Grid>("OperationPage").Visibility=Visibility.Collapsed;
     Find<Button>("RetryButton").Visibility=Visibility.Collapsed;
     if(consolePage!=null) consolePage.Visibility=Visibility.Collapsed;
     SetStatus("Retrying…");
     Bar.Visibility=Visibility.Visible; Bar.IsIndeterminate=true;
-    // Only the success path clears the progress bar and the busy state here; errors go to Fail.
-    try { await operation(); Bar.IsIndeterminate=false; Bar.Visibility=Visibility.Collapsed; SetStatus("Ready."); SetBusy(false); }
+    // The operation takes the busy state itself. Only the success path clears the progress bar and
+    // refreshes the buttons here; errors go to Fail.
+    try { await operation(); Bar.IsIndeterminate=false; Bar.Visibility=Visibility.Collapsed; SetStatus("Ready."); Refresh(); }
     catch(Exception error) { Bar.IsIndeterminate=false; Fail(error); }
    };
    Button("RecoveryRepairButton").Click += delegate { ShowMaintenance(false); };
@@ -219,19 +232,15 @@ namespace TimeSplitters.Launcher {
     return;
    } else {
     SetChannels(new Release[0],GameChannels.Read(root));
-    // Switching channel resets the endorsement data to a loading state, redraws, and then reloads
-    // it; any failure goes to Fail.
+    // Switching channel reloads the releases for the new channel; any failure goes to Fail.
     channelPicker.Changed += async delegate {
-     endorsements=null; endorsementsState=LoadState.Loading;
-     RenderFonts();
-     SetStatus("Checking released fonts…");
-     try { await LoadEndorsements(); } catch(Exception error) { Fail(error); }
+     try { await Check(); } catch(Exception error) { Fail(error); }
     };
-    Button("PlayButton").Click += async delegate { try { await PlayAsync(); } catch(Exception error) { Fail(error); } };
-    Button("ImportButton").Click += async delegate { try { await ImportAsync(); } catch(Exception error) { Fail(error); } };
-    Button("FolderButton").Click += async delegate { try { await OpenGameFolderAsync(); } catch(Exception error) { Fail(error); } };
-    Button("CheckButton").Click += async delegate { try { await CheckAsync(false); } catch(Exception error) { Fail(error); } };
-    Button("UpdateButton").Click += async delegate { try { await HandOffToLauncher(); } catch(Exception error) { Fail(error); } };
+    Button("PlayButton").Click += async delegate { try { await Play(); } catch(Exception error) { Fail(error); } };
+    Button("ImportButton").Click += async delegate { try { await Import(false); } catch(Exception error) { Fail(error); } };
+    Button("FolderButton").Click += async delegate { try { await Import(true); } catch(Exception error) { Fail(error); } };
+    Button("CheckButton").Click += async delegate { try { await Check(); } catch(Exception error) { Fail(error); } };
+    Button("UpdateButton").Click += async delegate { try { await RetryDownload(); } catch(Exception error) { Fail(error); } };
     // The rollback hand-off starts only after the user confirms with Yes.
     Button("RollbackButton").Click += delegate { if(MessageBox.Show(Window,"Restore the previous installed release? Your game data, saves and settings will be kept.","Restore previous release",MessageBoxButton.YesNo,MessageBoxImage.Question)==MessageBoxResult.Yes) try { HandOff(true); } catch(Exception error) { Fail(error); } };
    }
@@ -240,9 +249,9 @@ namespace TimeSplitters.Launcher {
    Button("DiscordNav").Click += delegate { Open("https://discord.gg/example-invite"); };
    Button("JoinDiscordButton").Click += delegate { Open("https://discord.gg/example-invite"); };
    Button("LogsButton").Click += delegate { OpenFolder(".launcher"); };
-   Window.Loaded += async delegate {
+   Window.Loaded += delegate(object s,RoutedEventArgs e) {
     if(previewMode) return;
-    await CheckAsync(true);
+    OnLoaded(s,e);
   };
    // Closing is refused while an operation runs, unless control is being handed off. If a download
    // is running, closeAfterTransfer is set and the download is cancelled so the close can follow

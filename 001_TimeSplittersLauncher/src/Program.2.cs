@@ -58,7 +58,7 @@ namespace TimeSplitters.Launcher
                     Core.Write(Path.Combine(pending, "release.json"), Json.Encode(new { version = release.Tag, specific }));
                     File.Delete(archive); DownloadTransfer.Forget(Core.PathIn(root, ".launcher/downloads/game"));
                     Program.Log(root, "Prepared " + release.Tag + "; handing off to updater.");
-                    HandOff();
+                    HandOff(false);
                 }
                 catch (Exception e)
                 {

@@ -107,7 +107,7 @@ namespace TimeSplitters.Launcher
                             if(newsPreview)
                                 window.ShowNews();
                             if(versionsPreview)
-                                window.ShowGameVersions();
+                                window.ShowVersions();
                             if(consolePreview)
                                 window.ShowConsole();
                             // The window is never shown, so the panel is measured and arranged by
