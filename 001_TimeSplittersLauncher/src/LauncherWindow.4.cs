@@ -99,12 +99,12 @@ public sealed partial class LauncherWindow {
 			// The page and its button handlers are attached only on first view, so no handler is
 			// ever subscribed twice.
 			if(versionsPage==null) {
-				versionsPage=new GameVersionsPage(OpenReleaseLink);
+				versionsPage=new GameVersionsPage(tag=>OpenReleaseLink(ReleaseClient.ReleasesPage+"/tag/"+Uri.EscapeDataString(tag)));
 				Find<ContentControl>("VersionsHost").Content=versionsPage.View;
 				versionsPage.Refresh.Click+=RefreshVersionsClick;
 				versionsPage.Older.Click+=OlderVersionsClick;
 				versionsPage.Install.Click+=InstallVersionClick;
-				versionsPage.OnGitHub.Click+=OpenSelectedVersion;
+				versionsPage.OnGitHub.Click+=delegate{OpenReleaseLink(ReleaseClient.ReleasesPage);};
 			}
 			Find<ContentControl>("SavesHost").Visibility=Visibility.Collapsed;
 			Find<Grid>("CommandCenter").Visibility=Visibility.Collapsed;
