@@ -5,8 +5,8 @@
  * and the cached game and launcher verification results, and Refresh re-derives every button's
  * enabled state from them. Long work runs through MaintenanceOperation or Check; both mark the
  * window busy, run their I/O on the thread pool and clear busy in finally blocks so the UI always
- * unlocks. Check selects a release source by mode, either shows the result or starts an update at
- * once, and hands failures to the recovery panel.
+ * unlocks. Check (LauncherWindow.Maintenance.cs) shows the result and hands failures to the
+ * recovery panel.
  */
 using System;
 using System.Diagnostics;

@@ -4,8 +4,8 @@
  * lazily on first use and shown by toggling which host is visible, so only one of the command
  * centre, settings, saves, maintenance, news and version hosts shows at a time. Shared flags such
  * as busy, gameMonitoring and handingOff decide which actions may run and whether the window may
- * close. Version history is fetched in pages of 30 for the selected channel and merged into a
- * cached list, and a chosen entry is installed through UpdateTo.
+ * close. Version history is fetched and a chosen entry installed by the versions page code in
+ * LauncherWindow.4.cs.
  */
 using System; using System.Diagnostics;
 using System.IO; using System.Linq; using System.Net.Http; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Web.Script.Serialization; using System.Windows; using System.Windows.Controls; using System.Windows.Markup; using System.Windows.Media; using System.Windows.Media.Imaging; using System.Windows.Input; using System.Windows.Navigation; using System.Windows.Threading;
