@@ -1,12 +1,11 @@
 /*
- * Switches the launcher window between a release-notes view and a maintenance view by hiding the
- * other content hosts and marking the matching navigation item. The news page is built once and
+ * Switches the launcher window to the release-notes view by hiding the other content hosts and
+ * marking the matching navigation item. The news page is built once and
  * loads release notes and known issues side by side. Each fetch has its own linked cancellation
  * source (newsStop, issuesStop), which also marks a request as in flight and stops a second one
  * from starting. Release notes belong to a context of game version, launcher version and channel,
- * and results for an older context are dropped. The maintenance page is rebuilt on every visit and
- * reuses cached diagnostic text only when the mode is unchanged; preview mode shows sample data
- * and status messages instead of doing any network or file work.
+ * and results for an older context are dropped. Preview mode shows sample data instead of doing
+ * any network work.
  */
 using System;
 using System.Diagnostics;
