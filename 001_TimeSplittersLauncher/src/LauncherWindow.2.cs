@@ -5,8 +5,8 @@
  * and the cached game and launcher verification results, and Refresh re-derives every button's
  * enabled state from them. Long work runs through MaintenanceOperation or Check; both mark the
  * window busy, run their I/O on the thread pool and clear busy in finally blocks so the UI always
- * unlocks. Check selects a release source by mode, either shows the result or starts an update at
- * once, and hands failures to the recovery panel.
+ * unlocks. Check (LauncherWindow.Maintenance.cs) shows the result and hands failures to the
+ * recovery panel.
  */
 using System;
 using System.Diagnostics;
@@ -72,68 +72,12 @@ namespace TimeSplitters.Launcher {
             if(Appearance!=null) Appearance.SynchronizeNavigation();
         }
 
-        public async void ShowNews()
-        {
-            // The news page is created lazily and shared with RefreshNews, which creates it too if
-            // that runs first.
-            if (newsPage==null) newsPage=new WhatsNewPage();
-            SelectNavigation("NewsNav");
-            Find<ContentControl>("NewsHost").Content=newsPage.View;
-            Find<Grid>("CommandCenter").Visibility=Visibility.Hidden;
-            foreach (var name in new[]{"SettingsHost","SavesHost","MaintenanceHost","VersionsHost"}) Find<ContentControl>(name).Visibility=Visibility.Hidden;
-            Find<ContentControl>("NewsHost").Visibility=Visibility.Visible;
-            // force asks the page to refresh known issues even when it would otherwise skip them;
-            // BeginRefresh decides whether a fetch actually starts.
-            await RefreshKnownIssues(true);
-        }
-
         bool KnownIssuesVisible()
         {
             // True only when the news page is actually on screen in an unminimized, visible window
             // and nothing else is running, so background checks fetch known issues only when
             // someone can see them.
             return !previewMode&&!busy&&newsPage!=null&&Window.IsVisible&&Window.WindowState!=WindowState.Minimized&&Find<ContentControl>("NewsHost").Visibility==Visibility.Visible;
-        }
-
-        internal async Task RefreshKnownIssues(bool force)
-        {
-            // BeginRefresh returning false means a refresh is already running or is not due, so no
-            // client is created and EndRefresh is not called.
-            if(!newsPage.BeginRefresh(force)) return;
-            var client=Program.CreateGitHubClient(5);
-            try {
-                // The fetch runs on the thread pool; the result is applied after the await, back
-                // on the UI thread.
-                var result=await System.Threading.Tasks.Task.Run(()=>KnownIssueFetcher.Run(client));
-                // In preview mode the fetched result is thrown away, but the finally block still
-                // disposes the client and ends the refresh.
-                if(previewMode) return;
-                if(result.Available) newsPage.SetKnownIssues(result);
-                else newsPage.KnownIssuesUnavailable(result.Message);
-            } finally {
-                // The finally block disposes the client and ends the refresh even if the fetch
-                // throws, so the page never stays stuck in its loading state.
-                client.Dispose();
-                newsPage.EndRefresh();
-            }
-        }
-
-        async Task RefreshNews()
-        {
-            if(newsPage==null) newsPage=new WhatsNewPage();
-            // Overlapping requests are dropped while a load is in progress, so only one HTTP
-            // client and one fetch exist at a time.
-            if(newsPage.IsLoading) return;
-            newsPage.Loading();
-            var client=Program.CreateGitHubClient(7);
-            try {
-                var release=await System.Threading.Tasks.Task.Run(()=>NewsSource.ReadLatest(client));
-                if(!previewMode) newsPage.SetRelease(release);
-            } catch(Exception ex) {
-                // A cancellation passes a null message, so the page shows its generic unavailable
-                // state instead of cancellation text.
-                if(!previewMode) newsPage.Unavailable(ex is OperationCanceledException?null:ex.Message);
-            } finally {client.Dispose();}
         }
 
         // Hosts actionable diagnostics and status, and local file verification/repair.
@@ -145,15 +89,15 @@ namespace TimeSplitters.Launcher {
             // Retry does three different things: on the diagnostics page it refreshes diagnostics;
             // on the repair page it resumes the update when a release is known, otherwise it
             // clears the recovery panel and checks again.
-            page.Retry.Click+=async(object s,RoutedEventArgs e)=>{ if(diagnostics)await RefreshDiagnostics();else if(available!=null)await MaintenanceOperation(page,UpdateTask);else{ClearRecovery();await Check();} };
-            page.ViewLogs.Click+=(object s,RoutedEventArgs e)=>OpenFolder(".launcher/logs");
-            page.Cancel.Click+=(object s,RoutedEventArgs e)=>CancelUpdate(null);
+            page.Retry.Click+=async(object s,RoutedEventArgs e)=>{ if(diagnostics)await RefreshDiagnostics();else if(available!=null)await RetryDownload();else{ClearRecovery();await Check();} };
+            page.ViewLogs.Click+=(object s,RoutedEventArgs e)=>OpenFolder(".launcher");
+            page.Cancel.Click+=(object s,RoutedEventArgs e)=>{if(maintenanceStop!=null)maintenanceStop.Cancel();};
             if (diagnostics) {
                 diagnosticsPage=page;
-                page.OpenCrash.Click+=(object s,RoutedEventArgs e)=>OpenFolder(".launcher/crashes");
-                // Crash report paths are passed relative to the root, for example a crash file
-                // named a.json becomes .launcher/crashes/a.json.
-                page.ExportCrash.Click+=(object s,RoutedEventArgs e)=>{Export(Directory.GetFiles(Core.PathIn(root,".launcher/crashes"),"*.json").Select(f=>Path.Combine(".launcher/crashes", Path.GetFileName(f))).ToArray(),"Crash Reports");};
+                page.OpenCrash.Click+=(object s,RoutedEventArgs e)=>OpenFolder("Logs/Crashes");
+                // The latest crash report is saved as a ZIP where the player chooses; nothing is
+                // written when the dialog is cancelled.
+                page.ExportCrash.Click+=(object s,RoutedEventArgs e)=>{try{var id=CrashReports.Latest(root);if(id==null){page.Status("No completed crash report found.");return;}var save=new SaveFileDialog{Filter="ZIP archive (*.zip)|*.zip",FileName=id+".zip",Title="Save crash report - may contain personal information"};if(save.ShowDialog(Window)==true){CrashReports.Export(root,id,save.FileName);page.Status("Crash report exported locally. Nothing was uploaded.");}}catch(Exception ex){Fail(ex);}};
                 page.Refresh.Click+=async(object s,RoutedEventArgs e)=>{await RefreshDiagnostics();};
                 page.ReportBug.Click+=(object s,RoutedEventArgs e)=>OpenDiagnosticIssue(false);
                 page.RequestEnhancement.Click+=(object s,RoutedEventArgs e)=>OpenDiagnosticIssue(true);
@@ -165,169 +109,12 @@ namespace TimeSplitters.Launcher {
                 page.OpenFiles.Click+=(object s,RoutedEventArgs e)=>OpenFolder("");
                 page.VerifyGame.Click+=async(object s,RoutedEventArgs e)=>{await VerifyFiles(false);};
                 page.VerifyLauncher.Click+=async(object s,RoutedEventArgs e)=>{await VerifyFiles(true);};
-                page.RepairGame.Click+=async(object s,RoutedEventArgs e)=>{await RepairFiles(false);};
-                page.RepairLauncher.Click+=async(object s,RoutedEventArgs e)=>{await RepairFiles(true);};
+                page.RepairGame.Click+=async(object s,RoutedEventArgs e)=>{await Repair(false);};
+                page.RepairLauncher.Click+=async(object s,RoutedEventArgs e)=>{await Repair(true);};
                 // Verification results already cached before this page existed are shown at once.
                 page.SetVerification(gameVerification,launcherVerification);
             }
             return page;
-        }
-
-        async Task EnsureDiagnostics()
-        {
-            // Each verification runs only when its cache is empty, so revisiting the page reuses
-            // earlier results until something resets them to null.
-            if (gameVerification==null) gameVerification=await Task.Run(()=>VerificationService.VerifyGame(root,available,PreviewChannel));
-            if (launcherVerification==null) launcherVerification=await Task.Run(()=>VerificationService.VerifyLauncher(root));
-            if (repairPage!=null) repairPage.SetVerification(gameVerification,launcherVerification);
-            // A full diagnostics refresh runs only when the report is still empty, so the
-            // collected report survives page switches.
-            if (diagnosticsPage==null||diagnosticsPage.Report.Text.Length==0) await RefreshDiagnostics();
-        }
-
-        public async void ShowMaintenance(bool diagnostics)
-        {
-            // The maintenance area and its two pages are built on first use; the channel handler
-            // below is attached only once with them.
-            if (maintenanceArea==null) {
-                maintenanceArea=new MaintenanceArea(CreateMaintenancePage(false),CreateMaintenancePage(true));
-                Find<ContentControl>("MaintenanceHost").Content=maintenanceArea.Region;
-                // A channel change drops the cached game verification, because the files must now
-                // be checked against a different release.
-                channelPicker.TargetChanged+=()=>{gameVerification=null;gameMonitoring=false;ShowOverview("RepairNav");SetStatus("Choose Repair / Verify if you want a fresh file check before updating.");};
-            }
-            maintenanceArea.Select(diagnostics);
-            ShowOverview(diagnostics?"RepairNav":"");
-            // On the diagnostics page all work is delegated to EnsureDiagnostics; the
-            // repair-specific resume and verification below apply only to the repair page.
-            if (diagnostics) { await EnsureDiagnostics();return;}
-            if(busy) return;
-            // A verification that was suspended because the game was running resumes here; the
-            // task is not awaited, and any failure goes to FailMaintenance on the UI thread.
-            if(gameMonitoring&&repairPage!=null) {
-                SetStatus("Game running. Verification has resumed.");
-                MaintenanceOperation(repairPage,VerifyGameTask).ContinueWith(FailMaintenance,TaskScheduler.FromCurrentSynchronizationContext());
-                return;
-            }
-            // ClearBusy runs before the awaits below, so the page stays usable while the cached
-            // verifications are filled in.
-            ClearBusy(false);
-            if(gameVerification==null) gameVerification=await Task.Run(()=>VerificationService.VerifyGame(root,available,PreviewChannel));
-            if(launcherVerification==null) launcherVerification=await Task.Run(()=>VerificationService.VerifyLauncher(root));
-            if(repairPage!=null) repairPage.SetVerification(gameVerification,launcherVerification);
-            SetStatus("Choose a check or repair.");
-        }
-
-        async Task MaintenanceOperation(MaintenancePage page,Func<CancellationToken,Task> operation,bool download=false)
-        {
-            // Setting gameMonitoring back to false stops ShowMaintenance from treating this run as
-            // a suspended one.
-            gameMonitoring=false;
-            MarkBusy();page.SetBusy(true,Core.GameRunning());page.SetActive(true);page.Step("●","Preparing","","0%","",false);page.Progress(0,1);Taskbar(0,0);
-            using (var monitor=new CancellationTokenSource())
-            {
-                // The operation stops on window shutdown (lifetime) or when the game monitor's
-                // source is cancelled, whichever comes first.
-                var ct=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token,monitor.Token).Token;
-                var finished=false;
-                // The monitor reads finished through a delegate, so it sees the latest value as
-                // the flags below change.
-                var monitoring=MonitorGame(monitor.Token,()=>finished);
-                try {
-                    await operation(ct);
-                    finished=true;
-                    // Wait(0) polls the monitor without blocking. A negative result means the game
-                    // is running: the operation waits for it to close and then runs again. A
-                    // positive result means the launcher is re-verified and the window closes.
-                    var game=monitoring.Wait(0);
-                    if(game<0) {
-                        SetStatus("Game running. Verification will resume when the game closes.");
-                        finished=false;
-                        await monitoring;
-                        await operation(ct);
-                        finished=true;
-                    } else if(game>0) {
-                        // A failed launcher re-verification is ignored so that the window still
-                        // closes.
-                        try {launcherVerification=await Task.Run(()=>VerificationService.VerifyLauncher(root));}catch{}
-                        gameMonitoring=false;
-                        await Close();
-                        return;
-                    }
-                } catch(OperationCanceledException) {SetStatus("Paused. Press Resume to continue.");}
-                finally {
-                    page.SetActive(false);
-                    // gameMonitoring survives this method exactly when the monitor source was
-                    // cancelled; ClearBusy then gets the inverse.
-                    gameMonitoring=monitor.IsCancellationRequested;
-                    ClearBusy(!gameMonitoring);
-                    Taskbar(0,0);
-                }
-            }
-        }
-
-        async Task VerifyFiles(bool launcher)
-        {
-            // The completion message is set even after a pause, because MaintenanceOperation
-            // handles cancellation itself and does not rethrow it.
-            await MaintenanceOperation(repairPage,launcher?VerifyLauncherTask:VerifyGameTask);
-            SetStatus(launcher?"Launcher verification complete.":"Game verification complete.");
-        }
-
-        async Task RefreshDiagnostics()
-        {
-            // The caches are reset before the guard, so a skipped refresh still leaves the next
-            // visit to re-verify.
-            gameVerification=null;launcherVerification=null;diagnosticsReady=false;
-            if(busy||diagnosticsPage==null||diagnosticsPage.Busy) return;
-            // Builds without GitHub access get a fixed report and status on the repair page
-            // instead of any collection.
-            if(!WhatsNewPage.HasGitHubAccess) {
-                PageTheme.Muted(repairPage.Report);
-                repairPage.Report.Text="Diagnostics are unavailable in this launcher build. Repair controls are available.";
-                repairPage.Status("Diagnostics unavailable. Repair remains available.");
-                return;
-            }
-            var page=diagnosticsPage;
-            page.SetActive(true);page.Step("●","Collecting","","0%","",false);page.Progress(0,1);
-            page.SetBusy(true,Core.GameRunning());
-            page.SetKnownIssuesOnly(true);
-            // The revision ties this load to the page; CompleteReportLoad rejects results from a
-            // load that a later one has superseded.
-            var revision=page.BeginReportLoad();
-            var client=Program.CreateGitHubClient();
-            try {
-                gameVerification=await Task.Run(()=>VerificationService.VerifyGame(root,available,PreviewChannel));
-                launcherVerification=await Task.Run(()=>VerificationService.VerifyLauncher(root));
-                page.SetVerification(gameVerification,launcherVerification);
-                page.SetKnownIssuesOnly(false);
-                page.Status("Checking GitHub for support updates.");
-                // The report language is French only for a French UI culture; every other culture
-                // gets English.
-                var language=CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.Equals("fr",StringComparison.OrdinalIgnoreCase)?"fr":"en";
-                var report=await Task.Run(()=>DiagnosticsService.Collect(root,installed,available,PreviewChannel,client,language));
-                // A stale revision or a replaced diagnostics page discards this report without
-                // touching the UI.
-                if(!page.CompleteReportLoad(revision)||diagnosticsPage!=page) return;
-                page.SetReport(report);
-                diagnosticsReady=true;
-                page.Step("✓","Support up to date","","100%","",false);page.Progress(1,1);page.Status("Diagnostics are ready.");
-            } catch(Exception ex) {
-                if(!page.CompleteReportLoad(revision)||diagnosticsPage!=page) return;
-                diagnosticsReady=false;
-                // Only a GitHubAccessException flagged Unavailable gets the first status wording;
-                // every other error gets the second.
-                var unavailable=ex is GitHubAccessException && ((GitHubAccessException)ex).Unavailable;
-                page.Step("!","Runtime diagnostics unavailable. Game verification is ready.","",PageTheme.Risk,false);
-                // The fallback report is stamped with local time and offset in invariant format,
-                // for example 2024-01-05 14:03:09 +01:00.
-                page.Report.Text="Runtime diagnostics could not be collected. Game verification is ready.\r\n"+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz",CultureInfo.InvariantCulture);
-                page.Status(unavailable?"Diagnostics unavailable. Repair remains available.":"Diagnostics unavailable. Repair controls remain available.");
-            } finally {
-                // SetBusy goes through diagnosticsPage, the current page, so its state follows the
-                // window's busy and checking flags even after a stale load.
-                page.EndReportLoad(revision);diagnosticsPage.SetBusy(busy||checking,Core.GameRunning());
-            }
         }
 
         void OpenDiagnosticIssue(bool enhancement)
@@ -380,26 +167,6 @@ namespace TimeSplitters.Launcher {
                 diagnosticsPage.Status("Could not prepare the GitHub draft. Refresh diagnostics and try again.");
                 Program.Log(root,"GitHub draft preparation failed ("+ex.GetType().Name+").");
             }
-        }
-
-        async Task RepairFiles(bool launcher)
-        {
-            // Repaired and quarantined paths collect in one builder that lives outside the
-            // operation delegate.
-            var report=new System.Text.StringBuilder();
-            await MaintenanceOperation(repairPage,async ct=>{
-                // The progress callback marshals through Invoke, because repair progress may be
-                // reported off the UI thread.
-                var result=await Core.RepairVerified(root,available,p=>Invoke(repairPage,new Action<double>(d=>repairPage.Progress(d,1))),launcher,PreviewChannel,ct);
-                foreach(var path in result.Repaired) report.AppendLine("Repaired: "+path);
-                foreach(var path in result.Quarantined) report.AppendLine("Quarantined: "+path);
-                // An empty builder means nothing was repaired or quarantined, so a no-change
-                // message is shown instead.
-                Invoke(repairPage,new Action(()=>repairPage.Report.Text=report.Length>0?report.ToString():"No changes were needed."));
-                // Only a game repair updates the shown game result; null is passed for the
-                // launcher result.
-                if(!launcher) repairPage.SetVerification(result.Game,null);
-            },true);
         }
 
         /// <summary>
@@ -570,106 +337,5 @@ namespace TimeSplitters.Launcher {
         }
 
         bool CanUpdate(){return GameChannels.CanInstall(available,installed);}
-
-        async Task Check()
-        {
-            await Check(false);
-        }
-
-        async Task Check(bool automatic){
-            // Overlapping checks are dropped, as are checks while another operation holds busy.
-            if(busy||checking) return;
-            checking=true;
-            if(diagnosticsPage!=null&&!gameMonitoring) diagnosticsPage.SetBusy(true,Core.GameRunning());
-            ShowUpdateState(UpdatePresentationState.Checking);
-            try {
-                // In preview mode the release comes from a fixed tag built from the installed
-                // version, for example version 1.2.0 gives tag v1.2.0-game.
-                if(previewMode) {
-                    var repository=GitHubReleases.DefaultRepository;
-                    var sourceTag="v"+GameChannels.Version(root)+"-game";
-                    available=GameChannels.StampForInstall(GitHubReleases.FindAsset(
-                        new GitHubReleases().GetRelease(repository,sourceTag),"")).WithRepository(repository);
-                } else if(PreviewChannel) available=await Task.Run(()=>GameChannels.StampForInstall(PreviewHistory.Load(root,true).First(r=>r.Channel==GameChannels.Preview).WithRepository(GitHubReleases.DefaultRepository)));
-                else available=await Task.Run(()=>{var repository=GitHubReleases.DefaultRepository;return GameChannels.StampForInstall(GitHubReleases.FindAsset(new GitHubReleases().GetLatest(repository),"game-v").WithRepository(repository));});
-                // A release without a repository gets the default one, so later download steps
-                // always have a repository.
-                if(available.Repository==null) available=available.WithRepository(GitHubReleases.DefaultRepository);
-                // When the channel must switch, the update starts right away instead of waiting
-                // for the user to press Update.
-                if(GameChannels.ShouldSwitchChannel(available,installed)) {
-                    var testerBuild=PreviewChannel;
-                    var label=GameChannels.Label(available.Channel,testerBuild);
-                    var installedLabel=GameChannels.Label(GameChannels.Installed(root),testerBuild);
-                    // Saved download bytes are looked up only outside preview mode, to choose
-                    // between the resume message and the preparing message.
-                    var downloaded=!previewMode&&DownloadTransfer.SavedBytes(Core.PathIn(root,".launcher/downloads/game"),available)>0;
-                    Result("Game update available");
-                    Text("ReleaseDescription","Preparing the "+label+" release. Your "+installedLabel+" content is kept separately.");
-                    Text("ReleasePublished","Review and install");
-                    Text("ReleaseSize",Format(available.Size));
-                    PageTheme.Hidden(Bar);
-                    SetStatus(downloaded?"A verified "+label+" update is ready to resume.":"Preparing the "+label+" update. Your "+installedLabel+" content is kept separately.");
-                    ShowUpdateState(UpdatePresentationState.Available);
-                    try {
-                        await UpdateTask();
-                    } catch(Exception ex) {
-                        if(lifetime.IsCancellationRequested) return;
-                        // The release is captured before the busy and transfer state are reset, so
-                        // the size shown comes from the release that failed.
-                        var retryAvailable=available;
-                        ClearBusy(true);ClearTransfer();
-                        // checking is reset here, and again in the finally block, so the recovery
-                        // panel opens with its buttons enabled.
-                        checking=false;
-                        Result("Game update failed");
-                        Text("ReleaseDescription",RecoveryInfo.From(ex).Message);
-                        Text("ReleasePublished","Retry from the recovery panel");
-                        Text("ReleaseSize",Format(retryAvailable.Size));
-                        SetStatus("The installed "+installedLabel+" release is unchanged. Retry when ready.");
-                        ShowUpdateState(ex is OperationCanceledException?UpdatePresentationState.Paused:UpdatePresentationState.Error);
-                        SetHomePrimaryAction("RetryButton");
-                        ShowRecovery(ex,()=>UpdateTask(),true);
-                    }
-                    // This return still runs the finally block, so busy and checking are cleared
-                    // after the switch attempt, whether it succeeded or failed.
-                    return;
-                }
-                var label2=GameChannels.Label(available.Channel,PreviewChannel);
-                if(GameChannels.CanInstall(available,installed)){
-                    var downloaded=!previewMode&&DownloadTransfer.SavedBytes(Core.PathIn(root,".launcher/downloads/game"),available)>0;
-                    // The version arrow appears only when both the installed and the available
-                    // version are known, for example 1.1 → 1.2.
-                    var versions=!string.IsNullOrWhiteSpace(installed)&&!string.IsNullOrWhiteSpace(available.GameVersion);
-                    Result("Game update available"+(versions?" · "+installed+" → "+available.GameVersion:""));
-                    // An interrupted download with saved bytes shows as Paused, not Available.
-                    Text("ReleaseDescription",downloaded?"A verified "+label2+" channel update is ready to resume.":"Install the "+label2+" channel release."+(versions?" This replaces "+installed+" under the Current folder.":""));ShowUpdateState(downloaded?UpdatePresentationState.Paused:UpdatePresentationState.Available);
-                } else if(!(string.IsNullOrWhiteSpace(available.Channel) || available.Channel==GameChannels.Installed(root))){
-                    Result("No trusted "+label2+" release");
-                    Text("ReleaseDescription","No trusted matching release is currently installable.");ShowUpdateState(UpdatePresentationState.Empty);
-                } else {Result("You're up to date");Text("ReleaseDescription","Your game is current.");ShowUpdateState(UpdatePresentationState.Ready);}
-                Text("UpdateCurrentVersion",installed);
-                Text("ReleaseTitle",available.FriendlyVersion());Text("ReleasePublished",available.Published==null?"":available.Published.Value.ToShortDateString());Text("ReleaseSize",Format(available.Size));
-                PageTheme.Hidden(Bar);
-                SetStatus("Ready.");
-            } catch(Exception ex) {
-                Text("ReleaseDescription",RecoveryInfo.From(ex).Message);
-                // Known issues are fetched here only for automatic checks while the news page is
-                // on screen, so a failed update check can show current issues.
-                if(automatic&&KnownIssuesVisible()) {
-                    var result=await Task.Run(()=>KnownIssueFetcher.Run(Program.CreateGitHubClient(5)));
-                    if(result.Available) newsPage.SetKnownIssues(result); else newsPage.KnownIssuesUnavailable(result.Message);
-                }
-                SetStatus("The update service is unavailable. You can keep playing or repair local files.");
-                ShowUpdateState(ex is OperationCanceledException?UpdatePresentationState.Paused:UpdatePresentationState.Error);
-                // Fail logs the error and may show an antivirus dialog, but only after the update
-                // status has been set above.
-                Fail(ex);
-            } finally {
-                // Busy and checking are always cleared at the end, so the update buttons unlock
-                // even after a failure.
-                ClearBusy(true);checking=false;
-            }
-        }
     }
 }

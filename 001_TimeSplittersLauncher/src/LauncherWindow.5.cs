@@ -1,12 +1,11 @@
 /*
- * Switches the launcher window between a release-notes view and a maintenance view by hiding the
- * other content hosts and marking the matching navigation item. The news page is built once and
+ * Switches the launcher window to the release-notes view by hiding the other content hosts and
+ * marking the matching navigation item. The news page is built once and
  * loads release notes and known issues side by side. Each fetch has its own linked cancellation
  * source (newsStop, issuesStop), which also marks a request as in flight and stops a second one
  * from starting. Release notes belong to a context of game version, launcher version and channel,
- * and results for an older context are dropped. The maintenance page is rebuilt on every visit and
- * reuses cached diagnostic text only when the mode is unchanged; preview mode shows sample data
- * and status messages instead of doing any network or file work.
+ * and results for an older context are dropped. Preview mode shows sample data instead of doing
+ * any network work.
  */
 using System;
 using System.Diagnostics;
@@ -32,7 +31,7 @@ namespace TimeSplitters.Launcher
 {
     public sealed partial class LauncherWindow
     {
-        private async void ShowNews()
+        public async void ShowNews()
         {
             // Ignored while busy, so the visible page cannot change during a running operation.
             if (busy) return;
@@ -41,11 +40,11 @@ namespace TimeSplitters.Launcher
             // later visits do not add duplicate handlers or timers.
             if (newsPage == null)
             {
-                newsPage = new WhatsNewPage(OpenExternal);
+                newsPage = new WhatsNewPage(OpenNewsLink);
                 Find<ContentControl>("NewsHost").Content = newsPage.View;
                 newsPage.Refresh.Click += delegate { RefreshNews(); };
                 newsPage.RefreshIssues.Click += async delegate { await RefreshKnownIssues(true); };
-                newsPage.OnGitHub.Click += delegate { OpenExternal(newsPage.ReleaseUrl, "release"); };
+                newsPage.OnGitHub.Click += delegate { OpenNewsLink(newsPage.ReleaseUrl); };
                 // A tick only asks for a refresh while the list is visible; RefreshKnownIssues
                 // also skips a tick that comes before issuesNextCheckUtc, because ticks are not
                 // forced.
@@ -60,16 +59,16 @@ namespace TimeSplitters.Launcher
             SelectNavigation("NewsNav");
             // The leading empty string makes this string concatenation even when a part is null; a
             // change to any one of the three values gives a different context.
-            var context = "" + NewsGameVersion + "/" + Launcher.Catalog.LauncherVersion + "/" + SelectedGameChannel;
+            var context = "" + NewsGameVersion + "/" + "1.8.4" + "/" + SelectedGameChannel;
             // On a new context, any in-flight notes fetch is cancelled and newsReady is cleared,
             // so the call below fetches again instead of showing notes for the old versions.
             if (newsContext != context) { if (newsStop != null) { newsStop.Cancel(); newsStop = null; } newsReady = false; newsContext = context; newsPage.Reset(); }
-            newsPage.SetVersions(NewsGameVersion, Launcher.Catalog.LauncherVersion, SelectedGameChannel);
+            newsPage.SetVersions(NewsGameVersion, "1.8.4", SelectedGameChannel);
             // Preview fills the page with sample data and returns before any request is made.
             if (previewMode)
             {
-                newsPage.SetVersions("v1.0.0", Launcher.Catalog.LauncherVersion, false);
-                newsPage.SetNews(new ReleaseNews { CheckedUtc = DateTime.UtcNow, Game = new Release { Tag = "v1.1.0", Name = "Game update (interface sample)", Published = "2026-10-17T12:00:00Z", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases", Notes = "## Highlights\n- Updated display settings and resolution selection.\n- Improved update recovery and installation checks.\n\n## Known issues\n- Sample limitation: some effects are still being investigated.\n\n## Installation\nUpdate from Home. Your saves, settings and imported game data are preserved." }, InstalledGame = new Release { Tag = "v1.0.0", Notes = "Initial release notes (interface sample).", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases" }, Launcher = new Release { Tag = Launcher.Catalog.LauncherVersion, Name = "Launcher update (interface sample)", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases", Notes = "## Improvements\n- Resumable downloads with speed and time remaining.\n- Clearer recovery actions." }, InstalledLauncher = new Release { Tag = Launcher.Catalog.LauncherVersion, Notes = "Installed launcher notes (interface sample).", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases" } });
+                newsPage.SetVersions("v1.0.0", "1.8.4", false);
+                newsPage.SetNews(new ReleaseNews { CheckedUtc = DateTime.UtcNow, Game = new Release { Tag = "v1.1.0", Name = "Game update (interface sample)", Published = "2026-10-17T12:00:00Z", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases", Notes = "## Highlights\n- Updated display settings and resolution selection.\n- Improved update recovery and installation checks.\n\n## Known issues\n- Sample limitation: some effects are still being investigated.\n\n## Installation\nUpdate from Home. Your saves, settings and imported game data are preserved." }, InstalledGame = new Release { Tag = "v1.0.0", Notes = "Initial release notes (interface sample).", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases" }, Launcher = new Release { Tag = "1.8.4", Name = "Launcher update (interface sample)", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases", Notes = "## Improvements\n- Resumable downloads with speed and time remaining.\n- Clearer recovery actions." }, InstalledLauncher = new Release { Tag = "1.8.4", Notes = "Installed launcher notes (interface sample).", Url = "https://github.com/example-dev/timesplitters-future-perfect-pc/releases" } });
                 newsPage.SetIssues(new KnownIssues { CheckedUtc = DateTime.UtcNow, Items = new[] { new KnownIssue { Number = 101, Title = "Sample report: an effect needs investigation (preview only)" }, new KnownIssue { Number = 102, Title = "Sample report: a menu layout needs adjustment (preview only)" } } });
                 return;
             }
@@ -124,7 +123,7 @@ namespace TimeSplitters.Launcher
                 var activeContext = newsContext;
                 try
                 {
-                    var data = await client.ReadNews(SelectedGameChannel, NewsGameVersion, Launcher.Catalog.LauncherVersion, cancel.Token).ConfigureAwait(true);
+                    var data = await client.ReadNews(SelectedGameChannel, NewsGameVersion, "1.8.4", cancel.Token).ConfigureAwait(true);
                     // Results are applied only if this request is still the current one: its
                     // source is still newsStop and the context has not changed since it started.
                     if (!lifetime.IsCancellationRequested && !cancel.IsCancellationRequested && object.ReferenceEquals(newsStop, cancel) && activeContext == newsContext) { newsPage.SetNews(data); newsReady = true; }
@@ -132,78 +131,6 @@ namespace TimeSplitters.Launcher
                 catch (Exception exception) { if (!lifetime.IsCancellationRequested && object.ReferenceEquals(newsStop, cancel) && activeContext == newsContext) { newsPage.Failed(); Program.Log(root, "Release notes: " + exception.GetType().Name); } }
                 finally { if (object.ReferenceEquals(newsStop, cancel)) newsStop = null; }
             }
-        }
-        private void ShowMaintenance(string mode)
-        {
-            if (busy) return;
-            if (settings != null) settings.DismissPrompt();
-            Find<ContentControl>("SavesHost").Visibility = Visibility.Collapsed;
-            Find<Grid>("CommandCenter").Visibility = Visibility.Collapsed;
-            Find<ContentControl>("SettingsHost").Visibility = Visibility.Collapsed;
-            Find<ContentControl>("NewsHost").Visibility = Visibility.Collapsed;
-            Find<ContentControl>("MaintenanceHost").Visibility = Visibility.Visible;
-            Find<ContentControl>("VersionsHost").Visibility = Visibility.Collapsed;
-            SelectNavigation("MaintenanceNav");
-            // A fresh page is built on each call, so every handler below acts on this page
-            // instance only.
-            var page = new MaintenancePage(mode);
-            page.OpenGitHub.Click += delegate { OpenExternal(Launcher.Catalog.Repository + "/issues/new/choose", "GitHub issue"); };
-            page.Refresh.Click += async delegate { await RefreshDiagnostics(); };
-            page.Copy.Click += delegate
-            {
-                // The clipboard can throw when another process holds it; the catch asks the user
-                // to copy the text by hand.
-                try { Clipboard.SetText(page.Report.Text); page.Status("Diagnostic report copied. Nothing was uploaded."); }
-                catch (Exception exception) { page.Status("Clipboard unavailable (" + exception.GetType().Name + "). Select and copy the report text instead."); }
-            };
-            page.OpenLauncher.Click += delegate { if (previewMode) { page.Status("Preview: opens the local launcher log folder."); return; } OpenFolder(".launcher"); };
-            page.OpenFolder.Click += delegate { if (previewMode) { page.Status("Preview: opens the game installation folder."); return; } Open(root); };
-            page.OpenCrash.Click += delegate
-            {
-                if (previewMode) { page.Status("Preview: opens the latest local crash report."); return; }
-                try
-                {
-                    // Latest gives null when no completed report exists; that case only shows a
-                    // status message.
-                    var id = CrashReports.Latest(root);
-                    if (id == null) { page.Status("No completed crash report found."); return; }
-                    Open(CrashReports.Folder(root, id));
-                }
-                catch (Exception exception) { page.Status("Could not open the crash report (" + exception.GetType().Name + "). Files retained."); }
-            };
-            page.ExportCrash.Click += delegate
-            {
-                if (previewMode) { page.Status("Preview: saves a local crash report ZIP. Nothing is uploaded."); return; }
-                try
-                {
-                    var id = CrashReports.Latest(root);
-                    if (id == null) { page.Status("No completed crash report found."); return; }
-                    // The suggested file name is the report id with a .zip extension.
-                    var save = new Microsoft.Win32.SaveFileDialog { Filter = "ZIP archive (*.zip)|*.zip", FileName = id + ".zip", Title = "Save crash report - may contain personal information" };
-                    // ShowDialog returns a nullable bool, so a closed or cancelled dialog gives
-                    // false or null and nothing is written; after export, the folder holding the
-                    // file is opened.
-                    if (save.ShowDialog(Window) == true) { CrashReports.Export(root, id, save.FileName); Process.Start(new ProcessStartInfo(Path.GetDirectoryName(save.FileName)) { UseShellExecute = true }); page.Status("Crash report exported locally. Review the dump and log before sharing. Nothing was uploaded."); }
-                }
-                catch (Exception exception) { page.Status("Could not export the crash report (" + exception.GetType().Name + "). Choose a new filename and try again."); }
-            };
-            page.VerifyOnly.Click += async delegate { await VerifyFiles(false); };
-            page.Verify.Click += async delegate { await VerifyFiles(true); };
-            page.Repair.Click += async delegate { await RepairFiles(false); };
-            // Retry does nothing while busy or when no failed operation is recorded on the page.
-            page.Retry.Click += async delegate { if (busy || page.RetryOperation == null) return; await page.RetryOperation(); };
-            var container = new Grid();
-            container.Children.Add(page.View);
-            // The Cancel button is placed over the page in a shared grid, anchored bottom-left.
-            var cancel = new Button { Width = 126, Height = 38, Margin = new Thickness(20, 0, 0, 17), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Content = "Cancel" };
-            // This only signals maintenanceStop; when no operation is running the status message
-            // still appears, but nothing is cancelled.
-            cancel.Click += delegate { if (maintenanceStop != null) maintenanceStop.Cancel(); page.Status("Cancellation requested; finishing the current file…"); };
-            container.Children.Add(cancel);
-            Find<ContentControl>("MaintenanceHost").Content = container;
-            // Cached diagnostic text is kept only for the same mode, and switching modes clears
-            // it; otherwise the preview and a new diagnostics run start without being awaited.
-            if (maintenancePage != mode) { maintenancePage = mode; diagnosticText = null; } if (!string.IsNullOrEmpty(diagnosticText)) page.ShowReport(diagnosticText); else if (!previewMode) Task.WhenAll(page.Preview(), RefreshDiagnostics());
         }
     }
 }

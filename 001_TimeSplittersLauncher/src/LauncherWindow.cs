@@ -4,8 +4,8 @@
  * lazily on first use and shown by toggling which host is visible, so only one of the command
  * centre, settings, saves, maintenance, news and version hosts shows at a time. Shared flags such
  * as busy, gameMonitoring and handingOff decide which actions may run and whether the window may
- * close. Version history is fetched in pages of 30 for the selected channel and merged into a
- * cached list, and a chosen entry is installed through UpdateTo.
+ * close. Version history is fetched and a chosen entry installed by the versions page code in
+ * LauncherWindow.4.cs.
  */
 using System; using System.Diagnostics;
 using System.IO; using System.Linq; using System.Net.Http; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Web.Script.Serialization; using System.Windows; using System.Windows.Controls; using System.Windows.Markup; using System.Windows.Media; using System.Windows.Media.Imaging; using System.Windows.Input; using System.Windows.Navigation; using System.Windows.Threading;
@@ -114,6 +114,19 @@ namespace TimeSplitters.Launcher {
    status.Visibility=status.Text.Length>0 ? Visibility.Visible : Visibility.Collapsed;
    if(settings!=null) settings.RefreshTextureCheck();
   }
+  /// <summary>
+  /// Finishes a texture installation that an earlier run left staged in the texture work folder
+  /// (TexturePack.Recover keeps a committed one and rolls back the rest), so the game never starts
+  /// on a half-applied pack. It waits while an operation or the game runs, and the next activation
+  /// tries again.
+  /// </summary>
+  async Task ApplyPendingTexturesBeforeLaunch() {
+   if(busy || checking || !Directory.Exists(Core.PathIn(root,".launcher/texture-install")) || Core.GameRunning(root)) return;
+   busy=true; Refresh();
+   try { if(await Task.Run(()=>TexturePack.Recover(root))) SetStatus("An interrupted texture installation was rolled back. Your previous textures are kept."); }
+   catch(Exception error) { Program.Log(root,"Texture recovery deferred: "+error.GetType().Name); }
+   finally { busy=false; Refresh(); }
+  }
   public void SetStatus(string value) { Text("StatusText",LocalReleaseSource.Decorate(value)); if(Appearance!=null) Appearance.RefreshState(); }
   public LauncherWindow(string path,bool preview):this(path,preview,new ReleaseClient()) {}
   internal LauncherWindow(string path,bool preview,ReleaseClient releases,ReleaseCheckSchedule checks=null) {
@@ -174,21 +187,21 @@ namespace TimeSplitters.Launcher {
    Button("NewsNav").Click += delegate { ShowNews(); };
    Button("ReleaseNotesButton").Content="What's new";
    Button("ReleaseNotesButton").Click += delegate { ShowNews(); };
-   Button("GameVersionsButton").Click += delegate { ShowGameVersions(); };
+   Button("GameVersionsButton").Click += delegate { ShowVersions(); };
    Button("PauseDownloadButton").Click += delegate { if(updateStop!=null) updateStop.Cancel(); };
    // The operation is read once at the start, so a later reassignment of retryOperation cannot
    // change what this click runs. The click is ignored while another operation is busy.
    Button("RetryButton").Click += async delegate(object s,RoutedEventArgs e) {
     var operation=retryOperation;
     if(operation==null || busy) return;
-    SetBusy(true);
     Find<Grid>("OperationPage").Visibility=Visibility.Collapsed;
     Find<Button>("RetryButton").Visibility=Visibility.Collapsed;
     if(consolePage!=null) consolePage.Visibility=Visibility.Collapsed;
     SetStatus("Retrying…");
     Bar.Visibility=Visibility.Visible; Bar.IsIndeterminate=true;
-    // Only the success path clears the progress bar and the busy state here; errors go to Fail.
-    try { await operation(); Bar.IsIndeterminate=false; Bar.Visibility=Visibility.Collapsed; SetStatus("Ready."); SetBusy(false); }
+    // The operation takes the busy state itself. Only the success path clears the progress bar and
+    // refreshes the buttons here; errors go to Fail.
+    try { await operation(); Bar.IsIndeterminate=false; Bar.Visibility=Visibility.Collapsed; SetStatus("Ready."); Refresh(); }
     catch(Exception error) { Bar.IsIndeterminate=false; Fail(error); }
    };
    Button("RecoveryRepairButton").Click += delegate { ShowMaintenance(false); };
@@ -219,19 +232,15 @@ namespace TimeSplitters.Launcher {
     return;
    } else {
     SetChannels(new Release[0],GameChannels.Read(root));
-    // Switching channel resets the endorsement data to a loading state, redraws, and then reloads
-    // it; any failure goes to Fail.
+    // Switching channel reloads the releases for the new channel; any failure goes to Fail.
     channelPicker.Changed += async delegate {
-     endorsements=null; endorsementsState=LoadState.Loading;
-     RenderFonts();
-     SetStatus("Checking released fonts…");
-     try { await LoadEndorsements(); } catch(Exception error) { Fail(error); }
+     try { await Check(); } catch(Exception error) { Fail(error); }
     };
-    Button("PlayButton").Click += async delegate { try { await PlayAsync(); } catch(Exception error) { Fail(error); } };
-    Button("ImportButton").Click += async delegate { try { await ImportAsync(); } catch(Exception error) { Fail(error); } };
-    Button("FolderButton").Click += async delegate { try { await OpenGameFolderAsync(); } catch(Exception error) { Fail(error); } };
-    Button("CheckButton").Click += async delegate { try { await CheckAsync(false); } catch(Exception error) { Fail(error); } };
-    Button("UpdateButton").Click += async delegate { try { await HandOffToLauncher(); } catch(Exception error) { Fail(error); } };
+    Button("PlayButton").Click += async delegate { try { await Play(); } catch(Exception error) { Fail(error); } };
+    Button("ImportButton").Click += async delegate { try { await Import(false); } catch(Exception error) { Fail(error); } };
+    Button("FolderButton").Click += async delegate { try { await Import(true); } catch(Exception error) { Fail(error); } };
+    Button("CheckButton").Click += async delegate { try { await Check(); } catch(Exception error) { Fail(error); } };
+    Button("UpdateButton").Click += async delegate { try { await RetryDownload(); } catch(Exception error) { Fail(error); } };
     // The rollback hand-off starts only after the user confirms with Yes.
     Button("RollbackButton").Click += delegate { if(MessageBox.Show(Window,"Restore the previous installed release? Your game data, saves and settings will be kept.","Restore previous release",MessageBoxButton.YesNo,MessageBoxImage.Question)==MessageBoxResult.Yes) try { HandOff(true); } catch(Exception error) { Fail(error); } };
    }
@@ -240,9 +249,9 @@ namespace TimeSplitters.Launcher {
    Button("DiscordNav").Click += delegate { Open("https://discord.gg/example-invite"); };
    Button("JoinDiscordButton").Click += delegate { Open("https://discord.gg/example-invite"); };
    Button("LogsButton").Click += delegate { OpenFolder(".launcher"); };
-   Window.Loaded += async delegate {
+   Window.Loaded += delegate(object s,RoutedEventArgs e) {
     if(previewMode) return;
-    await CheckAsync(true);
+    OnLoaded(s,e);
   };
    // Closing is refused while an operation runs, unless control is being handed off. If a download
    // is running, closeAfterTransfer is set and the download is cancelled so the close can follow
@@ -305,113 +314,6 @@ namespace TimeSplitters.Launcher {
    Find<ContentControl>("NewsHost").Visibility=Visibility.Collapsed;
    Find<ContentControl>("VersionsHost").Visibility=Visibility.Collapsed;
    SelectNavigation("HomeNav");
-  }
-
-  public async void ShowGameVersions() {
-   // A busy state not caused by game monitoring returns silently; the monitoring case gets the
-   // message below.
-   if(busy && !gameMonitoring) return;
-   if(busy) {
-    SetStatus("Version history is unavailable while the game is running.");
-    return;
-   }
-   try {
-    if(versionsPage==null) {
-     versionsPage=new GameVersionsPage();
-     versionsPage.InstallRequested += delegate { InstallSelectedVersion(); };
-     versionsPage.LoadRequested += delegate { RefreshGameVersions(false); };
-     versionsPage.RetryRequested += delegate { RefreshGameVersions(true); };
-     Find<ContentControl>("VersionsHost").Content=versionsPage.View;
-    }
-    Find<ContentControl>("SavesHost").Visibility=Visibility.Collapsed;
-    Find<Grid>("CommandCenter").Visibility=Visibility.Collapsed;
-    Find<ContentControl>("SettingsHost").Visibility=Visibility.Collapsed;
-    Find<ContentControl>("MaintenanceHost").Visibility=Visibility.Collapsed;
-    Find<ContentControl>("NewsHost").Visibility=Visibility.Collapsed;
-    Find<ContentControl>("VersionsHost").Visibility=Visibility.Visible;
-    SelectNavigation("GameVersionsButton");
-    // Each visit reloads the history from the first page.
-    await RefreshGameVersions(true);
-   } catch(Exception error) { Fail(error); }
-  }
-
-  async Task RefreshGameVersions(bool reset) {
-   // Cancelling the previous token stops an older load that is still awaiting a page, so only the
-   // latest refresh writes the results.
-   versionsStop?.Cancel(); versionsStop?.Dispose(); versionsStop=new CancellationTokenSource();
-   // A full refresh clears the previous-release lookup and the page counter. Loading more only
-   // marks the newer-history section as loading.
-   if(reset) {
-    previousVersion=null; previousVersionLoadAttempted=false;
-    if(versionsPage!=null) versionsPage.SetState(LoadState.Loading,"",false, SelectedGameChannel);
-    nextVersionsPage=1;
-   } else {
-    newerState=LoadState.Loading;
-    if(versionsPage!=null) versionsPage.SetHistoryState(LoadState.Loading,"",SelectedGameChannel);
-   }
-   bool isInitialLoad=nextVersionsPage==1;
-   try {
-    if(!previewMode && !isInitialLoad) await OfflineSession.Gate.WaitAsync(versionsStop.Token);
-    // When offline, no user-agent scope is opened; a using statement on null simply skips
-    // disposal.
-    using(OfflineSession.Enabled ? null : UserAgent.Begin(channelPicker.Selected)) {
-    // Only the first earlier release on the selected channel is kept.
-    if(reset) previousVersion=(await client.GetPreviousReleasesAsync(SelectedGameChannel)).FirstOrDefault(release=>release.Channel==SelectedGameChannel);
-    else if(!reset && nextVersionsPage>1 && newer!=null) {
-     var loadedTag=newer.Length>0 ? newer[0].Tag : "";
-     var current=(await client.GetGameReleasesPageAsync(1,30,SelectedGameChannel)).ToList();
-     int loadedIndex=-1;
-     for(int i=0;i<current.Count && loadedIndex<0;i++) if(current[i].Tag==loadedTag) loadedIndex=i;
-     if(loadedIndex>0) {
-      var page=newer.ToList(); page.InsertRange(0,current.Take(loadedIndex).Where(release=>GameChannels.ForGameRelease(release.Tag)==SelectedGameChannel));
-      newer=page.ToArray();
-      if(versionsPage!=null) versionsPage.SetHistoryState(LoadState.Loaded,"", SelectedGameChannel);
-      SetStatus("Updated available game versions and newly published releases."); return;
-     }
-    }
-    // Keeps only entries whose channel matches the selection, even though the request already
-    // names the channel.
-    var loaded=(await client.GetGameReleasesPageAsync(nextVersionsPage,30,SelectedGameChannel)).Where(release=>release.Channel==SelectedGameChannel).ToArray();
-    if(!reset) {
-     var current=newer ?? new Release[0];
-     // Cached entries whose tag reappears in the new page are dropped and the new copies are
-     // appended. This keeps tags unique when results shift between pages.
-     newer=current.Where(release=>Array.FindIndex(loaded,candidate=>candidate.Tag==release.Tag)<0).Concat(loaded).ToArray();
-    } else newer=loaded;
-    nextVersionsPage++;
-    if(versionsPage!=null) versionsPage.SetHistoryState(LoadState.Loaded,"",SelectedGameChannel);
-    SetStatus("Loaded available game versions.");
-   }
-   } catch(OperationCanceledException) {
-    SetStatus("Checking latest releases…");
-   } catch(Exception error) { Fail(error); } finally {
-    // Uses the same condition under which the gate was awaited.
-    if(!previewMode && !isInitialLoad) OfflineSession.Gate.Release();
-   }
-  }
-
-  /// <summary>
-  /// A selection from another channel is fetched again by tag to get its full release record, and a
-  /// missing record throws. The picker then switches to that release's channel, and the version
-  /// page stays visible while UpdateTo runs.
-  /// </summary>
-  async Task InstallSelectedVersion() {
-   if(busy || versionsPage==null || versionsPage.Selected==null) return;
-   var selected=versionsPage.Selected;
-   var tag=selected.Tag;
-   try {
-    if(selected.Channel != SelectedGameChannel)
-     selected=(await client.GetReleaseAsync(tag)) ?? throw new InvalidOperationException("This historical release is no longer available from the release service.");
-    channelPicker.Select(selected.Channel);
-    Find<ContentControl>("SavesHost").Visibility=Visibility.Collapsed;
-    Find<Grid>("CommandCenter").Visibility=Visibility.Collapsed;
-    Find<ContentControl>("SettingsHost").Visibility=Visibility.Collapsed;
-    Find<ContentControl>("MaintenanceHost").Visibility=Visibility.Collapsed;
-    Find<ContentControl>("NewsHost").Visibility=Visibility.Collapsed;
-    Find<ContentControl>("VersionsHost").Visibility=Visibility.Visible;
-    SelectNavigation("GameVersionsButton");
-    await UpdateTo(selected);
-   } catch(Exception error) { Fail(error); }
   }
  }
 }

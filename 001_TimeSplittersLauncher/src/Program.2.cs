@@ -58,7 +58,7 @@ namespace TimeSplitters.Launcher
                     Core.Write(Path.Combine(pending, "release.json"), Json.Encode(new { version = release.Tag, specific }));
                     File.Delete(archive); DownloadTransfer.Forget(Core.PathIn(root, ".launcher/downloads/game"));
                     Program.Log(root, "Prepared " + release.Tag + "; handing off to updater.");
-                    HandOff();
+                    HandOff(false);
                 }
                 catch (Exception e)
                 {
@@ -82,100 +82,6 @@ namespace TimeSplitters.Launcher
             try { Core.Require(validData && gameInstalled, "Install the release and import the supported US Xbox data first."); Core.Require(!Core.GameRunning(), "The game is already running."); await LaunchGame(null); }
             catch (Exception e) { Fail(e); }
             finally { busy = false; Refresh(); if (pendingCrash) { pendingCrash = false; ShowMaintenance(true); } }
-        }
-        async Task MonitorGame(Process process, string previousReport)
-        {
-            bool minimized = false, gameWindowShown = false; string observedBuild = Core.GameBuildHash(root), latest;
-            WindowState previousState = Window.WindowState;
-            var stopwatch = Stopwatch.StartNew(); long nextHangCheck = 0;
-            gameMonitoring = true;
-            try
-            {
-                SetStatus("Starting game…");
-                if (!process.HasExited)
-                {
-                    Window.ShowInTaskbar = true;
-                    Window.WindowState = WindowState.Minimized; minimized = true;
-                }
-                while (!process.HasExited)
-                {
-                    if (!gameWindowShown && GameWindowReady(root))
-                    {
-                        gameWindowShown = true;
-                        SetStatus("Game running.");
-                    }
-                    if (stopwatch.ElapsedMilliseconds >= nextHangCheck)
-                    {
-                        nextHangCheck = stopwatch.ElapsedMilliseconds + 2000;
-                        latest = CrashReports.Latest(root);
-                        if (latest != null && latest != previousReport && CrashReports.IsHang(root, latest))
-                        {
-                            Window.WindowState = previousState;
-                            Window.Activate();
-                            diagnosticsReady = false;
-                            ShowMaintenance(true);
-                            SetStatus("The game may be frozen. Hang report saved; the game is still running.");
-                        }
-                        if (latest != null) previousReport = latest;
-                    }
-                    await Task.Delay(200);
-                }
-                await Task.Run(() => process.WaitForExit());
-            }
-            finally
-            {
-                gameMonitoring = false;
-                if (minimized) { Window.WindowState = previousState; Window.Activate(); }
-            }
-            await Task.Run(() => Core.FinishGameSession(root, observedBuild, gameWindowShown, process.ExitCode));
-        }
-
-        async Task LaunchGame(string crashTestMode)
-        {
-            using (var process = new Process())
-            {
-            try { GameSessions.Recover(root); } catch (Exception e) { Program.Log(root, "Session recovery deferred: " + e.GetType().Name); }
-            string before = CrashReports.Latest(root);
-            process.StartInfo = GameSettings.StartInfo(root);
-            if (crashTestMode != null)
-            {
-                Core.Require(crashTestMode == "main" || crashTestMode == "worker" || crashTestMode == "normal" || crashTestMode == "handled" ||
-                    crashTestMode == "hang-recover" || crashTestMode == "hang-unarmed",
-                    "Unknown crash test mode.");
-                process.StartInfo.Arguments = crashTestMode == "hang-recover" ? "--tsfp-hang-test=recover" :
-                    crashTestMode == "hang-unarmed" ? "--tsfp-hang-test=unarmed" : "--tsfp-crash-test=" + crashTestMode;
-            }
-            var logs = Core.PathIn(root, "Logs"); Directory.CreateDirectory(logs);
-            string gameRunId = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff", System.Globalization.CultureInfo.InvariantCulture);
-            var errorLogPath = Path.Combine(logs, gameRunId + ".err");
-            process.StartInfo.EnvironmentVariables["RECOMP_LOG_FILE"] = errorLogPath;
-            var outputLog = File.Create(Path.Combine(logs, gameRunId + ".out"));
-            using (outputLog)
-            using (var diagnosticLog = new FileStream(errorLogPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
-            {
-                string sessionId = null;
-                try { sessionId = GameSessions.Begin(root, gameRunId); }
-                catch (Exception e) { Program.Log(root, "Session tracking unavailable: " + e.GetType().Name); }
-                process.StartInfo.EnvironmentVariables["TSFP_CAPTURE_SESSION"] = sessionId ?? "";
-                try { process.Start(); }
-                catch { try { if (sessionId != null) GameSessions.CancelLaunch(root, sessionId); } catch (Exception e) { Program.Log(root, "Session launch cancellation: " + e.GetType().Name); } throw; }
-                try { if (sessionId != null) GameSessions.Started(root, sessionId, process); }
-                catch (Exception e) { Program.Log(root, "Session process identity unavailable: " + e.GetType().Name); }
-                try {
-                Task standardOutput = process.StandardOutput.BaseStream.CopyToAsync(outputLog);
-                Task standardError = process.StandardError.BaseStream.CopyToAsync(diagnosticLog);
-                await MonitorGame(process, before);
-                await Task.WhenAll(standardOutput, standardError);
-                diagnosticLog.Flush();
-                } finally { try { if (sessionId != null && process.HasExited) GameSessions.Complete(root, sessionId, process); } catch (Exception e) { Program.Log(root, "Session completion deferred: " + e.GetType().Name); } }
-            }
-            string latest = CrashReports.Latest(root);
-            pendingCrash = latest != null && latest != before || process.ExitCode != 0;
-            diagnosticsReady = false;
-            SetStatus(latest != null && latest != before ? CrashReports.IsUnexpectedExit(root, latest) ? "The game closed unexpectedly. No crash dump was captured; session report saved - see Diagnostics."
-                : CrashReports.IsHang(root, latest) ? "Game closed. Hang report saved - see Diagnostics." : "The game closed unexpectedly. Crash report saved - see Diagnostics."
-                : process.ExitCode == 0 ? "Game closed." : "The game closed unexpectedly. No crash report is available - see Diagnostics and logs.");
-            }
         }
     }
 }
