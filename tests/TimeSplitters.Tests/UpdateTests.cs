@@ -53,11 +53,8 @@ namespace TimeSplitters.Tests {
             using (var source = new TempFolder()) using (var root = new TempFolder()) {
                 ReleaseFolder.Publish(source.Path, ReleaseFolder.Game(source.Path, "v1.0.0", ReleaseFolder.GameFiles("1")));
                 Directory.CreateDirectory(root["Saves"]); File.WriteAllText(root["Saves/slot1.bin"], "progress");
-                File.WriteAllText(root[Core.LauncherName], "launcher");
                 using (var client = new ReleaseClient(new LocalReleaseSource(source.Path))) await Stage(root.Path, client, await client.Check("stable", CancellationToken.None));
-                bool restarted = false;
-                Assert.Equal(0, UpdateRestart.ApplyGame(root.Path, GoneParent, false, () => restarted = true));
-                Assert.True(restarted);
+                Assert.Equal(0, Program.RunHelper("--apply", root.Path, GoneParent, false));
                 Assert.Equal("v1.0.0", Core.InstalledVersion(root.Path));
                 Assert.Equal("game 1", File.ReadAllText(root["Bin/futureperfect_recomp.exe"]));
                 Assert.Equal("Release files installed and verified successfully.", File.ReadAllText(root[".launcher/last-result.txt"]));
@@ -73,11 +70,11 @@ namespace TimeSplitters.Tests {
                 ReleaseFolder.Publish(source.Path, ReleaseFolder.Game(source.Path, "v1.1.0", newer));
                 ReleaseFolder.Install(root.Path, "v1.0.0", ReleaseFolder.GameFiles("1"));
                 using (var client = new ReleaseClient(new LocalReleaseSource(source.Path))) await Stage(root.Path, client, await client.Check("stable", CancellationToken.None));
-                Assert.Equal(0, UpdateRestart.ApplyGame(root.Path, GoneParent, false, () => { }));
+                Assert.Equal(0, Program.RunHelper("--apply", root.Path, GoneParent, false));
                 Assert.Equal("v1.1.0", Core.InstalledVersion(root.Path));
                 Assert.True(Core.CanRollback(root.Path));
 
-                Assert.Equal(0, UpdateRestart.ApplyGame(root.Path, GoneParent, true, () => { }));
+                Assert.Equal(0, Program.RunHelper("--rollback", root.Path, GoneParent, false));
                 Assert.Equal("v1.0.0", Core.InstalledVersion(root.Path));
                 Assert.Equal("launch 1", File.ReadAllText(root["Launch.ps1"]));
                 Assert.False(File.Exists(root["Bin/extra.dll"]));
