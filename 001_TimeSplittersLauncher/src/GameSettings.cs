@@ -1030,7 +1030,7 @@ namespace TimeSplitters.Launcher {
             // used. It also applies the full, non-loading Validate before launch.
             var settings = Load(root, null); settings.Validate();
             Core.Require(settings.SupportsRenderer(settings.Renderer), "The installed game does not support the selected renderer. Update the game or choose a supported renderer in Settings > Graphics.");
-            SaveLocations.Resolve(root);
+            string saves = SaveLocations.Resolve(root);
             if (settings.LanguagePack != "en") {
                 // Each non-English pack needs its localized sound archive. That archive must exist
                 // and begin with the four ASCII bytes "P5CK"; any other language code fails at the
@@ -1063,6 +1063,8 @@ namespace TimeSplitters.Launcher {
                 { "TSFP_TEXTURE_PACK_DIR", LauncherPlatform.Textures(root) },
                 { "TSFP_MUSIC_DIR", LauncherPlatform.Music(root) },
                 { "TSFP_ONLINE_SETTINGS", "Settings/pc-online.json" } }) psi.EnvironmentVariables[pair.Key] = Core.PathIn(root, pair.Value);
+            // The save folder the player chose, which may lie outside the root.
+            psi.EnvironmentVariables["RECOMP_SAVE_DIR"] = saves;
             psi.EnvironmentVariables["TSFP_GAME_UPDATE_NOTICE"] = GameUpdateNotice.Path(root);
             psi.EnvironmentVariables["TSFP_GAME_INSTALLED_VERSION"] = Core.InstalledVersion(root);
             psi.EnvironmentVariables["TSFP_CRASH_EXTENDED"] = CrashReports.ExtendedForNextLaunch ? "1" : "0";

@@ -118,7 +118,9 @@ namespace TimeSplitters.Tests {
                 settings.Renderer = "opengl"; settings.Sensitivity = 0.25; settings.SkipStartupSplashes = true; settings.MapMakerAlive = 32;
                 settings.Save();
                 Environment.SetEnvironmentVariable("TSFP_SETTINGS_TEST_LEAK", "1");
+                t.Put("Chosen/.keep", ""); t.Put("Settings/save-location.txt", t["Chosen"]);
                 var info = GameSettings.StartInfo(t.Root);
+                Assert.Equal(t["Chosen"], info.EnvironmentVariables["RECOMP_SAVE_DIR"]);
                 Assert.Equal(t["Bin/futureperfect_recomp.exe"], info.FileName);
                 Assert.False(info.EnvironmentVariables.ContainsKey("TSFP_SETTINGS_TEST_LEAK"));
                 Assert.Equal(new[] { "opengl", "0.25", "0", "32", t["Settings/pc-controls.json"], t["Settings/pc-runtime.txt"] },
