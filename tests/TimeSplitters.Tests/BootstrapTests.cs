@@ -17,26 +17,26 @@ namespace TimeSplitters.Tests {
         }
 
         /// <summary>An installation with launcher 1.8.4 and a published 1.9.0, staged as the startup window stages it.</summary>
-        static async Task<TempFolder> Staged(TempFolder source) {
-            var root = new TempFolder();
-            ReleaseFolder.Publish(source.Path, ReleaseFolder.Launcher(source.Path, "1.9.0", LauncherFiles("1.9.0")), ReleaseFolder.Game(source.Path, "v1.0.0", ReleaseFolder.GameFiles("1")));
+        static async Task<ScratchRoot> Staged(ScratchRoot source) {
+            var root = new ScratchRoot();
+            ReleaseFolder.Publish(source.Root, ReleaseFolder.Launcher(source.Root, "1.9.0", LauncherFiles("1.9.0")), ReleaseFolder.Game(source.Root, "v1.0.0", ReleaseFolder.GameFiles("1")));
             var installed = LauncherFiles("1.8.4");
             foreach (var file in installed) { Directory.CreateDirectory(Path.GetDirectoryName(root[file.Key])); File.WriteAllText(root[file.Key], file.Value); }
             Directory.CreateDirectory(root["Support/Launcher"]);
-            File.WriteAllText(root[Boot.Core.SelfManifest], Boot.Json.Encode(new Dictionary<string, object> { { "schema", "1" }, { "version", "1.8.4" }, { "files", installed.ToDictionary(f => f.Key, f => (object)ReleaseFolder.Sha(System.Text.Encoding.UTF8.GetBytes(f.Value))) } }));
-            using (var client = new Boot.ReleaseClient(new Boot.LocalReleaseSource(source.Path))) {
+            File.WriteAllText(root[Boot.Core.SelfManifest], Boot.Json.Encode(new Dictionary<string, object> { { "schema", "1" }, { "version", "1.8.4" }, { "files", installed.ToDictionary(f => f.Key, f => (object)ScratchRoot.Sha(f.Value)) } }));
+            using (var client = new Boot.ReleaseClient(new Boot.LocalReleaseSource(source.Root))) {
                 var release = await Boot.SelfUpdate.CheckWithTimeout(client, false, TimeSpan.FromSeconds(8), CancellationToken.None);
                 Assert.Equal("1.9.0", release.Tag);
-                Assert.True(await Boot.SelfUpdate.Prepare(root.Path, release, client, null, CancellationToken.None));
+                Assert.True(await Boot.SelfUpdate.Prepare(root.Root, release, client, null, CancellationToken.None));
             }
             return root;
         }
 
         [Fact]
         public async Task TheHelperInstallsAStagedLauncherAndWritesTheResult() {
-            using (var source = new TempFolder()) using (var root = await Staged(source)) {
-                Assert.Equal(0, Boot.Bootstrap.RunHelper(root.Path, int.MaxValue, false));
-                Assert.Equal("1.9.0", Boot.SelfUpdate.InstalledVersion(root.Path));
+            using (var source = new ScratchRoot()) using (var root = await Staged(source)) {
+                Assert.Equal(0, Boot.Bootstrap.RunHelper(root.Root, int.MaxValue, false));
+                Assert.Equal("1.9.0", Boot.SelfUpdate.InstalledVersion(root.Root));
                 Assert.Equal("app 1.9.0", File.ReadAllText(root["Bin/TimeSplitters.App.exe"]));
                 Assert.Equal("Launcher updated to v1.9.0. Your game version is unchanged.", File.ReadAllText(root[".launcher/self-last-result.txt"]));
                 Assert.False(Directory.Exists(root[".launcher/self-pending"]));
@@ -45,10 +45,10 @@ namespace TimeSplitters.Tests {
 
         [Fact]
         public async Task AStagedLauncherThatChangedLeavesTheInstalledOne() {
-            using (var source = new TempFolder()) using (var root = await Staged(source)) {
+            using (var source = new ScratchRoot()) using (var root = await Staged(source)) {
                 File.WriteAllText(root[".launcher/self-pending/payload/Bin/TimeSplitters.App.exe"], "tampered");
-                Assert.Equal(1, Boot.Bootstrap.RunHelper(root.Path, int.MaxValue, false));
-                Assert.Equal("1.8.4", Boot.SelfUpdate.InstalledVersion(root.Path));
+                Assert.Equal(1, Boot.Bootstrap.RunHelper(root.Root, int.MaxValue, false));
+                Assert.Equal("1.8.4", Boot.SelfUpdate.InstalledVersion(root.Root));
                 Assert.Equal("app 1.8.4", File.ReadAllText(root["Bin/TimeSplitters.App.exe"]));
                 Assert.Equal("Launcher update did not complete. Staged launcher file changed: Bin/TimeSplitters.App.exe See launcher.log for recovery details.", File.ReadAllText(root[".launcher/self-last-result.txt"]));
             }

@@ -9,24 +9,13 @@ using Xunit;
 
 namespace TimeSplitters.Tests {
     public class MaintenanceTests {
-        static readonly Dictionary<string, string> Game = new Dictionary<string, string> {
-            { "Bin/futureperfect_recomp.exe", "game" }, { "Launch.ps1", "launch" }, { "Settings/pc-controls.json", "{}" } };
+        static readonly Dictionary<string, string> Game = ReleaseFolder.GameFiles("1");
 
-        static string Build(string version) {
-            return Json.Encode(new { version = version, files = Game.ToDictionary(p => p.Key, p => ScratchRoot.Sha(p.Value)) });
-        }
-        static void Install(ScratchRoot t, string version) {
-            t.Put("BUILD.json", Build(version));
-            foreach (var file in Game) t.Put(file.Key, file.Value);
-        }
+        static void Install(ScratchRoot t, string version) { ReleaseFolder.Install(t.Root, version, Game); }
         /// <summary>Publishes the game release zip of version in the release source, with its digest.</summary>
         static void Publish(ScratchRoot t, string version, string digest = null) {
-            var zip = ScratchRoot.Zip(Game.Select(p => (p.Key, ScratchRoot.Bytes(p.Value))).Concat(new[] { ("BUILD.json", ScratchRoot.Bytes(Build(version))) }).ToArray());
-            string name = "TimeSplitters-Future-Perfect-PC-" + version + "-windows-x64.zip";
-            t.Put("source/" + version + "/" + name, zip);
-            var asset = new { name = name, state = "uploaded", size = zip.Length, digest = digest ?? "sha256:" + ScratchRoot.Sha(zip),
-                browser_download_url = "https://github.com/" + ReleaseClient.Repository + "/releases/download/" + version + "/" + name };
-            t.Put("source/releases.json", Json.Encode(new[] { new { tag_name = version, name = version, body = "", assets = new[] { asset } } }));
+            Directory.CreateDirectory(t["source"]);
+            ReleaseFolder.Publish(t["source"], ReleaseFolder.Game(t["source"], version, Game, digest));
         }
         static VerificationResult Verify(ScratchRoot t, bool launcher) { return InstallationMaintenance.Verify(t.Root, launcher, null, CancellationToken.None); }
         static async Task Repair(ScratchRoot t, string version) {
@@ -74,7 +63,7 @@ namespace TimeSplitters.Tests {
                 Assert.True(Json.Flag(staged, "repair"));
                 Assert.False(File.Exists(t[".launcher/pending/release.zip"]));
                 Core.InstallPending(t.Root);
-                Assert.Equal("launch", t.Text("Launch.ps1"));
+                Assert.Equal("launch 1", t.Text("Launch.ps1"));
                 Assert.Equal("{\"mine\":1}", t.Text("Settings/pc-controls.json"));
                 Assert.Empty(Verify(t, false).Issues);
             }

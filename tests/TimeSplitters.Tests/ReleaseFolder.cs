@@ -1,21 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using TimeSplitters.Launcher;
 
 namespace TimeSplitters.Tests {
-    /// <summary>A temporary folder, removed again when the test ends.</summary>
-    sealed class TempFolder : IDisposable {
-        public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tsfp-" + Guid.NewGuid().ToString("N"));
-        public TempFolder() { Directory.CreateDirectory(Path); }
-        public string this[string relative] { get { return System.IO.Path.Combine(Path, relative); } }
-        public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
-    }
-
     /// <summary>
     /// A release folder as LocalReleaseSource serves it: releases.json in the shape of the release
     /// list, and each asset under &lt;tag&gt;/&lt;name&gt;.
@@ -23,24 +13,16 @@ namespace TimeSplitters.Tests {
     static class ReleaseFolder {
         const string Download = "https://github.com/" + ReleaseClient.Repository + "/releases/download/";
 
-        internal static string Sha(byte[] bytes) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
-
         internal static Dictionary<string, string> GameFiles(string marker) {
             return new Dictionary<string, string> { { "Bin/futureperfect_recomp.exe", "game " + marker }, { "Launch.ps1", "launch " + marker }, { "Settings/pc-controls.json", "{\"controllers\":[]}" } };
         }
 
-        static byte[] Zip(IEnumerable<KeyValuePair<string, string>> files) {
-            using (var memory = new MemoryStream()) {
-                using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
-                    foreach (var file in files) using (var writer = new StreamWriter(zip.CreateEntry(file.Key).Open(), new UTF8Encoding(false))) writer.Write(file.Value);
-                return memory.ToArray();
-            }
-        }
+        static byte[] Zip(IEnumerable<KeyValuePair<string, string>> files) { return ScratchRoot.Zip(files.Select(f => (f.Key, ScratchRoot.Bytes(f.Value))).ToArray()); }
 
         static Dictionary<string, object> Asset(string folder, string tag, string name, byte[] bytes, string digest = null) {
             Directory.CreateDirectory(Path.Combine(folder, tag));
             File.WriteAllBytes(Path.Combine(folder, tag, name), bytes);
-            return new Dictionary<string, object> { { "name", name }, { "state", "uploaded" }, { "size", bytes.Length }, { "digest", digest ?? "sha256:" + Sha(bytes) }, { "browser_download_url", Download + tag + "/" + name } };
+            return new Dictionary<string, object> { { "name", name }, { "state", "uploaded" }, { "size", bytes.Length }, { "digest", digest ?? "sha256:" + ScratchRoot.Sha(bytes) }, { "browser_download_url", Download + tag + "/" + name } };
         }
 
         static Dictionary<string, object> Entry(string tag, params object[] assets) {
@@ -49,7 +31,7 @@ namespace TimeSplitters.Tests {
 
         /// <summary>The game archive of a release with its BUILD.json; digest overrides the published checksum.</summary>
         internal static byte[] GameArchive(string tag, Dictionary<string, string> files) {
-            var build = Json.Encode(new Dictionary<string, object> { { "version", tag }, { "files", files.ToDictionary(f => f.Key, f => (object)Sha(Encoding.UTF8.GetBytes(f.Value))) } });
+            var build = Json.Encode(new Dictionary<string, object> { { "version", tag }, { "files", files.ToDictionary(f => f.Key, f => (object)ScratchRoot.Sha(f.Value)) } });
             return Zip(files.Concat(new[] { new KeyValuePair<string, string>("BUILD.json", build) }));
         }
 
@@ -59,10 +41,10 @@ namespace TimeSplitters.Tests {
 
         /// <summary>A launcher release: its archive with Support/Launcher/manifest.json and the launcher-update.json beside it.</summary>
         internal static Dictionary<string, object> Launcher(string folder, string version, Dictionary<string, string> files) {
-            var manifest = Json.Encode(new Dictionary<string, object> { { "schema", "1" }, { "version", version }, { "files", files.ToDictionary(f => f.Key, f => (object)Sha(Encoding.UTF8.GetBytes(f.Value))) } });
+            var manifest = Json.Encode(new Dictionary<string, object> { { "schema", "1" }, { "version", version }, { "files", files.ToDictionary(f => f.Key, f => (object)ScratchRoot.Sha(f.Value)) } });
             string tag = "launcher-v" + version, name = "TimeSplitters-Launcher-v" + version + "-windows-x64.zip";
             var archive = Zip(files.Concat(new[] { new KeyValuePair<string, string>(Core.SelfManifest, manifest) }));
-            var update = Encoding.UTF8.GetBytes(Json.Encode(new Dictionary<string, object> { { "schema", "1" }, { "version", version }, { "asset_name", name }, { "size", archive.Length.ToString() }, { "sha256", Sha(archive) } }));
+            var update = Encoding.UTF8.GetBytes(Json.Encode(new Dictionary<string, object> { { "schema", "1" }, { "version", version }, { "asset_name", name }, { "size", archive.Length.ToString() }, { "sha256", ScratchRoot.Sha(archive) } }));
             return Entry(tag, Asset(folder, tag, name, archive), Asset(folder, tag, "launcher-update.json", update));
         }
 
@@ -71,7 +53,7 @@ namespace TimeSplitters.Tests {
         /// <summary>Installs files under root as they would stand after a release was installed.</summary>
         internal static void Install(string root, string tag, Dictionary<string, string> files) {
             foreach (var file in files) { var path = Core.PathIn(root, file.Key); Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, file.Value); }
-            File.WriteAllText(Path.Combine(root, "BUILD.json"), Json.Encode(new Dictionary<string, object> { { "version", tag }, { "files", files.ToDictionary(f => f.Key, f => (object)Sha(Encoding.UTF8.GetBytes(f.Value))) } }));
+            File.WriteAllText(Path.Combine(root, "BUILD.json"), Json.Encode(new Dictionary<string, object> { { "version", tag }, { "files", files.ToDictionary(f => f.Key, f => (object)ScratchRoot.Sha(f.Value)) } }));
         }
     }
 }

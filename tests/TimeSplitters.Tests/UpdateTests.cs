@@ -25,23 +25,23 @@ namespace TimeSplitters.Tests {
 
         [Fact]
         public async Task TheDefaultClientReadsTheLocalSourceAndADownloadResumes() {
-            using (var source = new TempFolder()) using (var root = new TempFolder()) {
-                ReleaseFolder.Publish(source.Path, ReleaseFolder.Game(source.Path, "v1.0.0", ReleaseFolder.GameFiles("1")),
-                    ReleaseFolder.Game(source.Path, "v1.1.0", ReleaseFolder.GameFiles("2")), ReleaseFolder.Game(source.Path, "v1.2.0-beta.1", ReleaseFolder.GameFiles("3")));
+            using (var source = new ScratchRoot()) using (var root = new ScratchRoot()) {
+                ReleaseFolder.Publish(source.Root, ReleaseFolder.Game(source.Root, "v1.0.0", ReleaseFolder.GameFiles("1")),
+                    ReleaseFolder.Game(source.Root, "v1.1.0", ReleaseFolder.GameFiles("2")), ReleaseFolder.Game(source.Root, "v1.2.0-beta.1", ReleaseFolder.GameFiles("3")));
                 Release release;
-                Environment.SetEnvironmentVariable(LocalReleaseSource.Variable, source.Path);
+                Environment.SetEnvironmentVariable(LocalReleaseSource.Variable, source.Root);
                 try { using (var client = new ReleaseClient()) release = await client.Check("stable", CancellationToken.None); }
                 finally { Environment.SetEnvironmentVariable(LocalReleaseSource.Variable, null); }
                 Assert.Equal("v1.1.0", release.Tag);
 
                 // The first transfer breaks off halfway; the second asks for the rest only.
                 string prefix = root["game"], destination = root["release.zip"];
-                var broken = new HttpClientHandlerStub(new LocalReleaseSource(source.Path), cut: true);
+                var broken = new HttpClientHandlerStub(new LocalReleaseSource(source.Root), cut: true);
                 using (var client = new ReleaseClient(broken))
                     await Assert.ThrowsAsync<IOException>(() => client.Download(release, destination, null, CancellationToken.None, prefix));
                 long saved = DownloadTransfer.SavedBytes(prefix, release);
                 Assert.InRange(saved, 1, release.Size - 1);
-                var resumed = new HttpClientHandlerStub(new LocalReleaseSource(source.Path), cut: false);
+                var resumed = new HttpClientHandlerStub(new LocalReleaseSource(source.Root), cut: false);
                 using (var client = new ReleaseClient(resumed)) await client.Download(release, destination, null, CancellationToken.None, prefix);
                 Assert.Equal(saved, resumed.RangeStart);
                 Assert.Equal(release.Digest, "sha256:" + Core.Hash(destination));
@@ -50,32 +50,32 @@ namespace TimeSplitters.Tests {
 
         [Fact]
         public async Task TheApplyHelperInstallsAStagedReleaseAfterBackingUpSaves() {
-            using (var source = new TempFolder()) using (var root = new TempFolder()) {
-                ReleaseFolder.Publish(source.Path, ReleaseFolder.Game(source.Path, "v1.0.0", ReleaseFolder.GameFiles("1")));
+            using (var source = new ScratchRoot()) using (var root = new ScratchRoot()) {
+                ReleaseFolder.Publish(source.Root, ReleaseFolder.Game(source.Root, "v1.0.0", ReleaseFolder.GameFiles("1")));
                 Directory.CreateDirectory(root["Saves"]); File.WriteAllText(root["Saves/slot1.bin"], "progress");
-                using (var client = new ReleaseClient(new LocalReleaseSource(source.Path))) await Stage(root.Path, client, await client.Check("stable", CancellationToken.None));
-                Assert.Equal(0, Program.RunHelper("--apply", root.Path, GoneParent, false));
-                Assert.Equal("v1.0.0", Core.InstalledVersion(root.Path));
+                using (var client = new ReleaseClient(new LocalReleaseSource(source.Root))) await Stage(root.Root, client, await client.Check("stable", CancellationToken.None));
+                Assert.Equal(0, Program.RunHelper("--apply", root.Root, GoneParent, false));
+                Assert.Equal("v1.0.0", Core.InstalledVersion(root.Root));
                 Assert.Equal("game 1", File.ReadAllText(root["Bin/futureperfect_recomp.exe"]));
                 Assert.Equal("Release files installed and verified successfully.", File.ReadAllText(root[".launcher/last-result.txt"]));
-                Assert.Equal("Before game update", SaveBackups.List(root.Path).Single().Reason);
+                Assert.Equal("Before game update", SaveBackups.List(root.Root).Single().Reason);
                 Assert.False(Directory.Exists(root[".launcher/pending"]));
             }
         }
 
         [Fact]
         public async Task RollbackRestoresTheFilesTheUpdateReplaced() {
-            using (var source = new TempFolder()) using (var root = new TempFolder()) {
+            using (var source = new ScratchRoot()) using (var root = new ScratchRoot()) {
                 var newer = ReleaseFolder.GameFiles("2"); newer.Add("Bin/extra.dll", "added");
-                ReleaseFolder.Publish(source.Path, ReleaseFolder.Game(source.Path, "v1.1.0", newer));
-                ReleaseFolder.Install(root.Path, "v1.0.0", ReleaseFolder.GameFiles("1"));
-                using (var client = new ReleaseClient(new LocalReleaseSource(source.Path))) await Stage(root.Path, client, await client.Check("stable", CancellationToken.None));
-                Assert.Equal(0, Program.RunHelper("--apply", root.Path, GoneParent, false));
-                Assert.Equal("v1.1.0", Core.InstalledVersion(root.Path));
-                Assert.True(Core.CanRollback(root.Path));
+                ReleaseFolder.Publish(source.Root, ReleaseFolder.Game(source.Root, "v1.1.0", newer));
+                ReleaseFolder.Install(root.Root, "v1.0.0", ReleaseFolder.GameFiles("1"));
+                using (var client = new ReleaseClient(new LocalReleaseSource(source.Root))) await Stage(root.Root, client, await client.Check("stable", CancellationToken.None));
+                Assert.Equal(0, Program.RunHelper("--apply", root.Root, GoneParent, false));
+                Assert.Equal("v1.1.0", Core.InstalledVersion(root.Root));
+                Assert.True(Core.CanRollback(root.Root));
 
-                Assert.Equal(0, Program.RunHelper("--rollback", root.Path, GoneParent, false));
-                Assert.Equal("v1.0.0", Core.InstalledVersion(root.Path));
+                Assert.Equal(0, Program.RunHelper("--rollback", root.Root, GoneParent, false));
+                Assert.Equal("v1.0.0", Core.InstalledVersion(root.Root));
                 Assert.Equal("launch 1", File.ReadAllText(root["Launch.ps1"]));
                 Assert.False(File.Exists(root["Bin/extra.dll"]));
                 Assert.Equal("Previous release restored.", File.ReadAllText(root[".launcher/last-result.txt"]));
@@ -84,8 +84,8 @@ namespace TimeSplitters.Tests {
 
         [Fact]
         public void RecoverReplaysAnInterruptedJournal() {
-            using (var root = new TempFolder()) {
-                ReleaseFolder.Install(root.Path, "v1.0.0", ReleaseFolder.GameFiles("1"));
+            using (var root = new ScratchRoot()) {
+                ReleaseFolder.Install(root.Root, "v1.0.0", ReleaseFolder.GameFiles("1"));
                 // A crash after Launch.ps1 was replaced and Bin/extra.dll added, before the commit.
                 Directory.CreateDirectory(root[".launcher/transaction/files"]);
                 File.Copy(root["Launch.ps1"], root[".launcher/transaction/files/Launch.ps1"]);
@@ -93,19 +93,19 @@ namespace TimeSplitters.Tests {
                 File.WriteAllText(root["Launch.ps1"], "half-installed");
                 File.WriteAllText(root["Bin/extra.dll"], "added");
 
-                Assert.True(Core.Recover(root.Path));
+                Assert.True(Core.Recover(root.Root));
                 Assert.Equal("launch 1", File.ReadAllText(root["Launch.ps1"]));
                 Assert.False(File.Exists(root["Bin/extra.dll"]));
                 Assert.False(Directory.Exists(root[".launcher/transaction"]));
-                Assert.False(Core.Recover(root.Path));
+                Assert.False(Core.Recover(root.Root));
             }
         }
 
         [Fact]
         public async Task AChecksumThatDoesNotMatchIsRefused() {
-            using (var source = new TempFolder()) using (var root = new TempFolder()) {
-                ReleaseFolder.Publish(source.Path, ReleaseFolder.Game(source.Path, "v1.0.0", ReleaseFolder.GameFiles("1"), "sha256:" + new string('0', 64)));
-                using (var client = new ReleaseClient(new LocalReleaseSource(source.Path))) {
+            using (var source = new ScratchRoot()) using (var root = new ScratchRoot()) {
+                ReleaseFolder.Publish(source.Root, ReleaseFolder.Game(source.Root, "v1.0.0", ReleaseFolder.GameFiles("1"), "sha256:" + new string('0', 64)));
+                using (var client = new ReleaseClient(new LocalReleaseSource(source.Root))) {
                     var release = await client.Check("stable", CancellationToken.None);
                     var error = await Assert.ThrowsAsync<InvalidDataException>(() => client.Download(release, root["release.zip"], null, CancellationToken.None, root["game"]));
                     Assert.StartsWith("Checksum mismatch.", error.Message);
@@ -127,17 +127,17 @@ namespace TimeSplitters.Tests {
 
         [Fact]
         public void AFailedInstallLeavesTheInstalledReleaseAndReportsIt() {
-            using (var root = new TempFolder()) {
-                ReleaseFolder.Install(root.Path, "v1.0.0", ReleaseFolder.GameFiles("1"));
+            using (var root = new ScratchRoot()) {
+                ReleaseFolder.Install(root.Root, "v1.0.0", ReleaseFolder.GameFiles("1"));
                 // Staged files that changed after unpacking stop the install.
                 var payload = root[".launcher/pending/payload"];
                 ReleaseFolder.Install(payload, "v1.1.0", ReleaseFolder.GameFiles("2"));
                 File.WriteAllText(Path.Combine(payload, "Launch.ps1"), "changed after staging");
                 Core.Write(root[".launcher/pending/release.json"], Json.Encode(new { version = "v1.1.0" }));
                 Exception reported = null;
-                Assert.Equal(1, UpdateRestart.ApplyGame(root.Path, GoneParent, false, () => { }, error => reported = error));
+                Assert.Equal(1, UpdateRestart.ApplyGame(root.Root, GoneParent, false, () => { }, error => reported = error));
                 Assert.Equal("Staged file changed: Launch.ps1", reported.Message);
-                Assert.Equal("v1.0.0", Core.InstalledVersion(root.Path));
+                Assert.Equal("v1.0.0", Core.InstalledVersion(root.Root));
                 Assert.Equal("launch 1", File.ReadAllText(root["Launch.ps1"]));
             }
         }
