@@ -205,7 +205,7 @@ namespace TimeSplitters.Launcher {
             Bar.Value=0;
             Text("ReleaseTitle",recovery.Title);
             Text("ReleaseDescription",recovery.Message);
-            Button("RetryButton").Content=recovery.RetryLabel;
+            Button("RetryButton").Content=recovery.RetryLabel;Button("RetryButton").Visibility=Visibility.Visible;
             Find<Panel>("RecoveryActions").Visibility=Visibility.Visible;
             Find<Grid>("UpdateActions").Visibility=Visibility.Collapsed;Find<StackPanel>("UpdateChannelSection").Visibility=Visibility.Collapsed;
             Find<TextBlock>("TransferDetails").Visibility=Visibility.Collapsed;

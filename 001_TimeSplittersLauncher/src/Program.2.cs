@@ -55,7 +55,7 @@ namespace TimeSplitters.Launcher
                     var changes = await Task.Run(() => Core.Unpack(archive, Path.Combine(pending, "payload"), release.Tag, cancel.Token), cancel.Token);
                     cancel.Token.ThrowIfCancellationRequested();
                     GameChannels.Save(root, release.Channel);
-                    Core.Write(Path.Combine(pending, "release.json"), Json.Encode(new { version = release.Tag, specific }));
+                    Core.Write(Path.Combine(pending, "release.json"), Json.Encode(new { version = release.Tag, game_only = specific }));
                     File.Delete(archive); DownloadTransfer.Forget(Core.PathIn(root, ".launcher/downloads/game"));
                     Program.Log(root, "Prepared " + release.Tag + "; handing off to updater.");
                     HandOff(false);

@@ -110,7 +110,7 @@ public static class Bootstrap {
  }
  internal static bool TryForwardPreview(string root,string[] args,out int exitCode) {
   exitCode=0;
-  if(args.Length!=2||(args[0]!="--render-console-preview"&&args[0]!="--render-preview"&&args[0]!="--render-settings-preview"&&args[0]!="--render-settings-graphics"&&args[0]!="--render-settings-audio"&&args[0]!="--render-repair-preview"&&args[0]!="--render-diagnostics-preview"&&args[0]!="--render-news-preview"&&args[0]!="--render-versions-preview")) return false;
+  if(args.Length!=2||(args[0]!="--render-console-preview"&&args[0]!="--render-preview"&&args[0]!="--render-settings-preview"&&args[0]!="--render-settings-graphics"&&args[0]!="--render-settings-audio"&&args[0]!="--render-settings-discord"&&args[0]!="--render-repair-preview"&&args[0]!="--render-diagnostics-preview"&&args[0]!="--render-news-preview"&&args[0]!="--render-versions-preview")) return false;
   var app=Core.PathIn(root,"Bin/TimeSplitters.App.exe");Core.Require(File.Exists(app),"Launcher application files are missing: "+app+". Extract the complete launcher ZIP into this folder and try again.");
   var psi=new ProcessStartInfo(app,args[0]+" "+SelfUpdate.Quote(Path.GetFullPath(args[1]))){WorkingDirectory=root,UseShellExecute=false,CreateNoWindow=true};
   // After the 30-second limit the child is killed and given up to 5 more seconds before the

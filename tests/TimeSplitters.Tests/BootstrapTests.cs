@@ -69,6 +69,15 @@ namespace TimeSplitters.Tests {
             Assert.Equal("[\"" + new string('x', 256) + "...\",\"a1\",\"a2\",\"a3\",\"a4\",\"a5\",\"a6\",\"a7\"] (additional arguments omitted)", described);
         }
 
+        [Fact]
+        public void TheDiscordSettingsRenderIsForwardedToTheApp() {
+            using (var root = new ScratchRoot()) {
+                int exitCode;
+                var error = Assert.Throws<System.IO.InvalidDataException>(() => Boot.Bootstrap.TryForwardPreview(root.Root, new[] { "--render-settings-discord", root["out.png"] }, out exitCode));
+                Assert.StartsWith("Launcher application files are missing", error.Message);
+            }
+        }
+
         /// <summary>A server that never answers.</summary>
         sealed class Silent : HttpMessageHandler {
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) {

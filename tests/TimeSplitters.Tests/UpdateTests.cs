@@ -14,12 +14,12 @@ namespace TimeSplitters.Tests {
         const int GoneParent = int.MaxValue;
 
         /// <summary>As the window does: download, unpack into .launcher/pending and mark it with release.json.</summary>
-        static async Task Stage(string root, ReleaseClient client, Release release) {
+        static async Task Stage(string root, ReleaseClient client, Release release, bool specific = false) {
             var pending = Core.PathIn(root, ".launcher/pending"); Directory.CreateDirectory(pending);
             var archive = Path.Combine(pending, "release.zip");
             await client.Download(release, archive, null, CancellationToken.None, Core.PathIn(root, ".launcher/downloads/game"));
             Core.Unpack(archive, Path.Combine(pending, "payload"), release.Tag);
-            Core.Write(Path.Combine(pending, "release.json"), Json.Encode(new { version = release.Tag, specific = false }));
+            Core.Write(Path.Combine(pending, "release.json"), Json.Encode(new { version = release.Tag, game_only = specific }));
             File.Delete(archive);
         }
 
@@ -60,6 +60,20 @@ namespace TimeSplitters.Tests {
                 Assert.Equal("Release files installed and verified successfully.", File.ReadAllText(root[".launcher/last-result.txt"]));
                 Assert.Equal("Before game update", SaveBackups.List(root.Root).Single().Reason);
                 Assert.False(Directory.Exists(root[".launcher/pending"]));
+            }
+        }
+
+        [Fact]
+        public async Task AChosenVersionKeepsTheInstalledLauncher() {
+            using (var source = new ScratchRoot()) using (var root = new ScratchRoot()) {
+                var files = ReleaseFolder.GameFiles("2"); files.Add("Bin/TimeSplitters.App.exe", "app from the game release");
+                ReleaseFolder.Publish(source.Root, ReleaseFolder.Game(source.Root, "v1.1.0", files));
+                ReleaseFolder.Install(root.Root, "v1.0.0", ReleaseFolder.GameFiles("1"));
+                File.WriteAllText(root["Bin/TimeSplitters.App.exe"], "installed app");
+                using (var client = new ReleaseClient(new LocalReleaseSource(source.Root))) await Stage(root.Root, client, await client.Check("stable", CancellationToken.None), specific: true);
+                Assert.Equal(0, Program.RunHelper("--apply", root.Root, GoneParent, false));
+                Assert.Equal("v1.1.0", Core.InstalledVersion(root.Root));
+                Assert.Equal("installed app", File.ReadAllText(root["Bin/TimeSplitters.App.exe"]));
             }
         }
 
