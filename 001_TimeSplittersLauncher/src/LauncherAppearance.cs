@@ -1,12 +1,14 @@
 /*
  * Dresses the running launcher window once it is built: the installed-version label becomes the
  * channel and version menu, the home artwork gets its decorative motion, the layout scales down to
- * small windows and the window's placement is remembered, and the home, saves and tools pages get
- * their minimal look and empty-state notes. The window calls RefreshState when its state changes and
- * SynchronizeNavigation when it shows another page. Screen renders build no appearance, so they show
- * the plain layout.
+ * small windows and the window's placement is remembered, the home, saves and tools pages get
+ * their minimal look and empty-state notes, and the tools area, whose tab strip that look hides,
+ * gets a row of buttons that opens Repair, Diagnostics and Console. The window calls RefreshState
+ * when its state changes and SynchronizeNavigation when it shows another page. Screen renders
+ * build no appearance, so they show the plain layout.
  */
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -16,6 +18,7 @@ namespace TimeSplitters.Launcher {
         readonly GameChannelMenu channels;
         readonly LauncherMotion motion;
         string shownPage;
+        readonly Dictionary<string, Button> tools = new Dictionary<string, Button>();
 
         public LauncherAppearance(LauncherWindow window) {
             launcher = window;
@@ -50,6 +53,32 @@ namespace TimeSplitters.Launcher {
             bool running = launcher.AppearanceRunning;
             channels.Update(launcher.AppearanceCatalog, launcher.AppearanceInstalled, launcher.AppearanceBusy || launcher.AppearanceChecking || running, launcher.AppearanceOffline);
             motion.Paused = running;
+            RefreshTools(launcher.AppearanceMaintenance);
+        }
+
+        /// <summary>
+        /// Builds the tools row once the area exists; each button is enabled as the window allows
+        /// and the page shown is marked. A change of tab marks the new page at once, since the
+        /// window selects the tab after it has synchronized the navigation.
+        /// </summary>
+        void RefreshTools(MaintenanceArea area) {
+            if (area == null) return;
+            if (tools.Count == 0) {
+                var row = new WrapPanel { Margin = new Thickness(30, 20, 30, 0) };
+                foreach (string name in new[] { "Repair", "Diagnostics", "Console" }) {
+                    string page = name;
+                    var button = new Button { Content = name, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(14, 6, 14, 6) };
+                    button.Click += delegate { launcher.AppearanceNavigate(page); };
+                    tools.Add(name, button); row.Children.Add(button);
+                }
+                area.View.Children.Add(row);
+                area.Tabs.SelectionChanged += delegate(object s, SelectionChangedEventArgs e) { if (e.Source == area.Tabs) RefreshTools(area); };
+            }
+            string shown = launcher.AppearancePage;
+            foreach (var tool in tools) {
+                tool.Value.IsEnabled = launcher.AppearanceCanNavigate(tool.Key);
+                if (tool.Key == shown) PageTheme.Primary(tool.Value); else PageTheme.Secondary(tool.Value);
+            }
         }
 
         /// <summary>
@@ -64,6 +93,7 @@ namespace TimeSplitters.Launcher {
                 MinimalTools.Apply(area);
                 LauncherAppearanceDetails.EmptyStates(area.View, "Diagnostics", root);
                 LauncherAppearanceDetails.EmptyStates(area.View, "Console", root);
+                RefreshTools(area);
             }
             string page = launcher.AppearancePage;
             if (page == "Saves") {

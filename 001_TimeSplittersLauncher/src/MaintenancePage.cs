@@ -1,7 +1,8 @@
 /*
  * Builds one of the two code-built maintenance pages: the repair page (verify and repair the game
- * or the launcher, open the game folder) or the diagnostics page (a read-only report with copy,
- * GitHub and crash-report actions). The page does no work itself: the window wires every button,
+ * or the launcher, open the game folder) or the diagnostics page (a read-only report with refresh,
+ * copy, GitHub and crash-report actions, and the choice of extended crash capture for the next
+ * game start). The page does no work itself: the window wires every button,
  * runs the operations and pushes status, progress, verification results and recovery advice back
  * in. A recovery panel above the content shows a failed operation with its Retry button, and the
  * footer holds the status line, a progress bar and Cancel, which show while an operation runs.
@@ -16,13 +17,7 @@ namespace TimeSplitters.Launcher {
 		public readonly Grid View=new Grid();
 		public readonly Button Retry,ViewLogs,Cancel;
 		// Diagnostics page only; null on the repair page.
-		public readonly Button OpenCrash,ExportCrash,ReportBug,RequestEnhancement,Copy;
-		/// <summary>
-		/// A check box because the layout refinements (MinimalTools) move it, as the only check box
-		/// of the toolbar, into the support options; a click asks for a fresh report and the box
-		/// never stays ticked.
-		/// </summary>
-		public readonly CheckBox Refresh;
+		public readonly Button OpenCrash,ExportCrash,ReportBug,RequestEnhancement,Copy,Refresh;
 		// Repair page only; null on the diagnostics page.
 		public readonly Button OpenFiles,VerifyGame,VerifyLauncher,RepairGame,RepairLauncher;
 		public readonly TextBox Report=new TextBox{Name="DiagnosticsReport",IsReadOnly=true,FontFamily=Ui.Monospace,FontSize=12,TextWrapping=TextWrapping.NoWrap,AcceptsReturn=true,Background=PageTheme.Brush("#10243B"),Foreground=PageTheme.Brush("#E4EDF5"),BorderThickness=new Thickness(0),Padding=new Thickness(12)};
@@ -62,13 +57,16 @@ namespace TimeSplitters.Launcher {
 				var toolbar=new DockPanel();page.Children.Add(toolbar);
 				var actions=Row(toolbar);var secondary=Row(toolbar);
 				Copy=Add(actions,"Copy report","CopyDiagnostics");PageTheme.Primary(Copy);
+				Refresh=Add(actions,"Refresh report","RefreshDiagnostics");
 				ReportBug=Add(actions,"Report a bug…","ReportDiagnosticBug");
 				RequestEnhancement=Add(actions,"Suggest an improvement…","RequestDiagnosticEnhancement");
 				OpenCrash=Add(secondary,"Open crash reports","OpenCrashReport");
 				ExportCrash=Add(secondary,"Export crash reports…","ExportCrashReport");
-				Refresh=new CheckBox{Content="Refresh the report now",Name="RefreshDiagnostics",Foreground=PageTheme.Brush("#B4C7D8"),Margin=new Thickness(0,0,0,12)};
-				Refresh.Click+=(sender,e)=>Refresh.IsChecked=false;
-				DockPanel.SetDock(Refresh,Dock.Top);toolbar.Children.Add(Refresh);
+				// The toolbar's only check box, which the layout refinements (MinimalTools) move into
+				// the support options.
+				var extended=new CheckBox{Content="Extended crash capture for the next game start",Name="ExtendedCrashCapture",IsChecked=CrashReports.ExtendedForNextLaunch,Foreground=PageTheme.Brush("#B4C7D8"),Margin=new Thickness(0,0,0,12)};
+				extended.Click+=(sender,e)=>CrashReports.ExtendedForNextLaunch=extended.IsChecked==true;
+				DockPanel.SetDock(extended,Dock.Top);toolbar.Children.Add(extended);
 				Ui.ScrollBars(Report);Report.HorizontalScrollBarVisibility=ScrollBarVisibility.Auto;
 				toolbar.Children.Add(new Border{Background=PageTheme.Brush("#10243B"),BorderBrush=PageTheme.Brush("#2D455C"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(7),Padding=new Thickness(4),Child=Report});
 			}else{
