@@ -160,7 +160,7 @@ public static class Core
         return File.Exists(path) ? Json.String(Json.Object(File.ReadAllText(path)), "version") : "";
     }
 
-    public static bool GameRunning() => Process.GetProcessesByName("futureperfect_recomp").Select(p => { p.Dispose(); return true; }).FirstOrDefault();
+    public static bool GameRunning() => Process.GetProcessesByName("futureperfect_recomp").Select(p => { p.Dispose(); return true; }).ToArray().FirstOrDefault();
 
     public static string MutexName(string root)
     {

@@ -201,8 +201,9 @@ namespace TimeSplitters.Launcher
         /// </summary>
         public static bool GameRunning()
         {
-            foreach (var process in Process.GetProcessesByName("futureperfect_recomp")) { process.Dispose(); return true; }
-            return false;
+            var processes = Process.GetProcessesByName("futureperfect_recomp");
+            foreach (var process in processes) process.Dispose();
+            return processes.Length > 0;
         }
         /// <summary>True only if a process whose image is the installed emulator runs. The basename alone also
         /// matches other builds of the emulator in this account, and would then block updates and repairs.</summary>

@@ -67,6 +67,7 @@ namespace TimeSplitters.Launcher
                     return !process.HasExited && process.StartTime.ToUniversalTime().Ticks == Number(data, "game_started_ticks") ? data : null;
             } catch (ArgumentException) { return null; }
             catch (InvalidOperationException) { return null; }
+            catch (Win32Exception) { return data; }
         }
         private static bool Active(Dictionary<string, object> data) { return data != null && Json.String(data, "state") == "active"; }
         private static long Number(Dictionary<string, object> data, string key)

@@ -271,7 +271,7 @@ namespace TimeSplitters.Launcher {
    if (name.Length == 1 && char.IsLetterOrDigit(name[0])) return char.ToUpperInvariant(name[0]);
    var keys = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) { { "LBUTTON", 1 }, { "RBUTTON", 2 }, { "MBUTTON", 4 }, { "XBUTTON1", 5 }, { "XBUTTON2", 6 }, { "UP", 38 }, { "DOWN", 40 }, { "LEFT", 37 }, { "RIGHT", 39 }, { "RETURN", 13 }, { "ENTER", 13 }, { "BACK", 8 }, { "BACKSPACE", 8 }, { "SPACE", 32 }, { "TAB", 9 }, { "ESCAPE", 27 }, { "SHIFT", 16 }, { "CTRL", 17 }, { "CONTROL", 17 }, { "ALT", 18 }, { "LSHIFT", 160 }, { "RSHIFT", 161 }, { "LCTRL", 162 }, { "RCTRL", 163 }, { "LALT", 164 }, { "RALT", 165 }, { "CAPSLOCK", 20 }, { "INSERT", 45 }, { "DELETE", 46 }, { "HOME", 36 }, { "END", 35 }, { "PAGEUP", 33 }, { "PAGEDOWN", 34 } };
    if (keys.TryGetValue(name, out value)) return value;
-   if (name.StartsWith("F") && int.TryParse(name.Substring(1), out value) && value >= 1 && value <= 24) return 111 + value; return 0;
+   if (name.StartsWith("F", StringComparison.OrdinalIgnoreCase) && int.TryParse(name.Substring(1), out value) && value >= 1 && value <= 24) return 111 + value; return 0;
   }
 
   public int Conflict(int action, int key) {

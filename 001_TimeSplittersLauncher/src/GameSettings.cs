@@ -710,7 +710,7 @@ namespace TimeSplitters.Launcher {
                 { "SHIFT", 16 }, { "CTRL", 17 }, { "CONTROL", 17 }, { "ALT", 18 }, { "LSHIFT", 160 }, { "RSHIFT", 161 }, { "LCTRL", 162 }, { "RCTRL", 163 }, { "LALT", 164 }, { "RALT", 165 }, { "CAPSLOCK", 20 },
                 { "INSERT", 45 }, { "DELETE", 46 }, { "HOME", 36 }, { "END", 35 }, { "PAGEUP", 33 }, { "PAGEDOWN", 34 } };
             if (names.TryGetValue(name, out value)) return value;
-            if (name.StartsWith("F") && int.TryParse(name.Substring(1), out value) && value >= 1 && value <= 24) return 111 + value;
+            if (name.StartsWith("F", StringComparison.OrdinalIgnoreCase) && int.TryParse(name.Substring(1), out value) && value >= 1 && value <= 24) return 111 + value;
             return 0;
         }
         public int Conflict(int action, int key) {

@@ -145,7 +145,7 @@ return page;}
 
 async Task EnsureDiagnostics(){
 if(diagnosticsReady){await RefreshDiagnostics();return;}
-await MaintenanceOperation(diagnosticsPage!,async token=>{token.ThrowIfCancellationRequested();await DiagnosticsService.EnsureInstalled(root).ConfigureAwait(true);await RefreshDiagnostics().ConfigureAwait(true);diagnosticsReady=true;},false).ConfigureAwait(true);
+await MaintenanceOperation(diagnosticsPage!,async token=>{token.ThrowIfCancellationRequested();await DiagnosticsService.EnsureInstalled(root).ConfigureAwait(true);diagnosticsReady=true;await RefreshDiagnostics().ConfigureAwait(true);},false).ConfigureAwait(true);
 }
 
 public void ShowMaintenance(bool diagnostics){_=EnsureDiagnostics();maintenanceArea!.Show(diagnostics);if(diagnostics)diagnosticsPage!.Retry.Focus();else repairPage!.VerifyGame.Focus();}
@@ -155,7 +155,7 @@ if(!lifetime.IsCancellationRequested)page.ShowRecovery(error,()=>MaintenanceOper
 }finally{busy=false;checking=false;Refresh();}
 }
 async Task VerifyFiles(bool launcher){await MaintenanceOperation(repairPage!,async token=>{
-RepairPlan plan=await Task.Run(()=>Core.InspectIntegrity(root,launcher,p=>repairPage!.Progress.Value=p))!.ConfigureAwait(true);token.ThrowIfCancellationRequested();
+RepairPlan plan=await Task.Run(()=>Core.InspectIntegrity(root,launcher,p=>Program.Dispatcher.Invoke(()=>repairPage!.Progress.Value=p)))!.ConfigureAwait(true);token.ThrowIfCancellationRequested();
 if(launcher)launcherVerification=plan.Verification;else gameVerification=plan.Verification;repairPage!.SetVerification(gameVerification,launcherVerification);
 SetStatus(launcher?"Launcher integrity verified.":"Game integrity verified.");
 });}
@@ -180,7 +180,7 @@ diagnosticsPage.Status(draft.RequiresPaste?(copied?"GitHub draft opened. Paste t
 void Open(string path){try{Process.Start(new ProcessStartInfo(path){UseShellExecute=true});}catch(Exception ex){Fail(ex);}}
 void OpenFolder(string name){try{string path=Core.PathIn(root,name);Directory.CreateDirectory(path);Open(path);}catch(Exception ex){Fail(ex);}}
 async Task RepairFiles(bool launcher){await MaintenanceOperation(repairPage!,async token=>{
-int files=await Task.Run(()=>Core.Repair(root,launcher,p=>repairPage!.Progress.Value=p,token))!.ConfigureAwait(true);
+int files=await Task.Run(()=>Core.Repair(root,launcher,p=>Program.Dispatcher.Invoke(()=>repairPage!.Progress.Value=p),token))!.ConfigureAwait(true);
 token.ThrowIfCancellationRequested();
 VerificationResult result=await Task.Run(()=>Core.Verify(launcher?Core.PathIn(root,"Bin"):root,launcher)).ConfigureAwait(true);
 if(launcher)launcherVerification=result;else gameVerification=result;
@@ -286,7 +286,7 @@ else
 	{
 	ShowUpdateState(UpdatePresentationState.Ready);string? message=specific?"Installed example-author/TimeSplitters-FuturePerfect-Recomp "+release.Version+". Verified files were installed; player progress and settings were left unchanged.":release.LauncherAssetUrl==null?"Installed example-author/TimeSplitters-FuturePerfect-Recomp "+release.Version+". Player progress and settings were left unchanged.":null;
 	string? detailedMessage=message;
-	if(!specific&&release.LauncherAssetUrl is null)
+	if(!specific&&release.LauncherAssetUrl is not null)
 	{
 		try
 		{
@@ -321,7 +321,7 @@ if(lifetime.IsCancellationRequested)return;
 int status=process.ExitCode;PartialWorldCache.Store(Core.PathIn(root,"Data"));GameSessions.Clear(root);SaveBackups.BackupSafely(Core.PathIn(root,"Data"));
 if(status!=0){Program.Log(root,"Game exited with status " + status + ".");try{DiagnosticsService.CaptureIfNeeded(root, Core.PathIn(root,"Bin"));}catch(Exception error){Program.Log(root,"Diagnostic capture deferred: "+error.GetType().Name);}SetStatus("The game stopped unexpectedly. Diagnostics are available.");}
 else SetStatus("Back in the launcher.");
-CrashReports.WriteUnexpectedMarker(root,status);diagnosticsReady=false;ShowMaintenance(true);
+if(status!=0){CrashReports.WriteUnexpectedMarker(root,status);diagnosticsReady=false;ShowMaintenance(true);}
 }catch(Exception error){Program.Log(root,"Game monitoring interrupted: "+error.GetType().Name);SetStatus("Back in the launcher.");try{CrashReports.WriteUnexpectedMarker(root,-1);diagnosticsReady=false;ShowMaintenance(true);}catch(Exception reportError){Program.Log(root, "Incomplete game session report deferred: " + reportError.GetType().Name);}}finally{process.Dispose();gameMonitoring=false;busy=false;checking=false;Refresh();SetGameControls(true);}}
 internal async Task LaunchGame(string? crashTestMode = null)
 {
@@ -354,7 +354,7 @@ internal async Task LaunchGame(string? crashTestMode = null)
 				case LivingRoomSetupChoice.KeyboardOnce:
 					SetStatus("Launching once with the keyboard profile...");break;
 				default:
-					SetStatus("Play cancelled. Your saved profile was left unchanged.");return;
+					busy=checking=false;Bar.IsIndeterminate=false;Refresh();SetGameControls(true);SetStatus("Play cancelled. Your saved profile was left unchanged.");return;
 			}
 		}
 		DiagnosticPreparationResult diagnosticResult=await diagnosticLaunch.ConfigureAwait(true);if(diagnosticResult!=DiagnosticPreparationResult.Ready){
@@ -363,7 +363,7 @@ internal async Task LaunchGame(string? crashTestMode = null)
 		}
 	await preferencesSetup.WaitAsync(TimeSpan.FromSeconds(30)).ConfigureAwait(true);
 	var process=Process.Start(start)!;
-			_ = Task.Run(()=>process.WaitForExit()).ContinueWith(_=>Program.Dispatcher.Invoke(()=>_=CompleteLaunchPreparation(process)),TaskScheduler.Default);
+			_ = CompleteLaunchPreparation(process);
 	}catch(Exception error){busy=checking=false;Refresh();SetGameControls(true);Fail(error);}
 }
 async Task CompleteLaunchPreparation(Process process){

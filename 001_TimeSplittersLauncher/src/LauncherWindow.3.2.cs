@@ -91,11 +91,11 @@ namespace TimeSplitters.Launcher
                 Core.CheckExact(Core.Digest(Core.PathIn(root, "launcher.py")), self.Digest("launcher.py"), "launcher.py");
                 Manifest.ValidateTool(root, manifest, @".launcher/self-update.json", token);
                 File.Delete(tempManifest);
-                SelfUpdate.ReplaceLauncher(root);
-                var digest = Core.Digest(Core.PathIn(root, "launcher.py"));
+                var digest = Core.Digest(SelfUpdate.Incoming(root));
                 var rolling = GameChannels.Selected(root) == "rolling";
                 var wanted = manifest.Launcher.Sha256;
                 if (digest != wanted) throw new AccessViolationException("The launcher did not match the manifest hash.\r\nNo files were changed.");
+                SelfUpdate.ReplaceLauncher(root);
                 if (rolling)
                 {
                     SetStatus("The bootstrap and launcher selftest are current.");

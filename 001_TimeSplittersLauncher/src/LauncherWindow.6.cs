@@ -49,11 +49,11 @@ namespace TimeSplitters.Launcher
         {
             // A report already on screen is reused, so changing tabs does not collect again.
             if (diagnosticsReady) return;
-            // Monitoring refreshes directly, because MaintenanceOperation would return early while
-            // busy is set.
+            // Monitoring shows the hang report directly, because MaintenanceOperation would return
+            // early while busy is set.
             if (gameMonitoring)
             {
-                await RefreshDiagnostics();
+                await ShowDiagnosticsHealth();
                 return;
             }
             // Preview mode shows fixed sample text and inspects nothing.

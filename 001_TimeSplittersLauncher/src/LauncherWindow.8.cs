@@ -14,7 +14,7 @@ public sealed partial class LauncherWindow
 {
     private async Task OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (AppearanceOffersUpdate && Button("PlayButton").IsEnabled && !AppearanceRunning) await Play();
+        if (e.Key == System.Windows.Input.Key.Enter) await Button(sender, e);
     }
     private async Task Button(object sender, System.Windows.RoutedEventArgs e)
     {

@@ -86,7 +86,7 @@ namespace TimeSplitters.Launcher
     AppSessions.Entry active=await Task.Run(delegate{return Core.ActiveGameSessionIfAny();});
     if(active!=null&&active.Status==AppSessions.StatusRunning&&!AppSessions.Match(Contexts.Read(root),active.SessionId)){
       MonitorGameSession(active);return;}
-    if(!previewMode&&pendingCrash&&!settings.Visible)TryDo("Could not show your game log",delegate{
+    if(!previewMode&&pendingCrash&&settings!=null&&!settings.Visible)TryDo("Could not show your game log",delegate{
      settings.PrepareForRecovery(CrashMonitor.TimeSplittersLogPath(),
       CrashMonitor.TimeSplittersPreviousLogPath(),CrashMonitor.ReadLog,delegate{pendingCrash=false;SetStatus("Game log ready.");});
     Window.WindowState=WindowState.Normal;Window.Activate();});
@@ -126,8 +126,8 @@ namespace TimeSplitters.Launcher
      busy=false;await VerifyAndLaunchAsync();
      busy=false;
      if(pendingCrash){Window.WindowState=WindowState.Normal;Window.Activate();}
-    }catch(OperationCanceledException){SetUpdatePresentation(UpdatePresentationState.Update);if(closeAfterTransfer){SetStatus("Download paused. Closing launcher…");lifetime.Cancel();Window.Close();}else{SetStatus("Download cancelled.");Window.Show();Window.WindowState=WindowState.Normal;Window.Activate();}}
-    catch(Exception error){busy=false;Window.Show();Fail(error);}finally{updateStop=null;Window.IsEnabled=true;closeAfterTransfer=false;Refresh();}
+    }catch(OperationCanceledException){busy=false;SetUpdatePresentation(UpdatePresentationState.Update);if(closeAfterTransfer){SetStatus("Download paused. Closing launcher…");lifetime.Cancel();Window.Close();}else{SetStatus("Download cancelled.");Window.Show();Window.WindowState=WindowState.Normal;Window.Activate();}}
+    catch(Exception error){busy=false;Window.Show();Fail(error);}finally{updateStop=null;Window.IsEnabled=true;closeAfterTransfer=false;busy=false;Refresh();}
    };
    Button("ImportButton").Click+=async delegate{
     busy=true;Refresh();
@@ -161,7 +161,7 @@ namespace TimeSplitters.Launcher
      Release game=PreviewChannel?null:report.RequiredGameUpdate;
      Release launcher=PreviewChannel?null:report.OptionalLauncherUpdate;
      bool pending=PreviewChannel?next.IsNewerThan(installed):report.PackageChannel==ContextStore.Current && report.State==Contexts.UpdateState.FreePatchReady;
-     if(!pending && report.MigrationRequired){
+     if(!pending && report!=null && report.MigrationRequired){
       SetStatus(report.Message);
       Window.Show();Window.WindowState=WindowState.Normal;Window.Activate();
       recoveryText.Text=report.Message;
@@ -169,12 +169,12 @@ namespace TimeSplitters.Launcher
       ShowMaintenance(false);
       return;
      }
-     if(!pending && report.State==Contexts.UpdateState.ProviderUpdateRequired){
+     if(!pending && report!=null && report.State==Contexts.UpdateState.ProviderUpdateRequired){
       SetStatus(report.Message);Window.Show();Window.WindowState=WindowState.Normal;Window.Activate();
       SetProviderRecovery(report.Message);
       return;
      }
-     if(!pending && report.State==Contexts.UpdateState.PackageMetadataIncomplete){SetStatus(report.Message);Window.Show();Window.WindowState=WindowState.Normal;Window.Activate();return;}
+     if(!pending && report!=null && report.State==Contexts.UpdateState.PackageMetadataIncomplete){SetStatus(report.Message);Window.Show();Window.WindowState=WindowState.Normal;Window.Activate();return;}
      if(!pending){SetUpdatePresentation(installed.Length==0&&!PreviewChannel?UpdatePresentationState.NotInstalled:UpdatePresentationState.Ready);SetStatus("You already have the latest version.");return;}
      if(PreviewChannel){SetStatus("Downloading v"+FormatVersion(next.Tag)+"…");using(updateStop=new CancellationTokenSource()){SetUpdatePresentation(UpdatePresentationState.Update,"Downloading v"+FormatVersion(next.Tag)+"…");await Updater.CheckAndUpdateAsync(next,root,updateStop.Token,delegate(string value,double amount){Bar.IsIndeterminate=false;Bar.Value=amount;SetStatus(value);});}SetUpdatePresentation(UpdatePresentationState.Ready);}
      else if(report.State==Contexts.UpdateState.InstallerSelfUpgradeAvailable){
@@ -187,8 +187,8 @@ namespace TimeSplitters.Launcher
      busy=false;await VerifyAndLaunchAsync();
      busy=false;
      if(pendingCrash){Window.WindowState=WindowState.Normal;Window.Activate();}
-    }catch(OperationCanceledException){SetUpdatePresentation(UpdatePresentationState.Update);if(closeAfterTransfer){SetStatus("Download paused. Closing launcher…");lifetime.Cancel();Window.Close();}else{SetStatus("Download cancelled.");Window.Show();Window.WindowState=WindowState.Normal;Window.Activate();}}
-    catch(Exception error){busy=false;Window.Show();Fail(error);}finally{updateStop=null;Window.IsEnabled=true;closeAfterTransfer=false;AppLifecycle.Current.EndLongOperation();Refresh();}
+    }catch(OperationCanceledException){busy=false;SetUpdatePresentation(UpdatePresentationState.Update);if(closeAfterTransfer){SetStatus("Download paused. Closing launcher…");lifetime.Cancel();Window.Close();}else{SetStatus("Download cancelled.");Window.Show();Window.WindowState=WindowState.Normal;Window.Activate();}}
+    catch(Exception error){busy=false;Window.Show();Fail(error);}finally{updateStop=null;Window.IsEnabled=true;closeAfterTransfer=false;busy=false;AppLifecycle.Current.EndLongOperation();Refresh();}
    };
    Button("RollbackButton").Click+=delegate{
     if(MessageBox.Show(Window,"Restore the previous installed release? Your game data, saves and settings will be kept.","Restore previous release",MessageBoxButton.YesNo,MessageBoxImage.Question)!=MessageBoxResult.Yes)return;
@@ -286,11 +286,11 @@ namespace TimeSplitters.Launcher
      string name=item.Name;
      if(string.IsNullOrWhiteSpace(name))name="Version "+Core.LimitText(item.Tag,80);
      string size=item.Size>0?" ("+Core.Bytes(item.Size)+")":"";
-     availableBuildRows.Items.Add(name+size);
-     string row=(((previous==null?0:previous.Length)+versionsPage.Items.Count+1).ToString("00"))+". "+Core.LimitText(name,80);
+     string row=((versionsPage.Items.Count+1).ToString("00"))+". "+Core.LimitText(name,80);
      var ex=versionsPage.Items;
      if(ex.Any(delegate(VersionsPage.VersionRow candidate){
       return candidate.Release!=null&&candidate.Release.Tag==item.Tag;}))continue;
+     availableBuildRows.Items.Add(name+size);
      ex.Add(new VersionsPage.VersionRow(row,item,item.IsNewerThan(installed),
       string.Equals(item.Tag,installed,StringComparison.Ordinal)));
     }

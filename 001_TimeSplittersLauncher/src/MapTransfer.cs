@@ -258,7 +258,7 @@ namespace TimeSplitters.Launcher
                     summary.Problem = ex.Message;
                     // A broken map still shows its raw metadata name, prefix included, when the
                     // metadata can be read.
-                    try { summary.Name = ReadMetaName(meta); } catch (IOException) { }
+                    try { summary.Name = ReadMetaName(meta); } catch (Exception metaError) when (metaError is IOException || metaError is InvalidDataException || metaError is UnauthorizedAccessException) { }
                 }
                 maps.Add(summary);
             }
@@ -314,8 +314,10 @@ namespace TimeSplitters.Launcher
             int chunk = MusicChunk(file);
             if (chunk < 0) return null;
             // Strict UTF-8 decoding throws on malformed bytes instead of substituting replacement
-            // characters.
-            string name = new UTF8Encoding(false, true).GetString(file, chunk + 12, file[chunk + 10]);
+            // characters; the map is then reported as damaged.
+            string name;
+            try { name = new UTF8Encoding(false, true).GetString(file, chunk + 12, file[chunk + 10]); }
+            catch (DecoderFallbackException) { throw new InvalidDataException("The map's custom music filename is damaged."); }
             Core.Require(MusicNameValid(name), "The map's custom music filename is unsafe.");
             return name;
         }

@@ -188,8 +188,9 @@ namespace TimeSplitters.Launcher {
 
     private static bool ReadLink(string text, int start, out string label, out string destination, out int end) {
       label = destination = ""; end = start;
-      int close = text.IndexOf("](", start + 1, StringComparison.Ordinal);
-      if (close < 0) return false;
+      int close = -1, nested = 0;
+      for (int j = start + 1; j < text.Length && close < 0; j++) { if (text[j] == '\\') j++; else if (text[j] == '[') nested++; else if (text[j] == ']' && nested-- == 0) close = j; }
+      if (close < 0 || close + 1 >= text.Length || text[close + 1] != '(') return false;
       int depth = 1;
       for (int i = close + 2; i < text.Length; i++) {
         if (text[i] == '\\') { i++; continue; }

@@ -69,9 +69,9 @@ public static class MusicLibrary {
         string name = Regex.Replace(b.ToString(), "_{2,}", "_").Trim(' ', '.', '_');
         if (name.Length == 0) name = "Track";
         if (Reserved.IsMatch(name)) name = "_" + name;
-        // Four bytes are held back for a suffix from Unique: for ".mp3" the stem is cut to 55
-        // characters, giving 59 in all, and " (2)" brings it to 63.
-        int budget = MaxNameBytes - ext.Length - 4;
+        // Six bytes are held back for a suffix from Unique: for ".mp3" the stem is cut to 53
+        // characters, giving 57 in all, and " (999)" brings it to 63.
+        int budget = MaxNameBytes - ext.Length - 6;
         if (name.Length > budget) name = name.Substring(0, budget).TrimEnd(' ', '.');
         return name + ext;
     }
@@ -135,11 +135,11 @@ public static class MusicLibrary {
             string folderFull = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // Directories count as taken too, because a track can't be moved onto one.
             var taken = new HashSet<string>(Directory.GetFileSystemEntries(folder).Select(Path.GetFileName), StringComparer.OrdinalIgnoreCase);
+            foreach (string source in sources) Core.Require(!Path.GetFullPath(source).StartsWith(folderFull, SaveLocations.Comparison), Path.GetFileName(source) + " is already in the music folder.");
             var imported = new List<MusicTrack>();
             var buffer = new byte[1 << 20];
             foreach (string source in sources) {
                 token.ThrowIfCancellationRequested();
-                Core.Require(!Path.GetFullPath(source).StartsWith(folderFull, SaveLocations.Comparison), Path.GetFileName(source) + " is already in the music folder.");
                 string name = Unique(folder, SafeName(source), taken);
                 string staging = Path.Combine(folder, ".music-import-" + Guid.NewGuid().ToString("N") + ".tmp");
                 if (progress != null) progress.Report("Importing " + Path.GetFileName(source) + "...");

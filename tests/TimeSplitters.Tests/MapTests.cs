@@ -147,6 +147,28 @@ namespace TimeSplitters.Tests {
         }
 
         [Fact]
+        public void UnreadableMapsDoNotStopTheListing() {
+            using (var t = new SaveRoot()) {
+                PutMap(t, "Temple", Map("Temple"));
+                // Too large metadata, read twice: for the map and again for its raw name.
+                string big = PutMap(t, "Big", Map("Big"));
+                t.Put("Game/Saves/" + MapTransfer.TitleFolder + "/" + big + "/" + MapTransfer.MetaFile, Encoding.Unicode.GetBytes("\uFEFFName=MapMaker: Big\r\n" + new string('x', 4096)));
+                // A music file name that is not UTF-8.
+                var file = Map("Disco", "song.wav");
+                file[604 + 12] = 0xC3; file[604 + 13] = 0x28;
+                int used = BitConverter.ToInt32(file, 600);
+                Put32(file, used, MapTransfer.Crc32(file, used));
+                MapTransfer.Signature(file, MapTransfer.Tiers[0]).CopyTo(file, MapTransfer.Tiers[0]);
+                PutMap(t, "Disco", file);
+                var maps = MapTransfer.List(t.Saves);
+                Assert.Equal(3, maps.Length);
+                Assert.Single(maps, m => m.Valid && m.Name == "Temple");
+                Assert.Single(maps, m => m.Problem == "Oversized save metadata.");
+                Assert.Single(maps, m => m.Problem == "The map's custom music filename is damaged.");
+            }
+        }
+
+        [Fact]
         public void ExportRefusesATargetInsideTheSaveFolder() {
             using (var t = new SaveRoot()) {
                 string folder = PutMap(t, "Temple", Map("Temple"));
