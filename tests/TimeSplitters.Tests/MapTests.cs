@@ -14,7 +14,7 @@ namespace TimeSplitters.Tests {
         /// The smallest map: header, the 588-byte info chunk (pieces, tileset, name, used length),
         /// an optional custom music chunk, the end chunk, the CRC and the signature trailer.
         /// </summary>
-        internal static byte[] Map(string name, string music = null) {
+        internal static byte[] Map(string name, string music = null, Encoding musicEncoding = null) {
             var f = new byte[MapTransfer.Tiers[0] + MapTransfer.SignatureSize];
             Put32(f, 0, 0x00C77667); Put32(f, 4, 301); Put32(f, 8, 0x00C77668); Put32(f, 12, 588);
             Put32(f, 20, 12); f[26] = 2;
@@ -23,7 +23,7 @@ namespace TimeSplitters.Tests {
             if (music != null) {
                 f[30] = 0xFF; f[31] = 0xFF;
                 Put32(f, cursor, 0xC776F7); Put32(f, cursor + 4, 68); f[cursor + 8] = 1;
-                var bytes = Encoding.UTF8.GetBytes(music); f[cursor + 10] = (byte)bytes.Length; bytes.CopyTo(f, cursor + 12);
+                var bytes = (musicEncoding ?? Encoding.UTF8).GetBytes(music); f[cursor + 10] = (byte)bytes.Length; bytes.CopyTo(f, cursor + 12);
                 cursor += 76;
             }
             Put32(f, cursor, 0x00C7766A); Put32(f, cursor + 4, (uint)cursor);
@@ -154,12 +154,7 @@ namespace TimeSplitters.Tests {
                 string big = PutMap(t, "Big", Map("Big"));
                 t.Put("Game/Saves/" + MapTransfer.TitleFolder + "/" + big + "/" + MapTransfer.MetaFile, Encoding.Unicode.GetBytes("\uFEFFName=MapMaker: Big\r\n" + new string('x', 4096)));
                 // A music file name that is not UTF-8.
-                var file = Map("Disco", "song.wav");
-                file[604 + 12] = 0xC3; file[604 + 13] = 0x28;
-                int used = BitConverter.ToInt32(file, 600);
-                Put32(file, used, MapTransfer.Crc32(file, used));
-                MapTransfer.Signature(file, MapTransfer.Tiers[0]).CopyTo(file, MapTransfer.Tiers[0]);
-                PutMap(t, "Disco", file);
+                PutMap(t, "Disco", Map("Disco", "\u00C3song.wav", Encoding.GetEncoding("iso-8859-1")));
                 var maps = MapTransfer.List(t.Saves);
                 Assert.Equal(3, maps.Length);
                 Assert.Single(maps, m => m.Valid && m.Name == "Temple");
