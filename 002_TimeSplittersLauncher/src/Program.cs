@@ -16,7 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
-using TimeSplitters.Launcher;
 namespace TimeSplitters.Launcher {
 /// <summary>
 /// Instances stay alive only through the event handlers they attach to the window, and those
@@ -68,22 +67,22 @@ public static class Bootstrap {
     return RunHelper(root,int.Parse(args[2]),true);
    }
    var afterUpdate=args.Length==1&&args[0]=="--after-self-update";
-   var canvasExport=args.Length==2&&args[0]=="--render-splash";
+   var renderSplash=args.Length==2&&args[0]=="--render-splash";
    LauncherLog.Write(root,"Bootstrap v1.8.4: "+args.Length+" argument(s) "+DescribeArguments(args));
-   int preview;
+   int exitCode;
    // Preview requests are forwarded before the mutex, so they still run while a launcher copy is
    // open.
-   if(TryForwardPreview(root,args,out preview)) return preview;
-   if(args.Length!=0&&!afterUpdate&&!canvasExport) throw new ArgumentException("Unknown bootstrap arguments: "+DescribeArguments(args)+". Open TimeSplitters Launcher.exe without extra arguments for normal startup.");
-   using(var once=new Mutex(false,Core.MutexName(root))) {
+   if(TryForwardPreview(root,args,out exitCode)) return exitCode;
+   if(args.Length!=0&&!afterUpdate&&!renderSplash) throw new ArgumentException("Unknown bootstrap arguments: "+DescribeArguments(args)+". Open TimeSplitters Launcher.exe without extra arguments for normal startup.");
+   using(var mutex=new Mutex(false,Core.MutexName(root))) {
     // A zero timeout makes this a non-blocking check. An abandoned mutex still counts as owned.
-    bool owned;try{owned=once.WaitOne(0);}catch(AbandonedMutexException){owned=true;}
+    bool owned;try{owned=mutex.WaitOne(0);}catch(AbandonedMutexException){owned=true;}
     if(!owned) {MessageBox.Show("The launcher is already open for this installation.","TimeSplitters");return 2;}
     try {
      // Splash rendering skips recovery, so it leaves installation files untouched.
-     if(!canvasExport){Core.RecoverLauncher(root);Core.Recover(root);}
-     var app=new Application();var splash=new StartupWindow(root,afterUpdate,canvasExport,null,null,null);
-     if(canvasExport) {
+     if(!renderSplash){Core.RecoverLauncher(root);Core.Recover(root);}
+     var app=new Application();var splash=new StartupWindow(root,afterUpdate,renderSplash,null,null,null);
+     if(renderSplash) {
       // The window background is copied onto the grid because only the grid is rendered, at
       // 620×330 pixels and 96 DPI.
       var grid=(Grid)splash.Window.Content;grid.Background=splash.Window.Background;
@@ -94,7 +93,7 @@ public static class Bootstrap {
      // Run blocks until the startup window's application exits, and only then does the finally
      // release the mutex.
      app.Run(splash.Window);
-    } finally {once.ReleaseMutex();}
+    } finally {mutex.ReleaseMutex();}
    }
    return 0;
   } catch(Exception ex) {
@@ -111,7 +110,7 @@ public static class Bootstrap {
  internal static bool TryForwardPreview(string root,string[] args,out int exitCode) {
   exitCode=0;
   if(args.Length!=2||(args[0]!="--render-console-preview"&&args[0]!="--render-preview"&&args[0]!="--render-settings-preview"&&args[0]!="--render-settings-graphics"&&args[0]!="--render-settings-audio"&&args[0]!="--render-settings-discord"&&args[0]!="--render-repair-preview"&&args[0]!="--render-diagnostics-preview"&&args[0]!="--render-news-preview"&&args[0]!="--render-versions-preview")) return false;
-  var app=Core.PathIn(root,"Bin/TimeSplitters.App.exe");Core.Require(File.Exists(app),"Launcher application files are missing: "+app+". Extract the complete launcher ZIP into this folder and try again.");
+  var app=Core.PathIn(root,Core.AppPath);Core.Require(File.Exists(app),"Launcher application files are missing: "+app+". Extract the complete launcher ZIP into this folder and try again.");
   var psi=new ProcessStartInfo(app,args[0]+" "+SelfUpdate.Quote(Path.GetFullPath(args[1]))){WorkingDirectory=root,UseShellExecute=false,CreateNoWindow=true};
   // After the 30-second limit the child is killed and given up to 5 more seconds before the
   // timeout is thrown. Otherwise the child's exit code is returned.
@@ -121,11 +120,11 @@ public static class Bootstrap {
  internal static int RunHelper(string root,int parent,bool relaunch) {
   SelfUpdate.WaitForParent(parent);
   var installed=false;
-  using(var once=new Mutex(false,Core.MutexName(root))) {
+  using(var mutex=new Mutex(false,Core.MutexName(root))) {
    bool owned;
    // Unlike normal startup, the helper waits up to 30 seconds for a closing launcher to release
    // the lock.
-   try{owned=once.WaitOne(30000);}catch(AbandonedMutexException){owned=true;}
+   try{owned=mutex.WaitOne(30000);}catch(AbandonedMutexException){owned=true;}
    Core.Require(owned,"Another launcher is using this installation. No launcher update was applied.");
    try {
     Core.RecoverLauncher(root);SelfUpdate.InstallPending(root);LauncherLog.Write(root,"Launcher updated to "+SelfUpdate.InstalledVersion(root));
@@ -136,9 +135,9 @@ public static class Bootstrap {
     // relaunched in both cases; only the exit code shows the outcome.
     var message=AntivirusErrors.Find(ex)==null?ex.Message:RecoveryInfo.From(ex,false).Message;
     Core.Write(Core.PathIn(root,".launcher/self-last-result.txt"),"Launcher update did not complete. "+message+" See launcher.log for recovery details.");
-   } finally {once.ReleaseMutex();}
+   } finally {mutex.ReleaseMutex();}
   }
-  if(relaunch) AntivirusErrors.Start(new ProcessStartInfo(Core.PathIn(root,"TimeSplitters Launcher.exe"),"--after-self-update"){WorkingDirectory=root,UseShellExecute=true});
+  if(relaunch) AntivirusErrors.Start(new ProcessStartInfo(Core.PathIn(root,Core.LauncherName),"--after-self-update"){WorkingDirectory=root,UseShellExecute=true});
   return installed?0:1;
  }
 }

@@ -9,19 +9,13 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.IO.Compression;
 using System.Windows.Markup;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Threading;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 namespace TimeSplitters.Launcher {
 /// <summary>
 /// Holds the window plus the state shared by its button handlers and the async Start run.
@@ -63,7 +57,7 @@ internal sealed class StartupWindow {
   // Disabled when the app executable is missing. During a run, the click only cancels stop:
   // Start's catch sees the cancellation, skips the offline choice, and its final Finish(false)
   // opens the app. Outside a run, it opens the app directly.
-  var open = (Button)Window.FindName("Continue"); open.IsEnabled = File.Exists(Core.PathIn(root,"Bin/TimeSplitters.App.exe")); open.Click += (s, e) => { Status.Text = "Opening your installed launcher…"; if (running) stop.Cancel(); else Finish(false); };
+  var open = (Button)Window.FindName("Continue"); open.IsEnabled = File.Exists(Core.PathIn(root,Core.AppPath)); open.Click += (s, e) => { Status.Text = "Opening your installed launcher…"; if (running) stop.Cancel(); else Finish(false); };
   ((Button)Window.FindName("Retry")).Click += async (s, e) => { if (launchFailed) Finish(false); else await Start(); };
   ((Button)Window.FindName("Folder")).Click += (s, e) => OpenDirectory(root);
   ((Button)Window.FindName("Logs")).Click += (s, e) => OpenDirectory(Core.PathIn(root, ".launcher"));
@@ -108,17 +102,16 @@ internal sealed class StartupWindow {
        // Ignores callbacks from a superseded run: after one retry, attempt is 2, so a late
        // callback carrying generation 1 returns early. The bar is indeterminate during the
        // Verifying and Preparing phases and shows Percent otherwise.
-       Action<TransferSnapshot> update = value => { if (!running || generation != attempt || stop.IsCancellationRequested) return; Progress.IsIndeterminate = value.Phase == "Verifying" || value.Phase == "Preparing"; Progress.Value = value.Percent; Status.Text = "Launcher v" + release.Tag + " · " + value.Summary; };
-       var hidden = new TransferProgress(update);
-	       // A false result leaves ready false, so the installed app opens as if no release
-	       // existed.
-	       if (await SelfUpdate.Prepare(root,release,client,hidden,cancel.Token,false)) {
+       var progress = new TransferProgress(value => { if (!running || generation != attempt || stop.IsCancellationRequested) return; Progress.IsIndeterminate = value.Phase == "Verifying" || value.Phase == "Preparing"; Progress.Value = value.Percent; Status.Text = "Launcher v" + release.Tag + " · " + value.Summary; });
+       // A false result leaves ready false, so the installed app opens as if no release
+       // existed.
+       if (await SelfUpdate.Prepare(root,release,client,progress,cancel.Token,false)) {
        // If Continue or a close cancelled stop during preparation, this throws before the helper
        // is created, so nothing is handed off. The helper is a copy of this executable.
        stop.Token.ThrowIfCancellationRequested(); var helper = Core.PathIn(root,".launcher/self-helper.exe"); AntivirusErrors.Copy(System.Reflection.Assembly.GetExecutingAssembly().Location,helper,true);
-	        // The helper receives the quoted root and this process's id. ready = true makes Finish
-	        // skip startApplication and only close the window.
-	        var pi=new ProcessStartInfo(helper,"--apply-launcher "+SelfUpdate.Quote(root)+" "+Process.GetCurrentProcess().Id); pi.WorkingDirectory=root; pi.UseShellExecute=true; AntivirusErrors.Start(pi); ready=true;
+        // The helper receives the quoted root and this process's id. ready = true makes Finish
+        // skip startApplication and only close the window.
+        var start=new ProcessStartInfo(helper,"--apply-launcher "+SelfUpdate.Quote(root)+" "+Process.GetCurrentProcess().Id); start.WorkingDirectory=root; start.UseShellExecute=true; AntivirusErrors.Start(start); ready=true;
         }
        }
       }
@@ -141,7 +134,7 @@ internal sealed class StartupWindow {
   Window.Height = 360; ((TextBlock)Window.FindName("Heading")).Text = "Launcher update unavailable"; Status.Text = "Try checking again, or play using your installed launcher. An internet connection is only needed to download updates."; Progress.IsIndeterminate = false; Progress.Value = 0;
   // Continue is hidden as well, so the two offline buttons are the only way forward.
   foreach (var name in new[] { "Retry", "Folder", "Logs", "Continue" }) ((Button)Window.FindName(name)).Visibility = Visibility.Collapsed;
-  ((FrameworkElement)Window.FindName("OfflineActions")).Visibility = Visibility.Visible; ((Button)Window.FindName("PlayOffline")).IsEnabled = File.Exists(Core.PathIn(root,"Bin/TimeSplitters.App.exe"));
+  ((FrameworkElement)Window.FindName("OfflineActions")).Visibility = Visibility.Visible; ((Button)Window.FindName("PlayOffline")).IsEnabled = File.Exists(Core.PathIn(root,Core.AppPath));
  }
  /// <summary>
  /// When the helper took over, or a close was requested, it skips launching and only marks the
@@ -149,6 +142,6 @@ internal sealed class StartupWindow {
  /// window from RecoveryInfo at height 490. It sets launchFailed so Retry repeats only the launch,
  /// and returns with the window open.
  /// </summary>
- void Finish(bool handedOff) { if (!handedOff && !closeRequested) try { startApplication(); } catch (Exception e) { var native = e as System.ComponentModel.Win32Exception; LauncherLog.Write(root, "Startup application launch failed" + (native == null ? "" : " (Windows error " + native.NativeErrorCode + ")") + ": " + e); RecoveryInfo recovery = RecoveryInfo.LauncherStart(e, Core.PathIn(root,"Bin/TimeSplitters.App.exe")); ((FrameworkElement)Window.FindName("OfflineActions")).Visibility = Visibility.Collapsed; launchFailed = true; Window.Height=490; ((TextBlock)Window.FindName("Heading")).Text=recovery.Title; Status.Text=recovery.Message; Progress.IsIndeterminate=false; Progress.Value=0; ((TextBlock)Window.FindName("Version")).Visibility=Visibility.Collapsed; ((Button)Window.FindName("Continue")).Visibility=Visibility.Collapsed; var retry=((Button)Window.FindName("Retry")); retry.Content=recovery.RetryLabel; retry.Visibility=Visibility.Visible; ((Button)Window.FindName("Folder")).Visibility=Visibility.Visible; ((Button)Window.FindName("Logs")).Visibility=Visibility.Visible; return; } finished=true; Window.Close(); }
+ void Finish(bool handedOff) { if (!handedOff && !closeRequested) try { startApplication(); } catch (Exception e) { var native = e as Win32Exception; LauncherLog.Write(root, "Startup application launch failed" + (native == null ? "" : " (Windows error " + native.NativeErrorCode + ")") + ": " + e); RecoveryInfo recovery = RecoveryInfo.LauncherStart(e, Core.PathIn(root,Core.AppPath)); ((FrameworkElement)Window.FindName("OfflineActions")).Visibility = Visibility.Collapsed; launchFailed = true; Window.Height=490; ((TextBlock)Window.FindName("Heading")).Text=recovery.Title; Status.Text=recovery.Message; Progress.IsIndeterminate=false; Progress.Value=0; ((TextBlock)Window.FindName("Version")).Visibility=Visibility.Collapsed; ((Button)Window.FindName("Continue")).Visibility=Visibility.Collapsed; var retry=(Button)Window.FindName("Retry"); retry.Content=recovery.RetryLabel; retry.Visibility=Visibility.Visible; ((Button)Window.FindName("Folder")).Visibility=Visibility.Visible; ((Button)Window.FindName("Logs")).Visibility=Visibility.Visible; return; } finished=true; Window.Close(); }
 }
 }
