@@ -5,7 +5,7 @@
  * centre, settings, saves, maintenance, news and version hosts shows at a time. Shared flags such
  * as busy, gameMonitoring and handingOff decide which actions may run and whether the window may
  * close. Version history is fetched and a chosen entry installed by the versions page code in
- * LauncherWindow.4.cs.
+ * LauncherWindow.Versions.cs.
  */
 using System; using System.Diagnostics;
 using System.IO; using System.Linq; using System.Net.Http; using System.Runtime.InteropServices; using System.Security.Cryptography; using System.Text; using System.Threading; using System.Threading.Tasks; using System.Web.Script.Serialization; using System.Windows; using System.Windows.Controls; using System.Windows.Markup; using System.Windows.Media; using System.Windows.Media.Imaging; using System.Windows.Input; using System.Windows.Navigation; using System.Windows.Threading;

@@ -1,6 +1,6 @@
 /*
  * Runs the launcher's long operations: starting and watching the game, and dispatching named
- * actions (a release is installed by DownloadGame in Program.2.cs). Play checks its
+ * actions (a release is installed by DownloadGame in LauncherWindow.Download.cs). Play checks its
  * preconditions and calls LaunchGame, which starts the process with log files and a session
  * record, then awaits MonitorGame until the game exits. The flags busy, updateStop, pendingCrash
  * and diagnosticsReady are shared between these methods and Refresh, so one operation runs at a
