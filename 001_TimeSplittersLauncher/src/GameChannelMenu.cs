@@ -11,10 +11,9 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using TimeSplitters.Launcher;
 
 namespace TimeSplitters.Launcher {
-// The composed native version menu. Entry point stays in the game panel; confirmation is delegated back to the host.
+// The game version menu. Its entry button stays in the game panel; confirming a choice is left to the host.
 public sealed class GameChannelMenu {
     readonly Button entry;readonly TextBlock label;readonly Border panel;readonly GameVersionMenuPage page=new GameVersionMenuPage();Release installed;
     /// <summary>
@@ -22,16 +21,15 @@ public sealed class GameChannelMenu {
     /// close.
     /// </summary>
     Action openChanged;public event Action OpenChanged {add{openChanged+=value;}remove{openChanged-=value;}}
-    static Brush B(string value){return(Brush)new BrushConverter().ConvertFromString(value);}
-    public GameChannelMenu(Window window,Grid stage,TextBlock text,GameChannelPickerPage native,Action browse,Action<Release> confirm,Release current) {
+    public GameChannelMenu(Window window,Grid stage,TextBlock text,GameChannelPickerPage picker,Action browse,Action<Release> confirm,Release current) {
         // The label must sit in a Panel. It is taken out and becomes the button's content, and the
         // button is appended to the end of that panel.
         label=text;installed=current;Panel parent=(Panel)label.Parent;parent.Children.Remove(label);
-        entry=new Button{Content=label,Padding=new Thickness(4,2,4,2),Margin=new Thickness(0),MinHeight=24,Background=Brushes.Transparent,BorderThickness=new Thickness(0),Foreground=B("#85D4FF"),HorizontalAlignment=HorizontalAlignment.Right,Cursor=Cursors.Hand};
+        entry=new Button{Content=label,Padding=new Thickness(4,2,4,2),Margin=new Thickness(0),MinHeight=24,Background=Brushes.Transparent,BorderThickness=new Thickness(0),Foreground=Ui.Brush("#85D4FF"),HorizontalAlignment=HorizontalAlignment.Right,Cursor=Cursors.Hand};
         label.FontSize=11;label.MaxWidth=252;label.TextWrapping=TextWrapping.NoWrap;label.TextTrimming=TextTrimming.CharacterEllipsis;parent.Children.Add(entry);AutomationProperties.SetName(entry,"Game channel and version");entry.Click+=(s,e)=>{if(IsOpen)Close();else ShowMain();};
         // Anchored bottom-right and collapsed until the page opens. Cycle keeps Tab focus inside
         // the panel.
-        panel=new Border{Child=new ScrollViewer{Content=page.View,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled},Width=360,MaxHeight=470,Padding=new Thickness(16),Background=B("#101E2D"),BorderBrush=B("#3B5268"),BorderThickness=new Thickness(1),Margin=new Thickness(0,0,28,128),HorizontalAlignment=HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Bottom,Visibility=Visibility.Collapsed};KeyboardNavigation.SetTabNavigation(panel,KeyboardNavigationMode.Cycle);stage.Children.Add(panel);
+        panel=new Border{Child=new ScrollViewer{Content=page.View,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled},Width=360,MaxHeight=470,Padding=new Thickness(16),Background=Ui.Brush("#101E2D"),BorderBrush=Ui.Brush("#3B5268"),BorderThickness=new Thickness(1),Margin=new Thickness(0,0,28,128),HorizontalAlignment=HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Bottom,Visibility=Visibility.Collapsed};KeyboardNavigation.SetTabNavigation(panel,KeyboardNavigationMode.Cycle);stage.Children.Add(panel);
         page.Opened+=()=>{panel.Visibility=Visibility.Visible;if(openChanged!=null)openChanged();};
         page.Closed+=()=>{panel.Visibility=Visibility.Collapsed;if(openChanged!=null)openChanged();};
         page.Browse+=browse;

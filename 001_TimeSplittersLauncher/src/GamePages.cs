@@ -135,9 +135,9 @@ Track.ItemsSource=choices;Track.SelectedItem=choices.First(c=>c.Id==lastPreview)
   void Footer(){View.Children.Add(new Border{Height=1,Background=Ui.Brush("#294E70"),Margin=new Thickness(0,10,0,8)});Row("All game versions…",delegate{Close();if(Browse!=null)Browse();},false);View.Children.Add(Text(offline?"Offline · installed Play remains available":"Releases from GitHub · saves and settings are kept",10,"#829BB2"));}
   public void ShowMain(){
    // Does nothing while blocked, leaving any current view unchanged.
-   if(blocked)return;pending=null;Header("Game version",false);bool has=installed.Tag!="Not installed";View.Children.Add(Text(has?"Installed · "+Name(installed)+" · "+installed.Tag:"Choose a channel to install.",11,"#D5E2ED"));
+   if(blocked)return;pending=null;Header("Game version",false);bool hasInstalled=installed.Tag!="Not installed";View.Children.Add(Text(hasInstalled?"Installed · "+Name(installed)+" · "+installed.Tag:"Choose a channel to install.",11,"#D5E2ED"));
    // The Stable option is disabled when offline or when the catalog has no stable release.
-   var stable=GameChannels.Select(releases,"stable");Option("Stable","Recommended",stable==null?"No published release":stable.Tag,delegate{Select("stable");},has&&installed.Channel=="stable").IsEnabled=!offline&&stable!=null;
+   var stable=GameChannels.Select(releases,"stable");Option("Stable","Recommended",stable==null?"No published release":stable.Tag,delegate{Select("stable");},hasInstalled&&installed.Channel=="stable").IsEnabled=!offline&&stable!=null;
    // Only preview channels that have at least one release are counted, the same rule
    // FirstPreviewChannel uses.
    var tracks=GameChannels.Choices(releases,"stable").Where(c=>c.Id!="stable"&&releases.Any(r=>r.Channel==c.Id)).Count();Option("Preview tracks",tracks+" testing tracks · Choose a preview build",null,delegate{ShowPreview();},false).IsEnabled=!offline&&tracks>0;Footer();Present();

@@ -66,9 +66,8 @@ namespace TimeSplitters.Launcher {
             if (tools.Count == 0) {
                 var row = new WrapPanel { Margin = new Thickness(30, 20, 30, 0) };
                 foreach (string name in new[] { "Repair", "Diagnostics", "Console" }) {
-                    string page = name;
                     var button = new Button { Content = name, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(14, 6, 14, 6) };
-                    button.Click += delegate { launcher.AppearanceNavigate(page); };
+                    button.Click += delegate { launcher.AppearanceNavigate(name); };
                     tools.Add(name, button); row.Children.Add(button);
                 }
                 area.View.Children.Add(row);

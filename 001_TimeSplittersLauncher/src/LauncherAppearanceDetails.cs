@@ -37,26 +37,26 @@ public static class LauncherAppearanceDetails {
     /// which falls back to 940×640.
     /// </summary>
     public static Size LayoutSize(Size client) {
-        double dpi=Math.Min(1,Math.Min(client.Width/940,client.Height/640));
-        return dpi>0?new Size(client.Width/dpi,client.Height/dpi):new Size(940,640);
+        double scale=Math.Min(1,Math.Min(client.Width/940,client.Height/640));
+        return scale>0?new Size(client.Width/scale,client.Height/scale):new Size(940,640);
     }
     public static void FitWindow(Window window,Grid body) {
         // DownOnly lets the Viewbox shrink the body when the client is smaller than the layout,
         // but never enlarge it.
-        Viewbox c=new Viewbox{Stretch=Stretch.Uniform,StretchDirection=StretchDirection.DownOnly};
+        Viewbox viewbox=new Viewbox{Stretch=Stretch.Uniform,StretchDirection=StretchDirection.DownOnly};
         // The content is cleared first because body may still be the window's content, and an
         // element cannot have two parents.
-        window.Content=null;c.Child=body;window.Content=c;
+        window.Content=null;viewbox.Child=body;window.Content=viewbox;
         Action resize=()=>{Size layout=LayoutSize(new Size(Math.Max(1,window.ActualWidth),Math.Max(1,window.ActualHeight)));body.Width=layout.Width;body.Height=layout.Height;};
         Action fit=()=>{
             // The HwndSource exists only after SourceInitialized, so earlier calls do nothing.
             var source=PresentationSource.FromVisual(window) as System.Windows.Interop.HwndSource;if(source==null)return;
             // Working-area pixels are converted to device-independent units so they can be
             // compared with Width and Height.
-            var screen=System.Windows.Forms.Screen.FromHandle(source.Handle);var w=source.CompositionTarget.TransformFromDevice.Transform(new Vector(screen.WorkingArea.Width,screen.WorkingArea.Height));
+            var screen=System.Windows.Forms.Screen.FromHandle(source.Handle);var workArea=source.CompositionTarget.TransformFromDevice.Transform(new Vector(screen.WorkingArea.Width,screen.WorkingArea.Height));
             // The minimum size is 640×400, or the working area if that is smaller, so the window
             // can always fit on the screen.
-            window.MinWidth=Math.Min(640,w.X);window.MinHeight=Math.Min(400,w.Y);window.Width=Math.Min(window.Width,w.X);window.Height=Math.Min(window.Height,w.Y);resize();
+            window.MinWidth=Math.Min(640,workArea.X);window.MinHeight=Math.Min(400,workArea.Y);window.Width=Math.Min(window.Width,workArea.X);window.Height=Math.Min(window.Height,workArea.Y);resize();
         };
         window.SourceInitialized+=(s,e)=>fit();window.SizeChanged+=(s,e)=>resize();window.DpiChanged+=(s,e)=>fit();resize();
     }
@@ -96,7 +96,7 @@ public static class LauncherAppearanceDetails {
         // A maximized or minimized window reports RestoreBounds, so the normal-size rectangle is
         // saved. The JSON goes to a .tmp file first and only then replaces the target, so a failed
         // write leaves the previous file intact.
-        window.Closing+=(s,e)=>{try{Rect b=window.WindowState==WindowState.Normal?new Rect(window.Left,window.Top,window.ActualWidth,window.ActualHeight):window.RestoreBounds;var p=new Placement{Left=b.Left,Top=b.Top,Width=b.Width,Height=b.Height,Maximized=maximized};if(!Valid(p))return;Directory.CreateDirectory(Path.GetDirectoryName(path));string temporary=path+".tmp";File.WriteAllText(temporary,Json.Serializer().Serialize(p));if(File.Exists(path))File.Replace(temporary,path,null);else File.Move(temporary,path);}catch(IOException){}catch(UnauthorizedAccessException){}};
+        window.Closing+=(s,e)=>{try{Rect bounds=window.WindowState==WindowState.Normal?new Rect(window.Left,window.Top,window.ActualWidth,window.ActualHeight):window.RestoreBounds;var p=new Placement{Left=bounds.Left,Top=bounds.Top,Width=bounds.Width,Height=bounds.Height,Maximized=maximized};if(!Valid(p))return;Directory.CreateDirectory(Path.GetDirectoryName(path));string temporary=path+".tmp";File.WriteAllText(temporary,Json.Serializer().Serialize(p));if(File.Exists(path))File.Replace(temporary,path,null);else File.Move(temporary,path);}catch(IOException){}catch(UnauthorizedAccessException){}};
     }
     public static void Fade(UIElement content,bool allowed) {
         // Clears any running fade first, so opacity returns to its base value even when the fade
@@ -135,7 +135,7 @@ public static class LauncherAppearanceDetails {
         // note shows only while the text is empty or whitespace. TextChanged keeps it current.
         if(page=="Console") {var output=Tree(root).OfType<ConsoleOutput>().First(t=>t.Name=="GameConsoleOutput");if(Mark(attached,output)){var host=(Border)output.Parent;host.Child=null;var grid=new Grid();grid.Children.Add(output);var note=new StackPanel{Margin=new Thickness(24),HorizontalAlignment=HorizontalAlignment.Left,VerticalAlignment=VerticalAlignment.Top,IsHitTestVisible=false};note.Children.Add(new TextBlock{Text="No game output yet",FontSize=17,Foreground=Ink("#DFEAF4"),Margin=new Thickness(0,0,0,8)});note.Children.Add(new TextBlock{Text="Game logs and errors appear here after you launch the game.\nPause keeps the display still; Clear view clears only this display.\nThe original logs remain saved in the installation’s Logs folder.",FontSize=12,Foreground=Ink("#9FB5C9"),TextWrapping=TextWrapping.Wrap});note.Visibility=string.IsNullOrWhiteSpace(output.Text)?Visibility.Visible:Visibility.Collapsed;grid.Children.Add(note);host.Child=grid;output.TextChanged+=(s,e)=>note.Visibility=string.IsNullOrWhiteSpace(output.Text)?Visibility.Visible:Visibility.Collapsed;}}
         if(page=="Diagnostics") {
-            // Keep the bounded Diagnostics XAML intact; add one local, explicit empty note.
+            // The Diagnostics XAML stays as it is; an empty-state note is added to its support options.
             var expander=Tree(root).OfType<Expander>().First(e=>e.Name=="DiagnosticsSupportOptions");var support=(StackPanel)expander.Content;
             // Found by name instead of through the weak table, so a repeat call reuses the note
             // rather than inserting another one.

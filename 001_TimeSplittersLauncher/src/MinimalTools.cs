@@ -174,7 +174,7 @@ public static class MinimalTools {
       // The command row is found through its pause button; its parent is cast to Panel so the row
       // can be swapped in place.
       var commandRow = Tree(root).OfType<WrapPanel>().First(p => p.Children.OfType<Button>().Any(b => b.Name == "PauseConsole"));
-      var actions = (Panel)commandRow.Parent;
+      var owner = (Panel)commandRow.Parent;
       var consolePanel = new UniformGrid { Rows = 1, Columns = 4, Margin = new Thickness(-4, 0, -4, 16) };
       Grid.SetRow(consolePanel, Grid.GetRow(commandRow));
       // Non-button commands keep their natural width and are centered in their cell instead of
@@ -185,7 +185,7 @@ public static class MinimalTools {
         else { command.Margin = new Thickness(4, 0, 4, 0); command.HorizontalAlignment = HorizontalAlignment.Center; }
         consolePanel.Children.Add(command);
       }
-      int index = actions.Children.IndexOf(commandRow); actions.Children.Remove(commandRow); actions.Children.Insert(index, consolePanel);
+      int index = owner.Children.IndexOf(commandRow); owner.Children.Remove(commandRow); owner.Children.Insert(index, consolePanel);
     }
     // Runs after the page changes so rows created or emptied above are handled by their final
     // shape.

@@ -87,7 +87,7 @@ namespace TimeSplitters.Launcher {
           target.Add(run);
           continue;
         }
-        Span span = node.Kind == "bold" ? (Span)new Bold() : node.Kind == "italic" ? (Span)new Italic() : new Span();
+        Span span = node.Kind == "bold" ? new Bold() : node.Kind == "italic" ? new Italic() : new Span();
         if (node.Kind == "strike") span.TextDecorations = TextDecorations.Strikethrough;
         if (node.Kind == "link") {
           Hyperlink link = new Hyperlink { NavigateUri = new Uri(node.Url), ToolTip = node.Url, Foreground = PageTheme.Brush("#86CDFF"), Focusable = true };

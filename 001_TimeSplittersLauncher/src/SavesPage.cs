@@ -87,13 +87,13 @@ namespace TimeSplitters.Launcher {
 		public SavesPage(string root,bool preview,bool installationLockHeld=false){
 			this.root=root;this.preview=preview;this.installationLockHeld=installationLockHeld;
 			View.Margin=new Thickness(30,24,30,18);View.Background=PageTheme.Brush("#071321");Ui.Theme(View);
-			var bottom=new DockPanel();View.Children.Add(bottom);
-			var footer=new DockPanel{Margin=new Thickness(0,14,0,0)};DockPanel.SetDock(footer,Dock.Bottom);bottom.Children.Add(footer);
+			var page=new DockPanel();View.Children.Add(page);
+			var footer=new DockPanel{Margin=new Thickness(0,14,0,0)};DockPanel.SetDock(footer,Dock.Bottom);page.Children.Add(footer);
 			Cancel=Button("Cancel operation","CancelSaveOperation");DockPanel.SetDock(Cancel,Dock.Right);footer.Children.Add(Cancel);
 			// Hidden until Run shows it for the length of an operation.
 			Ui.Show(Cancel,false);
 			status=PageTheme.Text("Automatic backups are created before game updates and restores.",12,"#E4EDF5");status.Name="SaveManagerStatus";footer.Children.Add(status);
-			bottom.Children.Add(new ScrollViewer{VerticalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Disabled,Content=body});body.Children.Add(PageTheme.Header("SAVE MANAGEMENT","Saves & backups","Protect your progress before updates or testing a different game version."));
+			page.Children.Add(new ScrollViewer{VerticalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Disabled,Content=body});body.Children.Add(PageTheme.Header("SAVE MANAGEMENT","Saves & backups","Protect your progress before updates or testing a different game version."));
 			var saves=PageTheme.Section(body,"Your saves","Local backups, labeled by date and game version.");
 			location=PageTheme.Text("",12,"#E4EDF5");location.Name="ActiveSaveLocation";saves.Children.Add(location);
 			var folderRow=new WrapPanel{Margin=new Thickness(0,12,0,12)};
@@ -316,7 +316,7 @@ namespace TimeSplitters.Launcher {
 			if(track==null){if(!musicDetails.Text.StartsWith("Music: ",StringComparison.Ordinal))musicDetails.Text="No imported music yet. Import WAV or MP3 files to use them in MapMaker and Arcade.";return;}
 			// The count is the number of listed tracks against a fixed 64; any name not ending in
 			// .mp3, case-insensitively, is labelled WAV.
-			musicDetails.Text=MusicChoices.Items.Count+" of "+64+" tracks · "+(track.Bytes/1048576d).ToString("0.0")+" MiB · "+(track.Name.EndsWith(".mp3",StringComparison.OrdinalIgnoreCase)?"MP3":"WAV");}
+			musicDetails.Text=MusicChoices.Items.Count+" of "+MusicLibrary.MaxTracks+" tracks · "+(track.Bytes/1048576d).ToString("0.0")+" MiB · "+(track.Name.EndsWith(".mp3",StringComparison.OrdinalIgnoreCase)?"MP3":"WAV");}
 		void ConfirmRemoveMusic(){
 			// The track is captured here, so removal acts on the track shown in the dialog even if
 			// the selection changes.

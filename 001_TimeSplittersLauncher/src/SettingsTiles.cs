@@ -39,9 +39,9 @@ public sealed class SettingsTiles : Panel {
         // A lone child stays in one column even on wide windows.
         ColumnCount = width >= 720d && Children.Count > 1 ? 2 : 1;
         // Example: width 1000 gives (1000 - 12) / 2 = 494 per column, leaving a 12-unit gap.
-        double width2 = Math.Max(0d, (width - (ColumnCount - 1) * 12) / ColumnCount);
+        double columnWidth = Math.Max(0d, (width - (ColumnCount - 1) * 12) / ColumnCount);
         double[] columnHeights = new double[ColumnCount];
-        int installHeightColumn = 0;
+        int localColumn = 0;
         foreach (UIElement child in Children) {
             Border border = child as Border;
             bool isBindingsTile = border != null && object.Equals(border.Tag, "bindings");
@@ -50,21 +50,21 @@ public sealed class SettingsTiles : Panel {
             // Ties go to column 0; column 1 wins only when strictly shorter.
             int column = ColumnCount == 2 && columnHeights[1] < columnHeights[0] ? 1 : 0;
             if (border != null && object.Equals(border.Tag, "local")) {
-                installHeightColumn = column;
+                localColumn = column;
             }
             // A collapsed bindings tile takes the local tile's column, or column 0 if no local
             // tile came before it.
             if (isBindingsTile && !spansAllColumns) {
-                column = installHeightColumn;
+                column = localColumn;
             }
             // Spanning items start below the tallest column, then raise every column to their
             // bottom.
             double y = spansAllColumns ? columnHeights.Max() : columnHeights[column];
-            double sizeWidth = spansAllColumns ? width : width2;
+            double childWidth = spansAllColumns ? width : columnWidth;
             if (measure) {
-                child.Measure(new Size(sizeWidth, double.PositiveInfinity));
+                child.Measure(new Size(childWidth, double.PositiveInfinity));
             } else {
-                child.Arrange(new Rect(spansAllColumns ? 0d : column * (width2 + 12d), y, sizeWidth, child.DesiredSize.Height));
+                child.Arrange(new Rect(spansAllColumns ? 0d : column * (columnWidth + 12d), y, childWidth, child.DesiredSize.Height));
             }
 
             if (spansAllColumns) {

@@ -75,7 +75,7 @@ public static class Ui
     {
         area.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; cancel(); } else { int code = GameSettings.CaptureKey(KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key)); if (code > 0) { e.Handled = true; accept(code); } } };
         area.PreviewMouseDown += (_, e) => { e.Handled = true; accept(e.ChangedButton == MouseButton.Left ? 1 : e.ChangedButton == MouseButton.Right ? 2 : e.ChangedButton == MouseButton.Middle ? 4 : e.ChangedButton == MouseButton.XButton1 ? 5 : 6); };
-        area.PreviewMouseWheel += (_, e) => { e.Handled = true; accept(e.Delta > 0 ? 134 : 135); };
+        area.PreviewMouseWheel += (_, e) => { e.Handled = true; accept(e.Delta > 0 ? GameSettings.WheelUpKey : GameSettings.WheelDownKey); };
     }
     public static void Link(TextBlock view, string label, string url, Action<string> open)
     {
@@ -88,6 +88,6 @@ public static class Ui
         // Scrolls the outer viewer instead of the notes view by Delta/120 notches of 20 pixels per
         // line, or by a whole viewport when the system line setting is negative. For example,
         // Delta 120 with 3 lines lowers the offset by 60.
-        notes.PreviewMouseWheel += (_, e) => { double lines = SystemParameters.WheelScrollLines < 0 ? parent.ViewportHeight : SystemParameters.WheelScrollLines * 20; parent.ScrollToVerticalOffset(parent.VerticalOffset - e.Delta / 120.0 * lines); e.Handled = true; };
+        notes.PreviewMouseWheel += (_, e) => { double step = SystemParameters.WheelScrollLines < 0 ? parent.ViewportHeight : SystemParameters.WheelScrollLines * 20; parent.ScrollToVerticalOffset(parent.VerticalOffset - e.Delta / 120.0 * step); e.Handled = true; };
     }
 }
