@@ -199,9 +199,9 @@ namespace TimeSplitters.Launcher
                 }
                 if (!Regex.IsMatch(exception, "^0x[0-9A-Fa-f]{8}$")) exception = "unknown";
                 if (!Regex.IsMatch(sha256, "^[0-9a-f]{64}$")) sha256 = "unavailable";
-                string typeLine2 = Json.String(report, "kind") == "suspected_hang" ? "\nType: Suspected hang (the game was left running)"
+                string kindLine = Json.String(report, "kind") == "suspected_hang" ? "\nType: Suspected hang (the game was left running)"
                                       : "\nException: " + exception;
-                return name + typeLine2 +
+                return name + kindLine +
                        "\nMinidump: " + (report.ContainsKey("dump_saved") && Equals(report["dump_saved"], true) ? "saved" : "unavailable; summary retained") +
                        "\nExecutable SHA-256: " + sha256 + Evidence(root, name);
             }

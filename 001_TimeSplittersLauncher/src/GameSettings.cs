@@ -136,7 +136,7 @@ namespace TimeSplitters.Launcher {
         /// invariant-culture number.
         /// </summary>
         public static string MapMakerAliveLabel(int alive) {
-            return alive == 64 ? "64 (Default)" : alive == 20 ? "20 (Original game)" : alive.ToString(CultureInfo.InvariantCulture);
+            return alive == MapMakerAliveDefault ? "64 (Default)" : alive == 20 ? "20 (Original game)" : alive.ToString(CultureInfo.InvariantCulture);
         }
         public bool MapMakerLimits, MapMakerOverlap, MapMakerStackItems;
         public int EdgeSmoothing = 0, AmbientOcclusion = 0, Supersampling = 0;
@@ -435,7 +435,7 @@ namespace TimeSplitters.Launcher {
                 if (launcher.TryGetValue("mapmaker_alive", out value)) {
                     // Only int or long values between 1 and 64 pass, so a fractional number or a
                     // string is rejected rather than rounded.
-                    Core.Require((value is int || value is long) && Convert.ToInt64(value) >= 1 && Convert.ToInt64(value) <= 64, "MapMaker characters alive at once must be a whole number from 1 to 64. No settings were changed.");
+                    Core.Require((value is int || value is long) && Convert.ToInt64(value) >= MapMakerAliveMin && Convert.ToInt64(value) <= MapMakerAliveMax, "MapMaker characters alive at once must be a whole number from 1 to 64. No settings were changed.");
                     settings.MapMakerAlive = Convert.ToInt32(value, CultureInfo.InvariantCulture);
                 }
             }
@@ -723,7 +723,7 @@ namespace TimeSplitters.Launcher {
         public void Assign(int action, int slot, int key, bool move) {
             // Fails for an out-of-range action or slot, or for a reserved key. Without move, a key
             // held by another action also fails.
-            Core.Require(action >= 0 && action < Actions.Length && slot >= 0 && slot < 2 && KeyAllowed(key), "That key is reserved by the game. Choose another key.");
+            Core.Require(action >= 0 && action < Actions.Length && slot >= 0 && slot < BindingSlots && KeyAllowed(key), "That key is reserved by the game. Choose another key.");
             Core.Require(move || Conflict(action, key) < 0, "This key is already assigned to another action.");
             // With move, the key is first removed from every slot of every action, including the
             // target action's other slot. For example, if key 70 is on action 2, slot 0, then
@@ -733,7 +733,7 @@ namespace TimeSplitters.Launcher {
                 for (int i = 0; i < Actions.Length; i++) {
                     string[] current = Binding(i);
                     bool changed = false;
-                    for (int s = 0; s < 2; s++)
+                    for (int s = 0; s < BindingSlots; s++)
                         if (KeyCode(current[s]) == key) { current[s] = "none"; changed = true; }
                     if (changed) bindings[Actions[i]] = current;
                 }
@@ -787,7 +787,7 @@ namespace TimeSplitters.Launcher {
             // values from a newer build, while Save and StartInfo enforce them.
             Core.Require(loading || LanguagePack == "en" || CanSelectLanguagePack, "Update the game to a release with language-pack support before selecting another language.");
             Core.Require(NativeFrameRates.Contains(NativeFps), "Choose 60 FPS (Original), 120 FPS (Beta), 180 FPS (Beta), or 240 FPS (Beta).");
-            Core.Require(MapMakerAlive >= 1 && MapMakerAlive <= 64, "MapMaker characters alive at once must be from 1 to 64.");
+            Core.Require(MapMakerAlive >= MapMakerAliveMin && MapMakerAlive <= MapMakerAliveMax, "MapMaker characters alive at once must be from 1 to 64.");
             ulong applicationId;
             // A disabled integration with an empty ID passes. Any other state needs a 17 to 20
             // digit ID with no leading zero that fits in a ulong, so a 20-digit value above
@@ -830,8 +830,8 @@ namespace TimeSplitters.Launcher {
             // always has exactly BindingSlots entries. The array is new each call, so callers
             // change a copy and write it back.
             Core.Require(list.Count <= 4, "This profile has more than four bindings on an action; it was left unchanged.");
-            if (list.Count > 2) list.RemoveRange(2, list.Count - 2);
-            while (list.Count < 2) list.Add("none");
+            if (list.Count > BindingSlots) list.RemoveRange(BindingSlots, list.Count - BindingSlots);
+            while (list.Count < BindingSlots) list.Add("none");
             return list.ToArray();
         }
         public static bool Running(string root) {
@@ -926,7 +926,7 @@ namespace TimeSplitters.Launcher {
             string[] values = {
                 EnhancedAudio ? "1" : "0", SpatialAudio ? "1" : "0", ExtendedGunfire ? "1" : "0", EnvironmentalAudio ? "1" : "0", AmbientAudio ? "1" : "0"
             };
-            return "TSFP_AUDIO_V2 " + string.Join(" ", values.Select(value => value)) + "\n";
+            return "TSFP_AUDIO_V2 " + string.Join(" ", values) + "\n";
         }
         public void Save() {
             // Audio ranges, the impact range, graphics values and Validate are all checked before
@@ -936,8 +936,7 @@ namespace TimeSplitters.Launcher {
             Core.Require((new[] { 1, 2, 4, 8 }).Contains(Msaa) && (EdgeSmoothing == 0 || EdgeSmoothing == 1) && Anisotropy >= 1 && Anisotropy <= 16 && (AmbientOcclusion == 0 || AmbientOcclusion == 1) && Supersampling >= 0 && Supersampling <= 3, "Graphics settings are invalid. No settings were changed.");
             Validate();
             Core.Require(!Running(root), "Close the game before saving settings.");
-            string[] files = Files;
-            foreach (string file in files) {
+            foreach (string file in Files) {
                 string destination = Core.PathIn(root, file);
                 // Each file on disk must match its snapshot byte for byte, or be absent when the
                 // snapshot is null. This stops a save from overwriting edits made elsewhere since
@@ -992,8 +991,8 @@ namespace TimeSplitters.Launcher {
                     // The V2 mix record is needed only when dialogue focus is on or the impact
                     // range is not Original. Otherwise the V1 form holding the six volumes is
                     // written.
-                    bool softLimit = DialogueFocus || ImpactRange != 0;
-                    contents = contents.Concat(new[] { "TSFP_AUDIO_MIX_V" + (softLimit ? "2" : "1") + " " + string.Join(" ", AudioVolumes.Select(percent => percent.ToString(CultureInfo.InvariantCulture)).ToArray()) + (softLimit ? " " + (DialogueFocus ? "1" : "0") + " " + ImpactRange.ToString(CultureInfo.InvariantCulture) : "") + "\n" }).ToArray();
+                    bool mixV2 = DialogueFocus || ImpactRange != 0;
+                    contents = contents.Concat(new[] { "TSFP_AUDIO_MIX_V" + (mixV2 ? "2" : "1") + " " + string.Join(" ", AudioVolumes.Select(percent => percent.ToString(CultureInfo.InvariantCulture)).ToArray()) + (mixV2 ? " " + (DialogueFocus ? "1" : "0") + " " + ImpactRange.ToString(CultureInfo.InvariantCulture) : "") + "\n" }).ToArray();
                 }
                 contents = contents.Concat(new[] { "TSFP_TEXTURES_V1 " + (EnhancedTextures ? "1" : "0") + "\n" }).ToArray();
             // written counts the files already replaced. On any failure they are restored in
@@ -1022,7 +1021,7 @@ namespace TimeSplitters.Launcher {
             if (MapMakerLimits) values["TSFP_MAPMAKER_LIMITS"] = "1";
             if (MapMakerOverlap) values["TSFP_MAPMAKER_OVERLAP"] = "1";
             if (MapMakerStackItems) values["TSFP_MAPMAKER_STACK_ITEMS"] = "1";
-            if (MapMakerAlive != 64) values["TSFP_MAPMAKER_ALIVE"] = MapMakerAlive.ToString(CultureInfo.InvariantCulture);
+            if (MapMakerAlive != MapMakerAliveDefault) values["TSFP_MAPMAKER_ALIVE"] = MapMakerAlive.ToString(CultureInfo.InvariantCulture);
             return values;
         }
         public static ProcessStartInfo StartInfo(string root) {
@@ -1088,7 +1087,7 @@ namespace TimeSplitters.Launcher {
             psi.EnvironmentVariables["TSFP_TEXTURE_MODE"] = settings.EnhancedTextures ? "4k" : "classic";
             // The MapMaker variables are added last, and only for non-default options; an absent
             // variable is left to the game's own default.
-            foreach (KeyValuePair<string, string> value in settings.MapMakerEnvironment()) psi.EnvironmentVariables[value.Key] = value.Value;
+            foreach (KeyValuePair<string, string> pair in settings.MapMakerEnvironment()) psi.EnvironmentVariables[pair.Key] = pair.Value;
             return psi;
         }
     }

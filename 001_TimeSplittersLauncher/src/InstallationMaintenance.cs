@@ -103,8 +103,8 @@ namespace TimeSplitters.Launcher {
             report.AppendLine("TimeSplitters launcher diagnostics");
             report.AppendLine("Generated (UTC): " + DateTime.UtcNow.ToString("u"));
             report.AppendLine("Running launcher: 1.8.4");
-            report.AppendLine("Installed launcher: " + Empty(Version(root, true)));
-            report.AppendLine("Installed game: " + Empty(Version(root, false)));
+            report.AppendLine("Installed launcher: " + OrUnknown(Version(root, true)));
+            report.AppendLine("Installed game: " + OrUnknown(Version(root, false)));
             report.AppendLine("Host: " + Environment.OSVersion.Version + " / " + (Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit"));
             report.AppendLine(".NET CLR: " + Environment.Version + " / process " + (Environment.Is64BitProcess ? "64-bit" : "32-bit"));
             report.AppendLine("Graphics: " + graphics);
@@ -120,7 +120,7 @@ namespace TimeSplitters.Launcher {
             report.AppendLine("Report excludes raw logs, personal paths, file contents, saves and ISO information. Nothing is uploaded automatically.");
             return report.ToString();
         }
-        static string Empty(string value) { return value.Length == 0 ? "Unknown / not installed" : value; }
+        static string OrUnknown(string value) { return value.Length == 0 ? "Unknown / not installed" : value; }
     }
     public sealed class DiagnosticIssueDraft {
         public const string DiagnosticsField = "diagnostics";

@@ -302,7 +302,7 @@ namespace TimeSplitters.Launcher
         /// </summary>
         private static bool MusicNameValid(string name)
         {
-            return !string.IsNullOrEmpty(name) && name[0] != '.' && Encoding.UTF8.GetByteCount(name) <= 63 &&
+            return !string.IsNullOrEmpty(name) && name[0] != '.' && Encoding.UTF8.GetByteCount(name) <= MusicLibrary.MaxNameBytes &&
                    (name.EndsWith(".wav", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase)) &&
                    name.All(c => c >= 0x20 && c != 0x7F && c != '/' && c != '\\' && c != ':');
         }
@@ -310,7 +310,7 @@ namespace TimeSplitters.Launcher
         {
             // Without both flag bytes set to 0xFF the map is treated as having no custom music,
             // and the chunk list is not searched.
-            if (file[30] != 0xFF || file[MaxNameBytes] != 0xFF) return null;
+            if (file[30] != 0xFF || file[31] != 0xFF) return null;
             int chunk = MusicChunk(file);
             if (chunk < 0) return null;
             // Strict UTF-8 decoding throws on malformed bytes instead of substituting replacement
@@ -499,7 +499,7 @@ namespace TimeSplitters.Launcher
             // The .launcher folder must exist before the save lock is taken; the lock covers
             // listing, reading and writing so the save cannot change between them.
             Directory.CreateDirectory(Core.PathIn(root, ".launcher"));
-            using (IDisposable hold = LauncherPlatform.AcquireSaveLock(root, installationLockHeld))
+            using (LauncherPlatform.AcquireSaveLock(root, installationLockHeld))
             {
                 CheckClosed("exporting");
                 string saves = SaveLocations.Resolve(root);
@@ -686,7 +686,7 @@ namespace TimeSplitters.Launcher
             if (same.Length > 0) { foreach (string file in same) { Core.RequireUnlinked(file, "Linked music files are not supported."); Core.Require(new FileInfo(file).Length == package.Music.Length && Hash(File.ReadAllBytes(file)) == Hash(package.Music), "A different file occupies the bundled music's content name. Nothing was replaced."); } return Path.GetFileName(same[0]); }
             // Only files that pass MusicNameValid count toward the 64-track limit, so dot-prefixed
             // staging files are never counted.
-            Core.Require(Directory.GetFiles(directory).Count(f => MusicNameValid(Path.GetFileName(f))) < 64, "The music library is full. Import the map only or remove a track first.");
+            Core.Require(Directory.GetFiles(directory).Count(f => MusicNameValid(Path.GetFileName(f))) < MusicLibrary.MaxTracks, "The music library is full. Import the map only or remove a track first.");
             // The staging file is hashed back from disk before the move, and the finally block
             // deletes it if the move did not happen.
             string staging = Path.Combine(directory, ".music-bundle-" + Guid.NewGuid().ToString("N") + ".tmp");
@@ -712,7 +712,7 @@ namespace TimeSplitters.Launcher
             // file that changed in between.
             Core.Require(expectedIdentity == null || package.Identity == expectedIdentity, "The selected file changed. Choose it again before importing.");
             Directory.CreateDirectory(Core.PathIn(root, ".launcher"));
-            using (IDisposable hold = LauncherPlatform.AcquireSaveLock(root, installationLockHeld))
+            using (LauncherPlatform.AcquireSaveLock(root, installationLockHeld))
             {
                 CheckClosed("importing");
                 // Pending backup recovery runs before the saves location is resolved and before a

@@ -34,7 +34,7 @@ namespace TimeSplitters.Launcher
                 // non-numeric id throws and reaches the catch below, returning 1.
                 if(args.Length==3 && (args[0]=="--apply" || args[0]=="--rollback"))
                     return Helper(args[0],Path.GetFullPath(args[1]),int.Parse(args[2]));
-                bool renderPreview=args.Length==2 && args[0]=="--render-repair-preview";
+                bool repairPreview=args.Length==2 && args[0]=="--render-repair-preview";
                 bool diagnosticsPreview=args.Length==2 &&
                     args[0]=="--render-diagnostics-preview";
                 bool newsPreview=args.Length==2 && args[0]=="--render-news-preview";
@@ -50,7 +50,7 @@ namespace TimeSplitters.Launcher
                     graphicsSettings || (args.Length==2 &&
                     args[0]=="--render-settings-preview");
                 bool preview=consolePreview || versionsPreview || newsPreview ||
-                    renderPreview || diagnosticsPreview || settingsPreview ||
+                    repairPreview || diagnosticsPreview || settingsPreview ||
                     args.Length==2 && args[0]=="--render-preview";
                 // The bootstrapper passes its process id, optionally followed
                 // by --offline.
@@ -73,12 +73,12 @@ namespace TimeSplitters.Launcher
                 if(!preview && !fromBootstrap)
                     throw new ArgumentException("Unknown launcher arguments.");
                 if(fromBootstrap) SelfUpdate.WaitForParent(int.Parse(args[1]));
-                using(var instance=new System.Threading.Mutex(false,Core.MutexName(root)))
+                using(var mutex=new System.Threading.Mutex(false,Core.MutexName(root)))
                 {
                     bool owned;
                     // A mutex abandoned by a launcher that exited without releasing it is still
                     // acquired, so a crashed launcher does not block the next start.
-                    try{owned=instance.WaitOne(0);}
+                    try{owned=mutex.WaitOne(0);}
                     catch(System.Threading.AbandonedMutexException){owned=true;}
                     // Preview renders take the mutex too, so they also return 2 while a launcher
                     // is open for the same root.
@@ -102,7 +102,7 @@ namespace TimeSplitters.Launcher
                             if(settingsPreview)
                                 window.ShowSettings(audioSettings?3:discordSettings?2:
                                     graphicsSettings?1:0);
-                            if(renderPreview || diagnosticsPreview)
+                            if(repairPreview || diagnosticsPreview)
                                 window.ShowMaintenance(diagnosticsPreview);
                             if(newsPreview)
                                 window.ShowNews();
@@ -137,7 +137,7 @@ namespace TimeSplitters.Launcher
                         // the mutex on the thread that acquired it.
                         app.Run(window.Window);
                     }
-                    finally{instance.ReleaseMutex();}
+                    finally{mutex.ReleaseMutex();}
                 }
                 return 0;
             }

@@ -80,7 +80,7 @@ namespace TimeSplitters.Launcher
             string version = Json.String(values, "version");
             Core.Require(Regex.IsMatch(version, "^[0-9]+\\.[0-9]+\\.[0-9]+(?:-[a-z0-9.]+)?$"), "Invalid texture pack version.");
             var pack = new TextureRelease { Version = version };
-            Core.Require(long.TryParse(Json.String(values, "installed_bytes"), out pack.Bytes) && pack.Bytes > 0 && pack.Bytes <= 6L << 30
+            Core.Require(long.TryParse(Json.String(values, "installed_bytes"), out pack.Bytes) && pack.Bytes > 0 && pack.Bytes <= TexturePack.Budget
                 && int.TryParse(Json.String(values, "texture_count"), out pack.Count) && pack.Count > 0 && pack.Count <= 20000
                 , "Texture pack exceeds supported installation limits.");
             object rawParts; Core.Require(values.TryGetValue("parts", out rawParts) && rawParts is System.Collections.IList, "Texture download parts are missing.");
@@ -99,10 +99,10 @@ namespace TimeSplitters.Launcher
                 if (indexed)
                 {
                     object rawFiles; Core.Require(item.TryGetValue("files", out rawFiles) && rawFiles is Dictionary<string, object>, "Texture file index is missing.");
-                    var values2 = (Dictionary<string, object>)rawFiles;
-                    Core.Require(values2.Count > 0 && values2.Count <= 40000, "Invalid texture file count.");
+                    var fileIndex = (Dictionary<string, object>)rawFiles;
+                    Core.Require(fileIndex.Count > 0 && fileIndex.Count <= 40000, "Invalid texture file count.");
                     files = new Dictionary<string, string>();
-                    foreach (var file in values2)
+                    foreach (var file in fileIndex)
                     {
                         string checksum = file.Value as string;
                         Core.Require(Regex.IsMatch(file.Key, @"\A[0-9a-f]{16}\.(dds|json)\z") && checksum != null && Regex.IsMatch(checksum, @"\A[0-9a-f]{64}\z") && indexedNames.Add(file.Key)

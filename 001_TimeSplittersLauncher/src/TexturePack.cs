@@ -53,10 +53,10 @@ public static class TexturePack {
  static void Copy(Item item,string target,CancellationToken token){using(Stream input=item.Open())using(FileStream output=new FileStream(target,FileMode.CreateNew,FileAccess.Write,FileShare.None)){byte[]b=new byte[64*1024];long total=0;int n;while((n=input.Read(b,0,b.Length))!=0){token.ThrowIfCancellationRequested();total+=n;Core.Require(total<=item.Size,"Texture source changed or exceeds its declared size.");output.Write(b,0,n);}Core.Require(total==item.Size,"Texture source is incomplete or changed during installation.");output.Flush(true);}}
  static long InstalledBytes(string directory){if(!Directory.Exists(directory))return 0;long total=0;foreach(string file in Directory.EnumerateFileSystemEntries(directory)){Core.RequireUnlinked(file,"Linked texture files are not supported.");Core.Require(!Directory.Exists(file),"The texture folder contains a nested folder. Its contents were kept; inspect it before installing.");total=checked(total+new FileInfo(file).Length);}return total;}
  public static int Install(string root,string source,IProgress<string> progress,CancellationToken token){
-  Core.Require(!Core.GameRunning(),"Close the game before installing textures.");Recover(root);source=Path.GetFullPath(source);SafeSource(source);string destination=Destination(root),sourceParent=source.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
-  Core.Require(!destination.Equals(source,StringComparison.OrdinalIgnoreCase) && !destination.StartsWith(sourceParent,StringComparison.OrdinalIgnoreCase) && !source.StartsWith(destination+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase),"This pack is already in the game's texture folder. Choose a separate source pack.");
+  Core.Require(!Core.GameRunning(),"Close the game before installing textures.");Recover(root);source=Path.GetFullPath(source);SafeSource(source);string destination=Destination(root),sourcePrefix=source.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
+  Core.Require(!destination.Equals(source,StringComparison.OrdinalIgnoreCase) && !destination.StartsWith(sourcePrefix,StringComparison.OrdinalIgnoreCase) && !source.StartsWith(destination+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase),"This pack is already in the game's texture folder. Choose a separate source pack.");
   if(Directory.Exists(source)){
-   List<Item> folder=new List<Item>();foreach(string child in Directory.EnumerateFileSystemEntries(source)){SafeSource(child);Core.Require(!Directory.Exists(child),"Choose the folder containing the DDS files directly.");string file=child;folder.Add(new Item{Name=Path.GetFileName(file),Size=new FileInfo(file).Length,Open=delegate(){SafeSource(file);return File.OpenRead(file);}});Core.Require(folder.Count<=40000,"Texture pack has too many files.");}
+   List<Item> folder=new List<Item>();foreach(string child in Directory.EnumerateFileSystemEntries(source)){SafeSource(child);Core.Require(!Directory.Exists(child),"Choose the folder containing the DDS files directly.");folder.Add(new Item{Name=Path.GetFileName(child),Size=new FileInfo(child).Length,Open=delegate(){SafeSource(child);return File.OpenRead(child);}});Core.Require(folder.Count<=40000,"Texture pack has too many files.");}
    return InstallItems(root,folder,progress,token);
   }
   Core.Require(Path.GetExtension(source).Equals(".zip",StringComparison.OrdinalIgnoreCase),"Choose a texture pack ZIP or folder.");
@@ -66,7 +66,7 @@ public static class TexturePack {
     Core.Name(entry.FullName.TrimEnd('/'));int type=(entry.ExternalAttributes>>16)&0xf000;Core.Require(type==0 || type==0x8000 || type==0x4000,"Linked or special archive entries are not supported.");
     if(entry.FullName.EndsWith("/")==true){Core.Require(entry.FullName.Count(c=>c=='/')==1 && entry.Length==0,"Texture archives must contain one flat pack folder.");continue;}
     string[]parts=entry.FullName.Split('/');Core.Require((parts.Length<=2 && type!=0x4000),"Texture archives must contain one flat pack folder.");string dir=parts.Length==1?"":parts[0];if(prefix==null)prefix=dir;Core.Require(dir==prefix,"Texture archive contains multiple pack folders.");
-    ZipArchiveEntry file=entry;items.Add(new Item{Name=parts.Last(),Size=file.Length,Open=()=>file.Open()});
+    items.Add(new Item{Name=parts.Last(),Size=entry.Length,Open=()=>entry.Open()});
    }
    return InstallItems(root,items,progress,token);
   }
