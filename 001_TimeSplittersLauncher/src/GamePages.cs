@@ -145,7 +145,7 @@ Track.ItemsSource=choices;Track.SelectedItem=choices.First(c=>c.Id==lastPreview)
   public void ShowPreview(){
    // Preview channels without a selectable release are skipped. The id is copied into a local
    // variable so each option's delegate selects its own channel.
-   if(blocked)return;pending=null;Header("Preview tracks",true);foreach(var c in GameChannels.Choices(releases,"stable").Where(c=>c.Id!="stable")){var r=GameChannels.Select(releases,c.Id);if(r==null)continue;string channel=c.Id;string d=channel=="beta"?"Test game updates and online multiplayer changes.":channel=="story-coop"?"Test online Story co-op with matching game builds.":"Experimental builds for this testing track.";Option(c.Name,d,r.Tag,delegate{Select(channel);},installed.Tag!="Not installed"&&installed.Channel==channel).IsEnabled=!offline;}
+   if(blocked)return;pending=null;Header("Preview tracks",true);foreach(var c in GameChannels.Choices(releases,"stable").Where(c=>c.Id!="stable")){var r=GameChannels.Select(releases,c.Id);if(r==null)continue;string channel=c.Id;string description=channel=="beta"?"Test game updates and online multiplayer changes.":channel=="story-coop"?"Test online Story co-op with matching game builds.":"Experimental builds for this testing track.";Option(c.Name,description,r.Tag,delegate{Select(channel);},installed.Tag!="Not installed"&&installed.Channel==channel).IsEnabled=!offline;}
    View.Children.Add(Text("Testing builds may have issues. Back up your saves before switching.",11,"#D5E2ED"));Footer();Present();
   }
   public void Select(string channel){

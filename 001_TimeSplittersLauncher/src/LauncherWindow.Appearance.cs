@@ -163,7 +163,7 @@ namespace TimeSplitters.Launcher
             else await DownloadGame(target, true);
         }
 
-        internal System.Threading.Tasks.Task AppearanceCheck(bool automatic = false) { return Check(); }
+        internal Task AppearanceCheck(bool automatic = false) { return Check(); }
 
         private void CleanupAfterGameStartup() { Core.CleanupGameAfterStartup(root); }
 

@@ -130,9 +130,9 @@ namespace TimeSplitters.Launcher
                 // Holds true when the tab actually changes. For example, with index 1 already
                 // selected and diagnostics true it is false, so EnsureDiagnostics is called below.
                 // A real change of tab is left to the area's selection handling.
-                bool openingDiagnostics = maintenanceArea.Tabs.SelectedIndex != (diagnostics ? 1 : 0);
+                bool tabChanges = maintenanceArea.Tabs.SelectedIndex != (diagnostics ? 1 : 0);
                 maintenanceArea.Tabs.SelectedIndex = diagnostics ? 1 : 0;
-                if (diagnostics && !openingDiagnostics) await EnsureDiagnostics();
+                if (diagnostics && !tabChanges) await EnsureDiagnostics();
             }
             catch (Exception exception) { Fail(exception); }
         }
@@ -187,7 +187,7 @@ namespace TimeSplitters.Launcher
             }
             // Otherwise a full collection runs as a maintenance operation, so it can be cancelled
             // and retried.
-            await MaintenanceOperation(diagnosticsPage, ExportDiagnostics);
+            await MaintenanceOperation(diagnosticsPage, CollectDiagnostics);
         }
     }
 }

@@ -47,7 +47,7 @@ namespace TimeSplitters.Launcher
                         Bar.IsIndeterminate = value.Phase == "Verifying" || value.Phase == "Preparing";
                         Bar.Value = value.Percent; Text("TransferDetails", value.Summary);
                         ShowUpdateState(value.Phase == "Verifying" || value.Phase == "Preparing" || value.Phase == "Complete" ? UpdatePresentationState.Verifying : UpdatePresentationState.Downloading);
-                        Find<System.Windows.Controls.ProgressBar>("UpdateProgress").Value = value.Percent;
+                        Find<ProgressBar>("UpdateProgress").Value = value.Percent;
                         Button("PauseDownloadButton").Content = value.Phase == "Verifying" || value.Phase == "Preparing" || value.Phase == "Complete" ? "Cancel preparation" : "Pause download";
                     });
                     await client.Download(release, archive, progress, cancel.Token, Core.PathIn(root, ".launcher/downloads/game"));

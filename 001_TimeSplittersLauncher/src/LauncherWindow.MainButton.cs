@@ -14,9 +14,9 @@ public sealed partial class LauncherWindow
 {
     private async Task OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.Enter) await Button(sender, e);
+        if (e.Key == System.Windows.Input.Key.Enter) await MainButtonClick(sender, e);
     }
-    private async Task Button(object sender, System.Windows.RoutedEventArgs e)
+    private async Task MainButtonClick(object sender, System.Windows.RoutedEventArgs e)
     {
         // The one main button carries whatever command the current appearance sets, so the action
         // is chosen from that string at click time.
@@ -30,7 +30,7 @@ public sealed partial class LauncherWindow
         else if (command == "RetryButton") { if (retryOperation != null) await retryOperation(); }
         else if (command == "OpenDataButton") OpenFolder("Data");
     }
-    private async Task CheckUpdate(Release target)
+    private async Task InstallRelease(Release target)
     {
         if (target == null || busy || checking || AppearanceRunning) return;
         await DownloadGame(target, true);

@@ -61,7 +61,7 @@ namespace TimeSplitters.Launcher
                 throw;
             }
         }
-        async Task ExportDiagnostics(CancellationToken token)
+        async Task CollectDiagnostics(CancellationToken token)
         {
             diagnosticsPage.Status("Collecting system details…");
             string graphics = await InstallationMaintenance.GraphicsWithTimeout(token);
@@ -82,7 +82,7 @@ namespace TimeSplitters.Launcher
                 diagnosticsReady = true;
                 return;
             }
-            await MaintenanceOperation(diagnosticsPage, ExportDiagnostics, false);
+            await MaintenanceOperation(diagnosticsPage, CollectDiagnostics, false);
         }
 
         async Task Repair(bool launcher)

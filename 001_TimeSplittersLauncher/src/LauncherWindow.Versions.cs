@@ -27,7 +27,7 @@ using System.Windows.Threading;
 namespace TimeSplitters.Launcher;
 
 public sealed partial class LauncherWindow {
-	async void ImportAdvancedClick(object sender,RoutedEventArgs e) {
+	async void ImportFolderClick(object sender,RoutedEventArgs e) {
 		await Import(true);
 	}
 	async void CheckClick(object sender,RoutedEventArgs e) {

@@ -129,10 +129,10 @@ namespace TimeSplitters.Launcher {
   }
   public void SetStatus(string value) { Text("StatusText",LocalReleaseSource.Decorate(value)); if(Appearance!=null) Appearance.RefreshState(); }
   public LauncherWindow(string path,bool preview):this(path,preview,new ReleaseClient()) {}
-  internal LauncherWindow(string path,bool preview,ReleaseClient releases,ReleaseCheckSchedule checks=null) {
+  internal LauncherWindow(string path,bool preview,ReleaseClient releaseClient,ReleaseCheckSchedule checks=null) {
    AppearanceOffline=OfflineSession.Enabled;
    // A fresh schedule is used unless one is injected.
-   root=path; previewMode=preview; client=releases; releaseChecks=checks ?? new ReleaseCheckSchedule();
+   root=path; previewMode=preview; client=releaseClient; releaseChecks=checks ?? new ReleaseCheckSchedule();
    using(var reader=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Launcher.xaml"))
     Window=(Window)XamlReader.Load(reader);
    textureUpdatesState=new TextureUpdateCheck(root);
@@ -170,9 +170,8 @@ namespace TimeSplitters.Launcher {
    using(var stream=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("launcher-banner.png")) if(stream!=null) {
     var banner=BitmapFrame.Create(stream,BitmapCreateOptions.None,BitmapCacheOption.OnLoad);
     banner.Freeze();
-    var host=Find<Border>("HeroBanner");
     Find<Image>("HeroPhoto").Source=banner;
-    host.Visibility=Visibility.Visible;
+    Find<Border>("HeroBanner").Visibility=Visibility.Visible;
     Find<Grid>("HeroFallback").Visibility=Visibility.Collapsed;
    }
    using(var stream=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("launcher-backdrop.png")) if(stream!=null) {

@@ -144,8 +144,8 @@ public static class MinimalTools {
       // ToArray copies the matches first, since buttons are removed from the collection being
       // read.
       foreach (var button in actions.Children.OfType<Button>().Where(b => b.Name == "ReportDiagnosticBug" || b.Name == "RequestDiagnosticEnhancement").ToArray()) { actions.Children.Remove(button); reportButtons.Children.Add(button); }
-      var refresh = toolbar.Children.OfType<CheckBox>().First();
-      toolbar.Children.Remove(refresh);
+      var crashCapture = toolbar.Children.OfType<CheckBox>().First();
+      toolbar.Children.Remove(crashCapture);
       var supportContent = new StackPanel();
       var supportPanel = new UniformGrid { Rows = 1, Columns = 4, Margin = new Thickness(-4, 8, -4, 12) };
       // Report buttons come first, then the secondary ones, filling the four columns in that
@@ -158,7 +158,7 @@ public static class MinimalTools {
         supportPanel.Children.Add(button);
       }
       supportContent.Children.Add(supportPanel);
-      supportContent.Children.Add(refresh);
+      supportContent.Children.Add(crashCapture);
       var supportExpander = new Expander { Name = "DiagnosticsSupportOptions", Header = "Reports & support options", Content = supportContent, IsExpanded = false, Foreground = Ink("#B4C7D8"), FontSize = 12, Margin = new Thickness(0, 0, 0, 14) };
       DockPanel.SetDock(supportExpander, Dock.Top);
       // Index 1 places the expander second in the toolbar's docking order, right after the first
