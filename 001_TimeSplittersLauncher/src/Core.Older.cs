@@ -41,7 +41,7 @@ public static class Core
     }
 
     /// <summary>Rejects unsafe or Windows-reserved names in update paths.</summary>
-    public static void Name(string name)
+    public static void RequireSafePath(string name)
     {
         Require(
             !string.IsNullOrEmpty(name) &&
@@ -60,7 +60,7 @@ public static class Core
 
     public static bool Allowed(string name)
     {
-        Name(name);
+        RequireSafePath(name);
         if (TextureFile(name))
             return true;
         if (RootFiles.Contains(name) || name == "Bin/futureperfect_recomp.exe" || name == "Launch.ps1" || LauncherFile(name))
@@ -91,7 +91,7 @@ public static class Core
 
     public static string PathIn(string root, string relative)
     {
-        Name(relative);
+        RequireSafePath(relative);
         root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
         Require(full.StartsWith(root, StringComparison.OrdinalIgnoreCase), "Update path escaped its folder.");
@@ -186,7 +186,7 @@ public static class Core
         var prefix = build.FullName.Substring(0, build.FullName.Length - "BUILD.json".Length);
         if (prefix.Length > 0)
         {
-            Name(prefix.TrimEnd('/'));
+            RequireSafePath(prefix.TrimEnd('/'));
             Require(prefix.Count(c => c == '/') == 1, "Invalid package root.");
         }
         using var reader = new StreamReader(build.Open());
@@ -214,7 +214,7 @@ public static class Core
         foreach (var entry in zip.Entries)
         {
             token.ThrowIfCancellationRequested();
-            Name(entry.FullName.TrimEnd('/'));
+            RequireSafePath(entry.FullName.TrimEnd('/'));
             Require(entry.FullName.StartsWith(prefix, StringComparison.Ordinal), "Mixed archive roots.");
             Require(((entry.ExternalAttributes >> 16) & 0xF000) != 0xA000 && (entry.ExternalAttributes & 1024) == 0,
                 "Linked archive entries are not supported.");

@@ -38,7 +38,7 @@ namespace TimeSplitters.Launcher
         /// ordinary Windows file names, throwing InvalidDataException; callers run it before a name
         /// reaches the file system.
         /// </summary>
-        public static void Name(string name)
+        public static void RequireSafePath(string name)
         {
             Require(!string.IsNullOrEmpty(name) && !name.Contains('\\') && !Path.IsPathRooted(name), "Unsafe path in update.");
             // Each segment is checked on its own: "Bin//x.dll" fails on the empty segment,
@@ -59,7 +59,7 @@ namespace TimeSplitters.Launcher
         /// </summary>
         public static bool Allowed(string name)
         {
-            Name(name);
+            RequireSafePath(name);
             // Name throws first, so an unsafe name never just returns false here.
             // "Support/Tools/a.iso" is false by its extension, and "Bin/sub/x.dll" is false
             // because Bin admits exactly two segments.
@@ -100,7 +100,7 @@ namespace TimeSplitters.Launcher
         /// </summary>
         public static string PathIn(string root, string relative)
         {
-            Name(relative);
+            RequireSafePath(relative);
             // The trailing separator keeps the prefix test exact: with root C:\Game\ a result
             // under C:\GameOld\ no longer starts with it.
             root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
@@ -253,7 +253,7 @@ namespace TimeSplitters.Launcher
         /// Requires strictly more free bytes than requested, as reported by TsfpDiskSpace.Available
         /// for the given path.
         /// </summary>
-        public static void CheckSpace(string root, long bytes) => Require((TsfpDiskSpace.Available(root) > bytes), "There is not enough free space for the download, extracted files and recovery copy.");
+        public static void CheckSpace(string path, long bytes) => Require(TsfpDiskSpace.Available(path) > bytes, "There is not enough free space for the download, extracted files and recovery copy.");
         /// <summary>
         /// Validates a release zip completely before writing anything, then extracts it into a new
         /// folder, checking each file's SHA-256 as it lands. Returns one Change per extracted file,
@@ -280,9 +280,9 @@ namespace TimeSplitters.Launcher
                 // manifest at the top gives an empty root, and "a/b/BUILD.json" fails the slash
                 // count.
                 string root = buildEntry.FullName.Substring(0, buildEntry.FullName.Length - "BUILD.json".Length);
-                if (root.Length > 0) { Name(root.TrimEnd('/')); Require(root.Count(c => c == '/') == 1, "Invalid package root."); }
+                if (root.Length > 0) { RequireSafePath(root.TrimEnd('/')); Require(root.Count(c => c == '/') == 1, "Invalid package root."); }
                 string buildJson;
-                using (var stream = new StreamReader(buildEntry.Open())) buildJson = stream.ReadToEnd();
+                using (var reader = new StreamReader(buildEntry.Open())) buildJson = reader.ReadToEnd();
                 var build = Json.Object(buildJson);
                 // The version must equal the expected one, and GameVersion.Parse then checks that
                 // the string is in a valid format.
@@ -313,7 +313,7 @@ namespace TimeSplitters.Launcher
                     token.ThrowIfCancellationRequested();
                     // Folder entries end in a slash, which is trimmed so they pass the same name
                     // rules as files.
-                    Name(entry.FullName.TrimEnd('/'));
+                    RequireSafePath(entry.FullName.TrimEnd('/'));
                     Require(entry.FullName.StartsWith(root, StringComparison.Ordinal), "Mixed archive roots.");
                     // Rejects entries whose stored attributes mark them as links, checking both
                     // the Unix mode in the high 16 bits and the Windows attribute bits in the low
@@ -372,7 +372,7 @@ namespace TimeSplitters.Launcher
                             // 100: with size 1,000,000 a report fires each time extracted crosses
                             // another 10,000 bytes, at most once per read, and the 100 percent
                             // report follows after the loop.
-                            while ((read = input.Read(buffer, 0, buffer.Length)) > 0) { token.ThrowIfCancellationRequested(); writer.Write(buffer, 0, read); extracted += read; long p = size == 0 ? 100 : extracted * 100 / size; if (p < 100 && p != lastPercent) { lastPercent = p; UpdateProgress.Count(progress, "Extracting and checking files", extracted, size); } }
+                            while ((read = input.Read(buffer, 0, buffer.Length)) > 0) { token.ThrowIfCancellationRequested(); writer.Write(buffer, 0, read); extracted += read; long percent = size == 0 ? 100 : extracted * 100 / size; if (percent < 100 && percent != lastPercent) { lastPercent = percent; UpdateProgress.Count(progress, "Extracting and checking files", extracted, size); } }
                         }
                         // The checksum is taken from the file as written to disk, so any mismatch
                         // fails the whole unpack; BUILD.json has no listed hash and is skipped.
@@ -555,7 +555,7 @@ namespace TimeSplitters.Launcher
                 // that also fails, both errors are wrapped and the folder stays for a later
                 // Recover.
                 try { UpdateProgress.Send(progress, "Restoring previous files after an installation failure"); if (File.Exists(Path.Combine(folder, "journal.json"))) Restore(root, folder, launcher); if (repair) CheckGameCleanupTree(folder); RemoveOwned(root, relative); }
-                catch (Exception restore) { throw new IOException("The update failed and recovery could not finish. Close programs using this installation and reopen the launcher. Keep the .launcher folder for recovery; see launcher.log for details.", new AggregateException(error, restore)); }
+                catch (Exception restoreError) { throw new IOException("The update failed and recovery could not finish. Close programs using this installation and reopen the launcher. Keep the .launcher folder for recovery; see launcher.log for details.", new AggregateException(error, restoreError)); }
                 throw;
             }
         }
@@ -578,10 +578,10 @@ namespace TimeSplitters.Launcher
             Require((new FileInfo(manifest).Length <= 8 * 1024 * 1024L), "Oversized installed game manifest.");
             var build = Json.Object(File.ReadAllText(manifest));
             GameVersion.Parse(Json.String(build, "version"));
-            object valueObject;
-            Require(build.TryGetValue("files", out valueObject) && valueObject is Dictionary<string, object>, "Game manifest has no file checksums.");
+            object filesValue;
+            Require(build.TryGetValue("files", out filesValue) && filesValue is Dictionary<string, object>, "Game manifest has no file checksums.");
             var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var pair in (Dictionary<string, object>)valueObject)
+            foreach (var pair in (Dictionary<string, object>)filesValue)
             {
                 string hash = Convert.ToString(pair.Value);
                 Require(Allowed(pair.Key) && pair.Key != "BUILD.json" && !result.ContainsKey(pair.Key) && Regex.IsMatch(hash, "^[0-9a-fA-F]{64}$"), "Unsafe game manifest entry.");
@@ -817,7 +817,7 @@ namespace TimeSplitters.Launcher
                 // dds and a json hash.
                 Require(Regex.IsMatch(pair.Key, @"\A[0-9a-f]{16}\z"), "Invalid retired texture key.");
                 var hashes = pair.Value as Dictionary<string, object>; Require(hashes != null && hashes.Count == 2 && hashes.ContainsKey("dds") && hashes.ContainsKey("json"), "Invalid retired texture pair.");
-                var candidates = new List<Change>(); bool installedOld = false;
+                var candidates = new List<Change>(); bool modified = false;
                 foreach (string extension in new[] { "dds", "json" })
                 {
                     string hash = hashes[extension] as string; Require(hash != null && Regex.IsMatch(hash, @"\A[0-9a-f]{64}\z"), "Invalid retired texture hash.");
@@ -826,11 +826,11 @@ namespace TimeSplitters.Launcher
                     string target = PathIn(root, name);
                     if (File.Exists(target))
                     {
-                        if (Hash(target) != hash) installedOld = true;
+                        if (Hash(target) != hash) modified = true;
                         candidates.Add(new Change { Name = name, Source = null, RetiredTextureHash = hash });
                     }
                 }
-                if (!installedOld) changes.AddRange(candidates);
+                if (!modified) changes.AddRange(candidates);
             }
         }
         /// <summary>
@@ -859,7 +859,7 @@ namespace TimeSplitters.Launcher
             // Launcher files are left out for repairs and game-only updates, or when a launcher is
             // installed and the staged build gives no launcher version, an older one, or the same
             // one with SelfUpdate.Complete true.
-            bool sameLauncher = repair || Json.Flag(info, "game_only") || (installedLauncherVersion.Length > 0 && (stagedLauncherVersion.Length == 0 || launcherOrder > 0 || (launcherOrder == 0 && SelfUpdate.Complete(root))));
+            bool skipLauncherFiles = repair || Json.Flag(info, "game_only") || (installedLauncherVersion.Length > 0 && (stagedLauncherVersion.Length == 0 || launcherOrder > 0 || (launcherOrder == 0 && SelfUpdate.Complete(root))));
             int verifyIndex = 0;
             foreach (var pair in files)
             {
@@ -869,7 +869,7 @@ namespace TimeSplitters.Launcher
                 // Every staged file is rehashed against the staged BUILD.json, so any change to
                 // the payload after unpacking stops the install.
                 Require(Hash(source).Equals(Convert.ToString(pair.Value), StringComparison.OrdinalIgnoreCase), "Staged file changed: " + pair.Key);
-                if (sameLauncher && LauncherFile(pair.Key)) continue;
+                if (skipLauncherFiles && LauncherFile(pair.Key)) continue;
                 // A repair rewrites only game files whose installed copy is missing or differs;
                 // preserved user and launcher files are never repaired.
                 if (repair && (PreserveGameFile(pair.Key) ||
@@ -879,14 +879,14 @@ namespace TimeSplitters.Launcher
             UpdateProgress.Count(progress, "Verifying staged files", files.Count, files.Count);
             Require(files.ContainsKey("Bin/futureperfect_recomp.exe") && files.ContainsKey("Launch.ps1"), "Staged runtime is incomplete.");
             UpdateProgress.Send(progress, "Checking files from the previous release");
-            string build_path = PathIn(root, "BUILD.json");
+            string buildPath = PathIn(root, "BUILD.json");
             // For an update, files listed by the old manifest but absent from the new one are
             // deleted only if they still match their old hash; edited and preserved files stay. An
             // unreadable old manifest only skips this step.
-            if (!repair && File.Exists(build_path))
+            if (!repair && File.Exists(buildPath))
             {
                 Dictionary<string, string> previous = null;
-                try { previous = GameFiles(build_path); }
+                try { previous = GameFiles(buildPath); }
                 catch (Exception error) { LauncherLog.Write(root, "Old game file pruning skipped: " + error.Message); }
                 if (previous != null)
                 {
@@ -900,7 +900,7 @@ namespace TimeSplitters.Launcher
                     }
                 }
             }
-            var verifiedAtTarget = new List<Change>();
+            var toApply = new List<Change>();
             int comparedChanges = 0; int reusedFiles = 0; long reusedBytes = 0L;
             foreach (var change in changes)
             {
@@ -908,19 +908,19 @@ namespace TimeSplitters.Launcher
                 string target = PathIn(root, change.Name);
                 // A planned copy whose target already has the staged hash is dropped, avoiding
                 // backup and replacement, and the target is still passed to
-                // LauncherPlatform.Executable. Deletions have a null Source and never reach the
+                // LauncherPlatform.ClearReadOnly. Deletions have a null Source and never reach the
                 // manifest lookup.
                 if (change.Source != null && !PreserveGameFile(change.Name) && File.Exists(target) && Hash(target).Equals(Convert.ToString(files[change.Name]), StringComparison.OrdinalIgnoreCase))
                 {
-                    LauncherPlatform.Executable(target);
+                    LauncherPlatform.ClearReadOnly(target);
                     reusedFiles++; reusedBytes += new FileInfo(target).Length;
                     continue;
                 }
-                verifiedAtTarget.Add(change);
+                toApply.Add(change);
             }
             UpdateProgress.Count(progress, "Comparing installed files", changes.Count, changes.Count);
             LauncherLog.Write(root, "Update reused verified installed files: " + reusedFiles + " files, " + reusedBytes + " bytes; no backup/replacement needed.");
-            changes = verifiedAtTarget;
+            changes = toApply;
             // Retired textures are added after the reuse filter, so none of them is dropped by it.
             AddRetiredTextures(root, build, changes);
             // BUILD.json is appended last, so it is installed only after every other file.

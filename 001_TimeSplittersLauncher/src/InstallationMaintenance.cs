@@ -15,7 +15,7 @@ namespace TimeSplitters.Launcher {
         static Task<string> graphicsQuery;
         public static string Version(string root, bool launcher) {
             try {
-                string file = Core.PathIn(root, launcher ? "Support/Launcher/manifest.json" : "BUILD.json");
+                string file = Core.PathIn(root, launcher ? Core.SelfManifest : "BUILD.json");
                 Core.Require(new FileInfo(file).Length <= (launcher ? 16384 : 1048576), "Manifest too large.");
                 string result = Json.String(Json.Object(File.ReadAllText(file)), "version"); GameVersion.Parse(result); return result;
             } catch { return ""; }
@@ -32,7 +32,7 @@ namespace TimeSplitters.Launcher {
             token.ThrowIfCancellationRequested(); VerificationResult result = new VerificationResult { Component = launcher ? "Launcher" : "Game" };
             string manifestPath;
             try {
-                manifestPath = Core.PathIn(root, launcher ? "Support/Launcher/manifest.json" : "BUILD.json");
+                manifestPath = Core.PathIn(root, launcher ? Core.SelfManifest : "BUILD.json");
                 Core.Require(new FileInfo(manifestPath).Length <= (launcher ? 16384 : 1048576), "Manifest too large.");
                 result.ManifestHash = Hash(manifestPath, token); result.Version = Version(root, launcher);
                 Core.Require(result.Version.Length > 0, "Invalid version.");

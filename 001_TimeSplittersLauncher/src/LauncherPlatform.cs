@@ -54,14 +54,14 @@ namespace TimeSplitters.Launcher {
         /// <summary>Copies over any existing target and keeps the copy runnable.</summary>
         public static void CopyFile(string source, string destination) {
             AntivirusErrors.Copy(source, destination, true);
-            Executable(destination);
+            ClearReadOnly(destination);
         }
 
         /// <summary>
         /// A file installed from a release must not stay read-only, or the next update could not
         /// replace it.
         /// </summary>
-        public static void Executable(string path) {
+        public static void ClearReadOnly(string path) {
             FileAttributes attributes = File.GetAttributes(path);
             if ((attributes & FileAttributes.ReadOnly) != 0) File.SetAttributes(path, attributes & ~FileAttributes.ReadOnly);
         }
@@ -106,11 +106,11 @@ namespace TimeSplitters.Launcher {
             return new Hold(null, TakeInstallation(root, 30000, "Another launcher is using this installation. No update was applied."));
         }
 
-        static Mutex TakeInstallation(string root, int wait, string busy) {
+        static Mutex TakeInstallation(string root, int wait, string busyMessage) {
             var mutex = new Mutex(false, Core.MutexName(root));
             bool owned;
             try { owned = mutex.WaitOne(wait); } catch (AbandonedMutexException) { owned = true; }
-            if (!owned) { mutex.Dispose(); throw new InvalidOperationException(busy); }
+            if (!owned) { mutex.Dispose(); throw new InvalidOperationException(busyMessage); }
             return mutex;
         }
 

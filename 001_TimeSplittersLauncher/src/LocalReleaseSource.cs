@@ -142,12 +142,12 @@ namespace TimeSplitters.Launcher {
             }
             const string download = "/TaldaRa/timesplitters-future-perfect-pc/releases/download/";
             if (url.Host == "github.com" && path.StartsWith(download, StringComparison.Ordinal)) {
-                // Only tag/filename shapes are served. Each segment goes through Core.Name before
+                // Only tag/filename shapes are served. Each segment goes through Core.RequireSafePath before
                 // Core.PathIn joins them under Folder.
                 var parts = path.Substring(download.Length).Split('/');
                 if (parts.Length != 2)
                     return Reply(request, HttpStatusCode.NotFound, null);
-                Core.Name(parts[0]); Core.Name(parts[1]);
+                Core.RequireSafePath(parts[0]); Core.RequireSafePath(parts[1]);
                 var file = Core.PathIn(Folder, parts[0] + "/" + parts[1]);
                 if (!File.Exists(file)) return Reply(request, HttpStatusCode.NotFound, null);
                 // StreamContent takes ownership of the stream and disposes it with the response.
@@ -163,7 +163,7 @@ namespace TimeSplitters.Launcher {
                     range.Ranges.Count == 1) {
                     var first = System.Linq.Enumerable.First(range.Ranges).From;
                     if (first.HasValue) {
-                        start = System.Linq.Enumerable.First(range.Ranges).From.Value;
+                        start = first.Value;
                         if (start >= length) {
                             stream.Dispose();
                             return Reply(request, HttpStatusCode.RequestedRangeNotSatisfiable, null);

@@ -62,11 +62,11 @@ public static class MusicLibrary {
     public static string SafeName(string source) {
         string ext = Path.GetExtension(source).ToLowerInvariant();
         string stem = Path.GetFileNameWithoutExtension(source);
-        var b = new StringBuilder();
+        var cleaned = new StringBuilder();
         // Only ASCII letters, digits and a few punctuation marks survive. Each kept character is
         // one byte, so Length below equals the UTF-8 byte count.
-        foreach (char c in stem) b.Append(c < 128 && (char.IsLetterOrDigit(c) || " -_()&',!+".IndexOf(c) >= 0) ? c : '_');
-        string name = Regex.Replace(b.ToString(), "_{2,}", "_").Trim(' ', '.', '_');
+        foreach (char c in stem) cleaned.Append(c < 128 && (char.IsLetterOrDigit(c) || " -_()&',!+".IndexOf(c) >= 0) ? c : '_');
+        string name = Regex.Replace(cleaned.ToString(), "_{2,}", "_").Trim(' ', '.', '_');
         if (name.Length == 0) name = "Track";
         if (Reserved.IsMatch(name)) name = "_" + name;
         // Six bytes are held back for a suffix from Unique: for ".mp3" the stem is cut to 53

@@ -26,7 +26,7 @@ namespace TimeSplitters.Launcher
             // returns the real parent rather than the same folder.
             string root=Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
             if(Path.GetFileName(Assembly.GetExecutingAssembly().Location)==
-                "TimeSplitters.App.exe")
+                Core.AppName)
                 root=Directory.GetParent(root.TrimEnd(Path.DirectorySeparatorChar)).FullName;
             try
             {
@@ -64,7 +64,7 @@ namespace TimeSplitters.Launcher
                     // Without arguments, hand over to the launcher executable
                     // in the installation root.
                     AntivirusErrors.Start(new ProcessStartInfo(
-                        Core.PathIn(root,"TimeSplitters Launcher.exe")){
+                        Core.PathIn(root,Core.LauncherName)){
                         WorkingDirectory=root,UseShellExecute=true});
                     return 0;
                 }

@@ -120,9 +120,9 @@ namespace TimeSplitters.Launcher
         public async Task<Release[]> ReadGameCatalog(CancellationToken token)
         {
             var catalog = new Dictionary<string, Release>(StringComparer.Ordinal);
-            for (int guard = 1; guard <= 100; guard++)
+            for (int pageNumber = 1; pageNumber <= 100; pageNumber++)
             {
-                var page = await ReadGameVersions(guard, token).ConfigureAwait(false);
+                var page = await ReadGameVersions(pageNumber, token).ConfigureAwait(false);
                 foreach (var release in page.Releases) catalog[release.Tag] = release;
                 if (!page.HasMore) return catalog.Values.ToArray();
             }
@@ -230,8 +230,8 @@ namespace TimeSplitters.Launcher
 
         public async Task<Release> CheckLauncher(bool preview, CancellationToken token)
         {
-            LauncherRelease selected = null; for (int guard=1;guard<=100;guard++) { string json = await Text("https://api.github.com/repos/" + Repository + "/releases?per_page=100&page=" + guard.ToString(CultureInfo.InvariantCulture), 4*1024*1024, token).ConfigureAwait(false); if(json.Length==0)return null; var candidate=SelectLauncher(json,preview); if(candidate!=null && (selected==null||GameVersion.Parse(candidate.Package.Tag).CompareTo(GameVersion.Parse(selected.Package.Tag))>0))selected=candidate; if(((object[])Json.Serializer().DeserializeObject(json)).Length<100)break; if(guard==100)throw new InvalidDataException("Too many release pages; no partial launcher catalog was selected."); }
-            if (selected == null) return null; LauncherRelease launcher = selected; return VerifyLauncherMetadata(launcher, await Text(launcher.ManifestUrl, 16 * 1024, token).ConfigureAwait(false));
+            LauncherRelease selected = null; for (int pageNumber=1;pageNumber<=100;pageNumber++) { string json = await Text("https://api.github.com/repos/" + Repository + "/releases?per_page=100&page=" + pageNumber.ToString(CultureInfo.InvariantCulture), 4*1024*1024, token).ConfigureAwait(false); if(json.Length==0)return null; var candidate=SelectLauncher(json,preview); if(candidate!=null && (selected==null||GameVersion.Parse(candidate.Package.Tag).CompareTo(GameVersion.Parse(selected.Package.Tag))>0))selected=candidate; if(((object[])Json.Serializer().DeserializeObject(json)).Length<100)break; if(pageNumber==100)throw new InvalidDataException("Too many release pages; no partial launcher catalog was selected."); }
+            if (selected == null) return null; return VerifyLauncherMetadata(selected, await Text(selected.ManifestUrl, 16 * 1024, token).ConfigureAwait(false));
         }
 
         public Task<KnownIssues> ReadKnownIssues(CancellationToken token)
@@ -248,7 +248,7 @@ namespace TimeSplitters.Launcher
                     linked.CancelAfter(limit);
                     var request = ReadKnownIssuesCore(linked.Token);
                     var completed = await Task.WhenAny(request, Task.Delay(Timeout.InfiniteTimeSpan, linked.Token)).ConfigureAwait(false);
-                    if (completed != request) { ObserveNewsFailure(request); token.ThrowIfCancellationRequested(); throw new TimeoutException("Known issues check timed out."); }
+                    if (completed != request) { ObserveFailure(request); token.ThrowIfCancellationRequested(); throw new TimeoutException("Known issues check timed out."); }
                     return await request.ConfigureAwait(false);
                 }
                 finally { linked.Cancel(); }
@@ -282,14 +282,14 @@ namespace TimeSplitters.Launcher
                     linked.CancelAfter(limit);
                     var request = ReadNewsCore(preview, installedGame, installedLauncher, linked.Token);
                     var completed = await Task.WhenAny(request, Task.Delay(Timeout.InfiniteTimeSpan, linked.Token)).ConfigureAwait(false);
-                    if (completed != request) { ObserveNewsFailure(request); token.ThrowIfCancellationRequested(); throw new TimeoutException("Release notes check timed out."); }
+                    if (completed != request) { ObserveFailure(request); token.ThrowIfCancellationRequested(); throw new TimeoutException("Release notes check timed out."); }
                     return await request.ConfigureAwait(false);
                 }
                 finally { linked.Cancel(); }
             }
         }
 
-        private static void ObserveNewsFailure(Task pending)
+        private static void ObserveFailure(Task pending)
         {
             pending.ContinueWith(task => { var ignored = task.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
         }
@@ -298,8 +298,7 @@ namespace TimeSplitters.Launcher
         {
             var game = await Check(channel, token).ConfigureAwait(false);
             var news = new ReleaseNews { Game = game, Preview = channel != "stable" };
-            var launcher = await CheckLauncher(false, token).ConfigureAwait(false);
-            news.Launcher = launcher;
+            news.Launcher = await CheckLauncher(false, token).ConfigureAwait(false);
             var records=new Dictionary<string,object>[0];
             news.InstalledGame = await InstalledNotes(records, installedGame, false, token).ConfigureAwait(false);
             news.InstalledLauncher = await InstalledNotes(records, installedLauncher, true, token).ConfigureAwait(false);
@@ -315,8 +314,7 @@ namespace TimeSplitters.Launcher
             var launcher = SelectLauncher(json, preview);
             if (launcher != null)
             {
-                string manifest = await Text(launcher.ManifestUrl, 16 * 1024, token).ConfigureAwait(false);
-                news.Launcher = VerifyLauncherMetadata(launcher, manifest);
+                news.Launcher = VerifyLauncherMetadata(launcher, await Text(launcher.ManifestUrl, 16 * 1024, token).ConfigureAwait(false));
             }
             news.InstalledGame = await InstalledNotes(records, installedGame, false, token).ConfigureAwait(false);
             news.InstalledLauncher = await InstalledNotes(records, installedLauncher, true, token).ConfigureAwait(false);

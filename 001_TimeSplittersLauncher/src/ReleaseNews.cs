@@ -52,12 +52,12 @@ namespace TimeSplitters.Launcher
 			if (notes.Length > 64000) { notes = notes.Substring(0, 64000); Shortened = true; }
 			var output = new StringBuilder();
 			var known = new StringBuilder();
-			var includeKnown = false; var fence = false; var heading = 0; var lines = 0;
+			var includeKnown = false; var inFence = false; var heading = 0; var lines = 0;
 			foreach (var line in notes.Split('\n'))
 			{
 				if (++lines > 512) { Shortened = true; break; }
-				bool fenced = Regex.IsMatch(line, @"^\s*(```|~~~)");
-				var match = fence ? Match.Empty : Regex.Match(line, @"^\s{0,3}(#{1,6})\s+(.+?)\s*#*\s*$");
+				bool fenceLine = Regex.IsMatch(line, @"^\s*(```|~~~)");
+				var match = inFence ? Match.Empty : Regex.Match(line, @"^\s{0,3}(#{1,6})\s+(.+?)\s*#*\s*$");
 				if (match.Success)
 				{
 					int level = match.Groups[1].Value.Length;
@@ -69,7 +69,7 @@ namespace TimeSplitters.Launcher
 					}
 				}
 				(includeKnown ? known : output).AppendLine(line);
-				if (fenced) fence = !fence;
+				if (fenceLine) inFence = !inFence;
 			}
 			Changes = output.ToString().Trim(); KnownIssues = known.ToString().Trim();
 		}

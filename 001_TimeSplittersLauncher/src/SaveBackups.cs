@@ -47,7 +47,7 @@ public static class SaveBackups {
     Core.Require(Hash(buffer,done)==block.Hash,"Save backup checksum failed. Your current saves are unchanged.");return done;
  }
  static void ValidateArchive(string path,string id,CancellationToken token){
-    Core.Require(new FileInfo(path).Length<=MaxBlocks*65536+8L*1024*1024,"Oversized save archive.");
+    Core.Require(new FileInfo(path).Length<=MaxBlocks*BlockSize+8L*1024*1024,"Oversized save archive.");
     using(var zip=ZipFile.OpenRead(path)){var manifest=Read(zip,id);var buffer=new byte[BlockSize];foreach(var file in manifest.Files)foreach(var block in file.Blocks){token.ThrowIfCancellationRequested();ReadBlock(zip,block,buffer);}}
  }
  static byte[] SmallEntry(ZipArchive zip,string name,int limit){var entry=zip.GetEntry(name);Core.Require(entry!=null&&entry.Length<=limit,"Invalid save backup metadata.");using(var stream=entry.Open())using(var memory=new MemoryStream()){
@@ -61,7 +61,7 @@ public static class SaveBackups {
     Core.Require(m!=null&&m.Schema==1&&m.Owner=="tsfp-save-backup"&&m.Id==id&&DateTime.TryParseExact(m.Created,"o",CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind,out created)&&new[]{"Manual","Before game update","Before restore","Before map import"}.Contains(m.Reason)&&m.Game!=null&&m.Game.Length<=128&&!m.Game.Any(char.IsControl)&&m.Files!=null&&m.Files.Count>0&&m.Files.Count<=MaxFiles,"Unsupported save backup.");
     var names=new HashSet<string>(StringComparer.OrdinalIgnoreCase);var entries=new HashSet<string>{"backup.json","backup.sha256"};long logical=0,data=0;int blocks=0;
     foreach(var file in m.Files){
-       Core.Require(file!=null&&file.Name!=null&&file.Name.Length<=180,"Invalid saved file.");Core.Name(file.Name);Core.Require(names.Add(file.Name)&&file.Length>=0&&file.Length<=LogicalLimit&&file.Blocks!=null,"Invalid or duplicate saved file.");logical+=file.Length;Core.Require(logical<=LogicalLimit,"Save backup exceeds the logical size limit.");
+       Core.Require(file!=null&&file.Name!=null&&file.Name.Length<=180,"Invalid saved file.");Core.RequireSafePath(file.Name);Core.Require(names.Add(file.Name)&&file.Length>=0&&file.Length<=LogicalLimit&&file.Blocks!=null,"Invalid or duplicate saved file.");logical+=file.Length;Core.Require(logical<=LogicalLimit,"Save backup exceeds the logical size limit.");
        long covered=0;foreach(var block in file.Blocks){Core.Require(block!=null&&block.Offset>=covered&&block.Size>0&&block.Size<=BlockSize&&block.Offset<=file.Length-block.Size&&Regex.IsMatch(block.Entry??"","\\Adata/[0-9]{6}\\z")&&Regex.IsMatch(block.Hash??"","\\A[0-9a-f]{64}\\z")&&entries.Add(block.Entry),"Invalid saved block.");covered=block.Offset+block.Size;data+=block.Size;blocks++;var archived=zip.GetEntry(block.Entry);Core.Require(archived!=null&&archived.Length==block.Size&&blocks<=MaxBlocks&&data<=DataLimit,"Missing or oversized save data.");}
     }
     Core.Require(zip.Entries.Count==entries.Count&&zip.Entries.All(e=>entries.Contains(e.FullName)),"Unexpected files in save backup.");
@@ -70,7 +70,7 @@ public static class SaveBackups {
  public static SaveBackup[] List(string root,Action<string> notice=null){
     var directory=Core.PathIn(root,Folder);if(!Directory.Exists(directory))return new SaveBackup[0];var records=new List<SaveBackup>();
     foreach(var file in Directory.GetFiles(directory,"*.tsfpsave").OrderByDescending(File.GetLastWriteTimeUtc).Take(200))try{
-        var id=Path.GetFileNameWithoutExtension(file);var path=ArchivePath(root,id);Core.Require(new FileInfo(path).Length<=MaxBlocks*65536+8L*1024*1024,"Oversized save archive.");using(var zip=ZipFile.OpenRead(path))records.Add(Info(Read(zip,id),new FileInfo(path).Length));
+        var id=Path.GetFileNameWithoutExtension(file);var path=ArchivePath(root,id);Core.Require(new FileInfo(path).Length<=MaxBlocks*BlockSize+8L*1024*1024,"Oversized save archive.");using(var zip=ZipFile.OpenRead(path))records.Add(Info(Read(zip,id),new FileInfo(path).Length));
     }catch(Exception ex){
        // A random extension match or stale handle must not disable all other restores.
        if(!(ex is IOException||ex is InvalidDataException||ex is ArgumentException||ex is InvalidOperationException))throw;
@@ -94,14 +94,14 @@ public static class SaveBackups {
         foreach(var relative in initial){Core.Require(relative.Length<=180,"Save path is too long for backup.");var stream=new FileStream(Core.PathIn(saves,relative),FileMode.Open,FileAccess.Read,FileShare.Read);streams.Add(stream);logical+=stream.Length;Core.Require(logical<=LogicalLimit,"Save folder exceeds the logical size limit; no files were changed.");m.Files.Add(new SavedFile{Name=relative,Length=stream.Length});}
         using(var output=new FileStream(partial,FileMode.CreateNew,FileAccess.ReadWrite,FileShare.None))using(var zip=new ZipArchive(output,ZipArchiveMode.Create)){
             var buffer=new byte[BlockSize];long done=0;long lastReported=-1;
-            for(int n=0;n<streams.Count;n++){var stream=streams[n];var file=m.Files[n];long position=0;while(position<file.Length){token.ThrowIfCancellationRequested();int want=(int)Math.Min(BlockSize,file.Length-position);int count=0;while(count<want){int n2=stream.Read(buffer,count,want-count);Core.Require(n2>0,"Save changed while reading; retry with the game closed.");count+=n2;}
+            for(int n=0;n<streams.Count;n++){var stream=streams[n];var file=m.Files[n];long position=0;while(position<file.Length){token.ThrowIfCancellationRequested();int want=(int)Math.Min(BlockSize,file.Length-position);int count=0;while(count<want){int read=stream.Read(buffer,count,want-count);Core.Require(read>0,"Save changed while reading; retry with the game closed.");count+=read;}
                 bool nonzero=false;for(int i=0;i<count;i++)if(buffer[i]!=0){nonzero=true;break;}if(nonzero){
                  data+=count;Core.Require(data<=DataLimit&&blocks<MaxBlocks,"Save backup exceeds 512 MiB of nonempty data; original saves were not changed.");
                  var block=new Block{Offset=position,Size=count,Hash=Hash(buffer,count),Entry="data/"+(blocks++).ToString("D6")};
                  using(var entry=zip.CreateEntry(block.Entry,CompressionLevel.Optimal).Open())entry.Write(buffer,0,count);file.Blocks.Add(block);}
                 position+=count;done+=count;if(done/(16L*1024*1024)!=lastReported){lastReported=done/(16L*1024*1024);if(progress!=null)progress.Report("Backing up "+file.Name+" · "+(logical==0?100:done*100/logical)+"%");}}}
             var metadata=Encoding.UTF8.GetBytes(Json.Encode(m));using(var entry=zip.CreateEntry("backup.json").Open())entry.Write(metadata,0,metadata.Length);
-            using(var hash=new StreamWriter(zip.CreateEntry("backup.sha256").Open()))hash.Write(Hash(metadata,metadata.Length));
+            using(var writer=new StreamWriter(zip.CreateEntry("backup.sha256").Open()))writer.Write(Hash(metadata,metadata.Length));
         }
         ValidateArchive(partial,m.Id,token);token.ThrowIfCancellationRequested();File.Move(partial,archive);return Info(m,new FileInfo(archive).Length);
     }finally{foreach(var stream in streams)stream.Dispose();if(File.Exists(partial))File.Delete(partial);} }

@@ -4,21 +4,20 @@ using System.Linq;
 using System.Text;
 using System.Globalization;
 using System.Threading;
-using IOPath = System.IO.Path;
 
 namespace TimeSplitters.Launcher {
 public static class SaveLocations {
   public static StringComparison Comparison {
-    get { return IOPath.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal; }
+    get { return Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal; }
   }
   public static string Default(string root) { return Core.PathIn(root, LauncherPlatform.Saves(root)); }
-  public static string Preference(string root) { return Core.PathIn(root, IOPath.GetDirectoryName(LauncherPlatform.Settings(root)[0]).Replace('\\', '/') + "/save-location.txt"); }
+  public static string Preference(string root) { return Core.PathIn(root, Path.GetDirectoryName(LauncherPlatform.Settings(root)[0]).Replace('\\', '/') + "/save-location.txt"); }
   public static string Validate(string path) {
-    Core.Require(!string.IsNullOrWhiteSpace(path) && Encoding.UTF8.GetByteCount(path) < 4095 && !path.Any(char.IsControl) && IOPath.IsPathRooted(path), "Choose an absolute save folder path.");
-    string full = IOPath.GetFullPath(path);
-    Core.Require(string.Equals(IOPath.GetPathRoot(path).Replace('\\', '/'), IOPath.GetPathRoot(full).Replace('\\', '/'), Comparison), "Choose a fully qualified folder path.");
-    string normalized = full.TrimEnd(IOPath.DirectorySeparatorChar, IOPath.AltDirectorySeparatorChar);
-    Core.Require(normalized.Length > IOPath.GetPathRoot(full).TrimEnd(IOPath.DirectorySeparatorChar, IOPath.AltDirectorySeparatorChar).Length, "Choose a folder, not the root of a drive.");
+    Core.Require(!string.IsNullOrWhiteSpace(path) && Encoding.UTF8.GetByteCount(path) < 4095 && !path.Any(char.IsControl) && Path.IsPathRooted(path), "Choose an absolute save folder path.");
+    string full = Path.GetFullPath(path);
+    Core.Require(string.Equals(Path.GetPathRoot(path).Replace('\\', '/'), Path.GetPathRoot(full).Replace('\\', '/'), Comparison), "Choose a fully qualified folder path.");
+    string normalized = full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+    Core.Require(normalized.Length > Path.GetPathRoot(full).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length, "Choose a folder, not the root of a drive.");
     Core.PathIn(normalized, ".tsfp-location-check");
     return normalized;
   }
@@ -40,8 +39,8 @@ public static class SaveLocations {
       try { source = Resolve(root); }
       catch (Exception error) { if (copy || !(error is IOException || error is InvalidDataException)) throw; }
       if (source != null && string.Equals(source, destination, Comparison)) return;
-      Core.Require(!string.Equals(destination, IOPath.GetFullPath(root).TrimEnd(IOPath.DirectorySeparatorChar), Comparison), "Choose a dedicated save folder, such as the game's Saves folder.");
-      Core.Require(source == null || !(destination + IOPath.DirectorySeparatorChar).StartsWith(source.TrimEnd(IOPath.DirectorySeparatorChar) + IOPath.DirectorySeparatorChar, Comparison), "Choose a folder outside the current save folder.");
+      Core.Require(!string.Equals(destination, Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar), Comparison), "Choose a dedicated save folder, such as the game's Saves folder.");
+      Core.Require(source == null || !(destination + Path.DirectorySeparatorChar).StartsWith(source.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, Comparison), "Choose a folder outside the current save folder.");
       Directory.CreateDirectory(destination);
       if (copy) Core.Require(!Directory.EnumerateFileSystemEntries(destination).Any(), "Copy saves into an empty folder. Existing destination files were kept.");
       else Core.Require(!Directory.EnumerateFileSystemEntries(destination).Any() || Directory.Exists(Core.PathIn(destination, "UserData")), "Choose an empty folder or an existing TimeSplitters save folder.");

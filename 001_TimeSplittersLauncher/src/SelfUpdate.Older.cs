@@ -85,7 +85,7 @@ namespace TimeSplitters.Launcher
             var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var item in (Dictionary<string, object>)raw)
             {
-                Core.Name(item.Key);
+                Core.RequireSafePath(item.Key);
                 Core.Require((item.Key == "TimeSplitters Launcher.exe" || item.Key == "Bin/TimeSplitters.App.exe" ||
                               LauncherPlatform.LauncherResource(item.Key)) && !result.ContainsKey(item.Key), "Unexpected launcher package file.");
                 var hash = Convert.ToString(item.Value);
@@ -162,7 +162,7 @@ namespace TimeSplitters.Launcher
                 long total = 0;
                 foreach (var entry in zip.Entries)
                 {
-                    Core.Name(entry.FullName.TrimEnd('/'));
+                    Core.RequireSafePath(entry.FullName.TrimEnd('/'));
                     Core.Require((entry.ExternalAttributes >> 16 & 0xF000) != 0xA000 && (entry.ExternalAttributes & 0x400) == 0, "Linked launcher archive entry.");
                     if (!entry.FullName.EndsWith("/", StringComparison.Ordinal))
                     {

@@ -63,7 +63,7 @@ public static class TexturePack {
   using(ZipArchive archive=ZipFile.OpenRead(source)){
    Core.Require(archive.Entries.Count<=40001,"Texture archive has too many entries.");List<Item> items=new List<Item>();string prefix=null;
    foreach(ZipArchiveEntry entry in archive.Entries){
-    Core.Name(entry.FullName.TrimEnd('/'));int type=(entry.ExternalAttributes>>16)&0xf000;Core.Require(type==0 || type==0x8000 || type==0x4000,"Linked or special archive entries are not supported.");
+    Core.RequireSafePath(entry.FullName.TrimEnd('/'));int type=(entry.ExternalAttributes>>16)&0xf000;Core.Require(type==0 || type==0x8000 || type==0x4000,"Linked or special archive entries are not supported.");
     if(entry.FullName.EndsWith("/")==true){Core.Require(entry.FullName.Count(c=>c=='/')==1 && entry.Length==0,"Texture archives must contain one flat pack folder.");continue;}
     string[]parts=entry.FullName.Split('/');Core.Require((parts.Length<=2 && type!=0x4000),"Texture archives must contain one flat pack folder.");string dir=parts.Length==1?"":parts[0];if(prefix==null)prefix=dir;Core.Require(dir==prefix,"Texture archive contains multiple pack folders.");
     items.Add(new Item{Name=parts.Last(),Size=entry.Length,Open=()=>entry.Open()});

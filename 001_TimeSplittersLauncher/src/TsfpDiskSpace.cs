@@ -3,4 +3,4 @@
  * space, throwing if no folder along the path exists.
  */
 using System.IO;
-public static class TsfpDiskSpace { public static long Available(string destination) { string path = Path.GetFullPath(destination); while (!Directory.Exists(path)) { string parent = Path.GetDirectoryName(path); if (string.IsNullOrEmpty(parent) || parent == path) throw new DirectoryNotFoundException("Cannot find the destination filesystem."); path = parent; } var drive = new DriveInfo(path); return drive.AvailableFreeSpace; } }
+public static class TsfpDiskSpace { public static long Available(string destination) { string path = Path.GetFullPath(destination); while (!Directory.Exists(path)) { string parent = Path.GetDirectoryName(path); if (string.IsNullOrEmpty(parent) || parent == path) throw new DirectoryNotFoundException("Cannot find the destination filesystem."); path = parent; } return new DriveInfo(path).AvailableFreeSpace; } }
