@@ -690,7 +690,7 @@ namespace TimeSplitters.Launcher {
             // Rejects codes outside 0 to 255, 113 (F2 in KeyCode's numbering), 120 to 123 (F9 to
             // F12), and 91 and 92. Key 0 passes, and Assign treats it as a request to clear a
             // slot.
-            return (key < 0 || key > 255 || key == 113 || (key >= 120 && key <= 123) || key == 91 || key == 92) ? false : true;
+            return !(key < 0 || key > 255 || key == 113 || (key >= 120 && key <= 123) || key == 91 || key == 92);
         }
         public static int KeyCode(string token) {
             // Tokens without the "key:" prefix resolve to 0, which Conflict and Assign never treat

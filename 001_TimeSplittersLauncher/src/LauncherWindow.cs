@@ -245,8 +245,8 @@ namespace TimeSplitters.Launcher {
    }
    Button("SavesNav").Click += delegate { ShowSaves(); };
    Button("SupportNav").Click += delegate { Open("https://github.com/example-user/timesplitters-future-perfect-pc/issues"); };
-   Button("DiscordNav").Click += delegate { Open("https://discord.gg/example-invite"); };
-   Button("JoinDiscordButton").Click += delegate { Open("https://discord.gg/example-invite"); };
+   Button("DiscordNav").Click += delegate { Open(ReleaseClient.DiscordInvite); };
+   Button("JoinDiscordButton").Click += delegate { Open(ReleaseClient.DiscordInvite); };
    Button("LogsButton").Click += delegate { OpenFolder(".launcher"); };
    Window.Loaded += delegate(object s,RoutedEventArgs e) {
     if(previewMode) return;

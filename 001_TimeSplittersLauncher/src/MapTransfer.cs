@@ -532,7 +532,7 @@ namespace TimeSplitters.Launcher
                     string safe = SafeFileName(map.Name);
                     target = Path.Combine(directory, safe + Extension);
                     for (int copy = 2; File.Exists(target); copy++)
-                        target = Path.Combine(directory, safe + " (" + copy + ").tsmap");
+                        target = Path.Combine(directory, safe + " (" + copy + ")" + Extension);
                 }
                 target = Path.GetFullPath(target);
                 // The trailing separator makes this a true folder-prefix test, so a sibling folder

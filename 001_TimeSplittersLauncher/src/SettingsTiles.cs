@@ -4,16 +4,9 @@
  * arrange pass places children using the DesiredSize heights from the measure pass.
  */
 using System;
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.IO.Pipes;
 using System.Linq;
-using System.Management;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
-using WF = System.Windows.Forms;
 
 namespace TimeSplitters.Launcher {
 public sealed class SettingsTiles : Panel {

@@ -84,7 +84,7 @@ namespace TimeSplitters.Launcher
                 && int.TryParse(Json.String(values, "texture_count"), out pack.Count) && pack.Count > 0 && pack.Count <= 20000
                 , "Texture pack exceeds supported installation limits.");
             object rawParts; Core.Require(values.TryGetValue("parts", out rawParts) && rawParts is System.Collections.IList, "Texture download parts are missing.");
-            var parts = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<object>((System.Collections.IList)rawParts));
+            var parts = ((System.Collections.IList)rawParts).Cast<object>().ToArray();
             Core.Require(parts.Length > 0 && parts.Length <= 256, "Invalid texture download part count.");
             var indexedNames = new System.Collections.Generic.HashSet<string>();
             foreach (object rawPart in parts)
@@ -209,7 +209,7 @@ namespace TimeSplitters.Launcher
                 try
                 {
                     if (!File.Exists(zip)) await client.Download(part, zip, new TransferProgress(s => { if (progress != null) progress.Report(label + " · " + s.Summary); }), token, staging).ConfigureAwait(false);
-                    await Task.Run(() => TextureDownload.VerifyIndex(pack, part, zip), token).ConfigureAwait(false);
+                    await Task.Run(() => VerifyIndex(pack, part, zip), token).ConfigureAwait(false);
                     await Task.Run(() => TexturePack.Install(root, zip, progress, token), token).ConfigureAwait(false);
                     RecordPart(root, part, zip);
                     DownloadTransfer.Forget(staging);
